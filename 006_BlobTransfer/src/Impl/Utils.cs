@@ -1,0 +1,39 @@
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text.Json;
+
+using BlobTransfer.BlobTransferApi;
+using Garrato.CsUtils.Drapi.Ws;
+using Garrato.CsUtils.Logging;
+using Google.Protobuf.WellKnownTypes;
+using Ralneren.BlobTransfer;
+using Ralneren.BlobTransfer.Reply;
+
+#pragma warning disable CS8602 // Dereferencing null!
+#pragma warning disable CS8600 // Converting nul to not nullable!
+#pragma warning disable CS8604
+
+namespace BlobTransfer.Impl;
+public static class Utils
+{
+    /// <summary>
+    /// Only ws and wss schemes connect; any other scheme returns null. A malformed string makes the
+    /// Uri constructor throw.
+    /// </summary>
+    public static async Task<RemoteProxy_V0?> ConnectToRemote(string connectStr, BearerTokenDelegate btd, CancellationToken ct = default)
+    {
+        Uri uri = new Uri(connectStr);
+        if ((uri.Scheme == "ws") || (uri.Scheme == "wss"))
+        {
+            // Connect over WebSocket
+            var sock = new DrapiWsClient(btd, default);
+
+            var blobTransfer = await RemoteProxy_V0.CreateAsync(sock, connectStr, ct);
+
+            return blobTransfer;
+        }
+
+        // Won't connect
+        return null;
+    }
+}
