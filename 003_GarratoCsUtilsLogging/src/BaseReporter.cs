@@ -181,6 +181,30 @@ namespace Garrato.CsUtils.Logging
 			return true;
 		}
 
+		/// <summary>
+		/// One text line for a message: UTC time, level, code context, the formatted text, the
+		/// exception and the run context. Arguments that do not fit the text leave it unformatted.
+		/// </summary>
+		protected string FormatLine( ALogMessage logMessage)
+		{
+			string	msg = logMessage.msg;
+			if (logMessage.args != null && logMessage.args.Length > 0)
+			{
+				try
+				{
+					msg = string.Format( GetExpandedMessage( logMessage.msg), logMessage.args);
+				}
+				catch( FormatException)
+				{
+				}
+			}
+
+			if (logMessage.exeption != null)
+				msg = msg + Environment.NewLine + logMessage.exeption;
+
+			return string.Format( "[{0:yyyy-MM-dd HH:mm:ss.fff} {1}][{2}] {3}{4}", logMessage.timeAtLogging, LLToString( logMessage.logLevel), logMessage.codeContext, msg, ExpandContext( logMessage.runContext));
+		}
+
 		public static string AsFormatString( DateTime dt, string internalFormatString)
 		{
 			string	asFs = internalFormatString;

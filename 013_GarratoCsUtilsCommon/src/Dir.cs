@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace Garrato.CsUtils.Common
 {
-    public class Dir
+    public static class Dir
     {
         public readonly static IList<char> InvalidFileNameChars = Path.GetInvalidFileNameChars();
 
@@ -13,7 +13,7 @@ namespace Garrato.CsUtils.Common
         /// After one create, re-checks and retries up to five times before giving up with
         /// DirectoryNotFoundException.
         /// </summary>
-        public static void DirCreateOrThrow(string dirPath) {
+        public static void DirCreateOrThrow(this string dirPath) {
             if (Directory.Exists(dirPath)) {
                 return;
             }

@@ -1,0 +1,57 @@
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Garrato.CsUtils.Actor;
+using Garrato.CsUtils.Actor.NetActors;
+using Xunit;
+
+namespace Core.Tests
+{
+    public class NetActorTests
+    {
+        public static async Task<string> ReadText(NetworkStream stream, int length)
+        {
+            var buf = new byte[length];
+            await stream.ReadExactlyAsync(buf).AsTask().WaitAsync(System.TimeSpan.FromSeconds(5));
+            return Encoding.UTF8.GetString(buf);
+        }
+
+        [Fact]
+        public async Task AcceptorAndTcpStreamCarryBytesBothWays()
+        {
+            int port = TestUtil.FreePort();
+            var events = new Address(20);
+            var acceptor = await TcpAcceptor.Create(events, port, "127.0.0.1");
+            using var client = new TcpClient();
+            await client.ConnectAsync("127.0.0.1", port);
+            var accepted = await TestUtil.Receive<TcpAcceptor.AcceptMessage>(events);
+
+            var stream = await TcpStream.Create(accepted.tcpClient, events);
+            await client.GetStream().WriteAsync(Encoding.UTF8.GetBytes("hello"));
+            var fromNet = await TestUtil.Receive<TcpStream.FromNet>(events);
+            Assert.Equal("hello", Encoding.UTF8.GetString(fromNet.data));
+
+            stream.GetAddress().Send(new TcpStream.ToNet(Encoding.UTF8.GetBytes("world")));
+            Assert.Equal("world", await ReadText(client.GetStream(), 5));
+            await stream.StopAsync();
+            await acceptor.StopAsync();
+        }
+
+        [Fact]
+        public async Task DistributorSendsToEveryClient()
+        {
+            int port = TestUtil.FreePort();
+            var distributor = await TcpDistributor.Create(port, "127.0.0.1");
+            using var c1 = new TcpClient();
+            using var c2 = new TcpClient();
+            await c1.ConnectAsync("127.0.0.1", port);
+            await c2.ConnectAsync("127.0.0.1", port);
+            await Task.Delay(300);
+
+            distributor.GetAddress().Send(new TcpDistributor.DistributeMessage { data = Encoding.UTF8.GetBytes("all") });
+            Assert.Equal("all", await ReadText(c1.GetStream(), 3));
+            Assert.Equal("all", await ReadText(c2.GetStream(), 3));
+            await distributor.StopAsync();
+        }
+    }
+}
