@@ -329,7 +329,7 @@ namespace Garrato.CsUtils.Drapi
                     {
                         alog_.LogWarning("ServerException from remote site: {0}", toClientMessage.exceptionMsg);
                     }
-                    alog_.LogTrace("Forward toClientMessage to interface {0}. Param Length: {1}", toClientMessage.endPoint.interfaceInstance, toClientMessage.Parameters.Count);
+                    alog_.LogTrace("Forward toClientMessage to interface {0}. Param Length: {1}", toClientMessage.endPoint.interfaceInstance, toClientMessage.Parameters?.Count ?? 0);
                     tmpInfo.chFromNet.Send(toClientMessage);
                 }
             }

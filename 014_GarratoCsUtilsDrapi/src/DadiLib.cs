@@ -259,6 +259,12 @@ namespace Garrato.CsUtils.Drapi
 
     public sealed class DeSerializerState
     {
+        /// <summary>
+        /// When set, reads past the end of the buffer give default values, so a record from an
+        /// older peer with fewer fields still reads.
+        /// </summary>
+        public bool readDefaultValuesIfNotAvailable;
+
         public ReadOnlyMemory<byte> GetBuf()
         {
             return inBuffer_;
@@ -288,6 +294,8 @@ namespace Garrato.CsUtils.Drapi
         {
             if (BufExhausted(1))
             {
+                if (readDefaultValuesIfNotAvailable)
+                    return default;
                 throw new DrapiComException("DeSerialize failed for type " + typeName + ". Data buffer exhausted.");
             }
 
@@ -300,6 +308,8 @@ namespace Garrato.CsUtils.Drapi
         {
             if (BufExhausted(2))
             {
+                if (readDefaultValuesIfNotAvailable)
+                    return default;
                 throw new DrapiComException("DeSerialize failed for type " + typeName + ". Data buffer exhausted.");
             }
 
@@ -311,6 +321,8 @@ namespace Garrato.CsUtils.Drapi
         {
             if (BufExhausted(4))
             {
+                if (readDefaultValuesIfNotAvailable)
+                    return default;
                 throw new DrapiComException("DeSerialize failed for type " + typeName + ". Data buffer exhausted.");
             }
 
@@ -323,6 +335,8 @@ namespace Garrato.CsUtils.Drapi
         {
             if (BufExhausted(8))
             {
+                if (readDefaultValuesIfNotAvailable)
+                    return default;
                 throw new DrapiComException("DeSerialize failed for type " + typeName + ". Data buffer exhausted.");
             }
 
@@ -335,6 +349,8 @@ namespace Garrato.CsUtils.Drapi
         {
             if (BufExhausted(8))
             {
+                if (readDefaultValuesIfNotAvailable)
+                    return default;
                 throw new DrapiComException("DeSerialize failed for type " + typeName + ". Data buffer exhausted.");
             }
 
@@ -346,6 +362,8 @@ namespace Garrato.CsUtils.Drapi
         {
             if (BufExhausted(length))
             {
+                if (readDefaultValuesIfNotAvailable)
+                    return default;
                 // The message appends the unread remainder as UTF-8 and hex along with the byte
                 // order, to help tell a byte-order mismatch from truncated data.
                 var msg = string.Format("DeSerialize failed. BufExhausted. _pos({0}) + length({1}) > bufSize({2}).", pos_, length, inBuffer_.Length);
@@ -375,7 +393,24 @@ namespace Garrato.CsUtils.Drapi
         bool useBigEndian_ = false;
     }
 
-    public class BaseDeSerializer
+    /// <summary>
+    /// The ref forms of BaseDeSerializer's reads, for generated code that passes initialised
+    /// variables. C# allows ref and out overloads of one method only in different classes.
+    /// </summary>
+    public abstract class RefDeSerializer
+    {
+        BaseDeSerializer Reader => (BaseDeSerializer)this;
+
+        public void DeSerialize(ref bool b) { Reader.DeSerialize(out b); }
+        public void DeSerialize(ref int i32) { Reader.DeSerialize(out i32); }
+        public void DeSerialize(ref long i64) { Reader.DeSerialize(out i64); }
+        public void DeSerialize(ref double d) { Reader.DeSerialize(out d); }
+        public void DeSerialize(ref byte[] byteArr) { Reader.DeSerialize(out byteArr); }
+        public void DeSerialize(ref string s) { Reader.DeSerialize(out s); }
+        public void DeSerialize(ref Guid guid) { Reader.DeSerialize(out guid); }
+    }
+
+    public class BaseDeSerializer : RefDeSerializer
     {
         public BaseDeSerializer(DeSerializerState state)
         {

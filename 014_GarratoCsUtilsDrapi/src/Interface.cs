@@ -55,7 +55,7 @@ namespace Garrato.CsUtils.Drapi
         // the remote connection dispatched messages to...
         protected long serversConnectionId_;
 
-        public CurrentCallInfo currentCallInfo_ = null;
+        public CurrentCallInfo currentCallInfo_ = new CurrentCallInfo();
         protected CancellationToken cancellationToken_;
 
         protected ServerImplContext serverImplContext_ = null;
@@ -183,10 +183,11 @@ namespace Garrato.CsUtils.Drapi
         }
 
         // legacy
-        public virtual void DisConnect(bool callRemoteDeconstructor = true)
+        public virtual void DisConnect(bool dispose = true)
         {
-            // Blocks the caller until the asynchronous disconnect completes.
-            DisConnectAsync(callRemoteDeconstructor).GetAwaiter().GetResult();
+            // Blocks the caller until the asynchronous disconnect completes; dispose calls the
+            // remote deconstructor.
+            DisConnectAsync(dispose).GetAwaiter().GetResult();
         }
 
         #region IDisposable
@@ -301,9 +302,9 @@ namespace Garrato.CsUtils.Drapi
             }
         }
 
-        protected void CallMethod(short method, SerializerState ss, bool ralnerenAsync = false)
+        protected void CallMethod(short method, SerializerState state, bool ralnerenAsync = false)
         {
-            Call(method, ss, ralnerenAsync);
+            Call(method, state, ralnerenAsync);
         }
 
         protected async Task<ToClientMessage> GetReplyAsync(bool throwOnError = true)

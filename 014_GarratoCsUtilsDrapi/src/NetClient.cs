@@ -5,8 +5,8 @@ using Garrato.CsUtils.Actor;
 namespace Garrato.CsUtils.Drapi
 {
     /// <summary>
-    /// Base actor for transports; the default StartAsync always fails, so subclasses must override
-    /// it.
+    /// Base actor for transports; subclasses override StartAsync to connect, then start the actor
+    /// through this default.
     /// </summary>
     public abstract class NetClient : ActorBase
     {
@@ -27,7 +27,7 @@ namespace Garrato.CsUtils.Drapi
         }
         public virtual Task<bool> StartAsync(Address reportTo = null, string connectTo = "")
         {
-            return Task.FromResult(false);
+            return base.StartAsync(reportTo);
         }
         public string GetLastError()
         {

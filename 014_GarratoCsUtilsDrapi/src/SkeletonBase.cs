@@ -7,6 +7,8 @@ namespace Garrato.CsUtils.Drapi
 {
     public abstract class SkeletonBase
     {
+        public enum BuildInMethods { AttachInterface_Id = 0, DetachInterface_Id = 1 }
+
         protected Func<ServerImplContext, ImplConfigBase, Task<Interface>> implFactory_;
         protected ServerImplContext serverImplContext_;
         protected Interface baseimplementation_;

@@ -2,6 +2,7 @@ using Ralneren.DeDupStore;
 
 using Garrato.CsUtils.Logging;
 using Garrato.CsUtils.Actor;
+using CommonActors = Garrato.CsUtils.Actor.CommonActors;
 using Garrato.CsUtils.Common;
 using Garrato.CsUtils.Drapi;
 using Garrato.CsUtils.Drapi.Ws;
