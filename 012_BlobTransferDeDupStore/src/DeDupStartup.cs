@@ -100,6 +100,7 @@ public class DeDupStartup
 		}
 		
 		BindInterface(Ralneren.DeDupStore.StoreSkeleton_V0.GetStaticInfo(), DedupStoreImpl_V0.Factory, config.targetPath, config);
+		DedupStoreImpl_V0.StartBackgroundProcess(config);
 
 		// Started only after binding, so TCP clients never reach an unbound host.
 		if (drapiTcpHost_ != null)

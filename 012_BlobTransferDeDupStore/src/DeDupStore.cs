@@ -7,7 +7,6 @@ using Garrato.CsUtils.Actor.CommonActors;
 using Garrato.CsUtils.Common;
 using Garrato.CsUtils.Drapi;
 using Garrato.CsUtils.Logging;
-using Garrato.CsUtils.Logging.Context;
 using static BlobTransfer.DeDupStore.Impl.BackgroundProcess;
 using static BlobTransfer.DeDupStore.Impl.BackgroundProcess.ConfigMessage;
 
@@ -399,7 +398,7 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
         fr.waitForNextPartBlock = 500;
         fetcherAddress_.Send(fr);
 
-        var rep = await ourAddress.WaitAsync(timeoutMilliseconds: 60000);
+        var rep = await ourAddress.WaitAsync(milliSec: 60000);
         var reply = rep as FetchReply;
 
         // No reply within 60 s ends the fetch job; a later FetchNextPart reports that no fetch job
@@ -654,7 +653,7 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
             throw new DrapiServerException(GetLastErrorInternal());
         }
 
-        var list = await chunkStore_!.GetTopKeys(ChunkStore.ChunkStore.TopKeyCategory.SUCCESS, limit: max, skip: skip);
+        var list = await chunkStore_!.GetTopKeys(ChunkStore.ChunkStore.TopKeyCategory.SUCCESS, maxNum: max, skip: skip);
         var retVal = new List<Ralneren.DeDupStore.BlobBasicInfo>(list.Count);
 
         foreach (var listRow in list)
@@ -1052,7 +1051,7 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
     //==================
     public async Task IncrementRefCount(HashSet<string> chunkIncSet)
     {
-        await chunkStore_!.ChangeRefCount(chunkIncSet, incrementRef: false);
+        await chunkStore_!.ChangeRefCount(chunkIncSet, decrement: false);
     }
     //===================
     public async Task<Boolean> BindExternalKey(Guid externalKey, Ralneren.DeDupStore.BlobKey blobKey, Int64 length, String userProperty)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Garrato.CsUtils.Drapi.Net;
+using Garrato.CsUtils.Logging;
 
 namespace Garrato.CsUtils.Drapi
 {
@@ -13,6 +14,7 @@ namespace Garrato.CsUtils.Drapi
     {
         public long connectionId;
         public string targetPath = "";
+        public ALog parentLogger;
 
         public ImplConfigBase()
         {
@@ -22,6 +24,7 @@ namespace Garrato.CsUtils.Drapi
         {
             connectionId = rhs.connectionId;
             targetPath = rhs.targetPath;
+            parentLogger = rhs.parentLogger;
         }
 
         public virtual ImplConfigBase Clone()

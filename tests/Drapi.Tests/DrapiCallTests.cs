@@ -6,9 +6,6 @@ using Garrato.CsUtils.Drapi;
 using Garrato.CsUtils.Drapi.Tcp;
 using Garrato.CsUtils.Drapi.Ws;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Ralneren.BlobTransfer;
 using Xunit;
 
@@ -58,24 +55,6 @@ namespace Drapi.Tests
 
     public class DrapiCallTests
     {
-        public static async Task<WebApplication> StartWsHost(int port, ServerConfig serverConfig)
-        {
-            var builder = WebApplication.CreateBuilder();
-            builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-            builder.Services.AddSingleton(serverConfig);
-            var app = builder.Build();
-            app.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.Zero });
-            app.Use(async (context, next) =>
-            {
-                if (context.WebSockets.IsWebSocketRequest && serverConfig.IsConfiguredPath(context.Request.Path))
-                    await DrapiWsServer.Accept(context, context.RequestAborted);
-                else
-                    await next();
-            });
-            await app.StartAsync();
-            return app;
-        }
-
         [Theory]
         [InlineData("ws")]
         [InlineData("tcp")]
@@ -90,7 +69,7 @@ namespace Drapi.Tests
             {
                 var serverConfig = new ServerConfig();
                 serverConfig.Add(SyncSkeleton_V0.GetStaticInfo(), TestSync.Factory, "/drapi/sync");
-                app = await StartWsHost(port, serverConfig);
+                app = await WsHost.Start(port, serverConfig);
                 url = $"ws://127.0.0.1:{port}/drapi/sync";
                 client = new DrapiWsClient(_ => Task.FromResult("token"));
             }
@@ -147,7 +126,7 @@ namespace Drapi.Tests
             int port = TestUtil.FreePort();
             var serverConfig = new ServerConfig();
             serverConfig.Add(SyncSkeleton_V0.GetStaticInfo(), TestSync.Factory, "/drapi/sync");
-            var app = await StartWsHost(port, serverConfig);
+            var app = await WsHost.Start(port, serverConfig);
             try
             {
                 Assert.Null(await SyncProxy_V0.CreateAsync(new DrapiWsClient(), $"ws://127.0.0.1:{port}/nobody"));

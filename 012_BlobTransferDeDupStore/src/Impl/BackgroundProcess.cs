@@ -46,6 +46,8 @@ namespace BlobTransfer.DeDupStore.Impl {
 				var configMsg = msg as ConfigMessage;
 				if(configMsg != null) {
 					config_ = configMsg.config;
+					// The store is made again from the new config at the next sweep.
+					chunkStore_ = null;
 					idleTime = 200;
 				}
 				else if(msg is Ping) {

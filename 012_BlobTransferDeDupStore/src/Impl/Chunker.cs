@@ -336,6 +336,9 @@ namespace BlobTransfer.DeDupStore.Impl
                 hashConcatSize_ = 0;
                 leftInOverlayBuf_ = overlayBuf_.Count;
                 bufOffset_ = 0;
+                // Offsets count from the start of each level, so its chunk borders fall on whole
+                // 44 character hashes.
+                fileOffset_ = 0;
                 ++level_;
                 numHashAdded_ = 0;
 

@@ -972,7 +972,7 @@ namespace LiteBlobStore.Impl
 
         async Task<List<LiteBlobStore.Impl.Blob>> ListBlobEntriesFromDb(int maxNumBlobs, int skip)
         {
-            List<LiteBlobStore.Impl.Blob> retVal = new(maxNumBlobs);
+            List<LiteBlobStore.Impl.Blob> retVal = new(Math.Max(maxNumBlobs, 0));
             string query = "select * from Blob order by PartialPathToContainer, Key";
             // 0 returns nothing and a negative value lists every row with no limit.
             if (maxNumBlobs == 0)
@@ -1114,7 +1114,7 @@ namespace LiteBlobStore.Impl
             if (fetchBlobRequest.blobHashes != null) {
                 numToFetch = fetchBlobRequest.blobHashes.Count;
             }
-            fetchResponse.blobs = new Dictionary<string, byte[]?>(numToFetch);
+            fetchResponse.blobs = new Dictionary<string, byte[]?>(Math.Max(numToFetch, 0));
 
             fetchResponse.ok = false;
 
@@ -1280,8 +1280,8 @@ namespace LiteBlobStore.Impl
             Messages.BlobSizeResponse retVal = new() { ok = false, size = 0 };
             long sum = 0;
             foreach (string blobHash in blobSizeRequest.blobHashes) {
-                // A missing key fails the sum. A present key with -1 is still added in.
-                if (! bs1.TryGetValue (blobHash, out long l)) {
+                // A missing key, or a key whose size is -1, fails the sum.
+                if (! bs1.TryGetValue (blobHash, out long l) || l < 0) {
                     return retVal;
                 }
                 sum += l;

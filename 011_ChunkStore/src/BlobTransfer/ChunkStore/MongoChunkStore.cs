@@ -6,6 +6,7 @@ using MongoDB.Bson.Serialization.Attributes;
 using Garrato.CsUtils.Logging;
 using Garrato.CsUtils.Common;
 using Garrato.CsUtils.Actor;
+using CommonActors = Garrato.CsUtils.Actor.CommonActors;
 
 namespace BlobTransfer.ChunkStore
 {
@@ -498,6 +499,25 @@ namespace BlobTransfer.ChunkStore
                 numFetched += numToFetch;
             }
 
+            return true;
+        }
+
+        // ******************************************************
+        // One query for the slice; the chunks are written in list order. False when one is missing.
+        private async Task<bool> FetchBlobsSubSet (List<string> blobHashes, Stream targetStream)
+        {
+            var hashOfHashes = blobHashes . Select (hash => ChunkStore . MakeHashOfHash (hash)) . ToList ();
+            var entries      = await blobCollection_ ! . Find (Builders<BlobEntry> . Filter . In (x => x . Key, hashOfHashes)) . ToListAsync ();
+            var byKey        = entries . ToDictionary (x => x . Key);
+            foreach ( var hashOfHash in hashOfHashes )
+            {
+                if ( !byKey . TryGetValue (hashOfHash, out var entry) )
+                    return false;
+                byte[]? blob = base . DecodeBlob (entry . Value);
+                if ( blob == null )
+                    return false;
+                await targetStream . WriteAsync (blob, cancellationToken_);
+            }
             return true;
         }
 

@@ -161,6 +161,10 @@ namespace Ralneren.DeDupStore
             UnknownError = -10,
             ConnectionError = -9,
             OK = 0,
+            // The names the store uses.
+            UNDEFINED = -1,
+            Ok = OK,
+            UnexpectedError = UnknownError,
         }
     }
 
@@ -216,6 +220,13 @@ namespace Ralneren.DeDupStore
             OK = 0,
             Final = 1,
             PreparingData = 2,
+            // The names the store uses.
+            UNDEFINED = -1,
+            NOT_ONLINE = -2,
+            ERROR = UnknownError,
+            NOT_COMPLETE = Missing,
+            DONE = Final,
+            TEMPORARY_UNAVAILABLE = PreparingData,
         }
     }
 

@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using BlobTransfer.DeDupStore;
+using Core.Tests;
+using Garrato.CsUtils.Drapi;
+using Microsoft.AspNetCore.Builder;
+using Ralneren.DeDupStore;
+using Xunit;
+
+namespace DeDupStore.Tests
+{
+    public class DeDupStoreTests
+    {
+        public static string TempDir() => Path.Combine(Path.GetTempPath(), "dedup" + Guid.NewGuid().ToString("N"));
+
+        public static byte[] RandomBlob(int size, int seed)
+        {
+            var blob = new byte[size];
+            new Random(seed).NextBytes(blob);
+            return blob;
+        }
+
+        /// <summary>The store bound at /ws/dedupstore the way the blob service program binds it.</summary>
+        public static async Task<(WebApplication app, string url)> StartStoreServer(Config.StoreBase store)
+        {
+            int port = TestUtil.FreePort();
+            var implConfig = new ImplConfig { targetPath = "/ws/dedupstore", ddConfig = new Config { store = store } };
+            var serverConfig = new ServerConfig();
+            serverConfig.Add(StoreSkeleton_V0.GetStaticInfo(), DedupStoreImpl_V0.Factory, "/ws/dedupstore", implConfig);
+            DedupStoreImpl_V0.StartBackgroundProcess(implConfig);
+            return (await WsHost.Start(port, serverConfig), $"ws://127.0.0.1:{port}/ws/dedupstore");
+        }
+
+        public static async Task<StoreReport> Store(DeDupStoreClient client, byte[] blob, string userProperty = "")
+        {
+            const int part = 1 << 20;
+            int offset = Math.Min(part, blob.Length);
+            Assert.True(await client.BeginStore(blob[..offset]));
+            for (; blob.Length - offset > part; offset += part)
+                Assert.True(await client.AppendStore(blob[offset..(offset + part)]));
+            return await client.StoreFinal(blob[offset..], userProperty);
+        }
+
+        public static async Task<byte[]> Fetch(DeDupStoreClient client, Guid key)
+        {
+            Assert.True(await client.BeginFetch(key));
+            var result = new MemoryStream();
+            while (true)
+            {
+                var part = await client.FetchNextPart();
+                if (part.status == FetchPartReport.Status.TEMPORARY_UNAVAILABLE)
+                    continue;
+                Assert.True(part.status == FetchPartReport.Status.OK || part.status == FetchPartReport.Status.DONE, part.status + " " + part.errMsg);
+                result.Write(part.blobPart);
+                if (part.status == FetchPartReport.Status.DONE)
+                    return result.ToArray();
+            }
+        }
+
+        [Fact]
+        public async Task StoresBlobReadsItBackAndStoresItOnlyOnce()
+        {
+            var (app, url) = await StartStoreServer(new Config.LiteChunkStore { location = TempDir() });
+            var client = await DeDupStoreClient.CreateAsync(url);
+            var blob = RandomBlob(5_000_000, 1);
+
+            var report = await Store(client, blob, "first");
+            Assert.Equal(StoreReport.Status.Ok, report.status);
+            Assert.Equal(Convert.ToBase64String(SHA256.HashData(blob)), report.blobHash);
+            Assert.True(report.blobKey.level >= 2);
+            Assert.True(report.storeStatistic.noofNewChunks > 0);
+
+            Assert.Equal(blob, await Fetch(client, report.externalKey));
+            var info = await client.GetBlobBasicInfo(report.externalKey, true);
+            Assert.Equal(blob.Length, info.length);
+            Assert.Equal("first", info.userProperty);
+            Assert.Equal(report.blobHash, (await client.GetBlobDeepInfo(report.externalKey)).blobHash);
+
+            // Above level 0 a chunk holds whole 44 character hashes.
+            var levels = await client.Dump(report.blobKey);
+            Assert.All(levels.Where(l => l.Key > 0).SelectMany(l => l.Value), chunk => Assert.Equal(0, chunk.Value % 44));
+            Assert.Equal(blob.Length, levels[0].Sum(chunk => (long)chunk.Value));
+
+            var again = await Store(client, blob);
+            Assert.Equal(0, again.storeStatistic.noofNewChunks);
+            Assert.Equal(report.blobKey.hash, again.blobKey.hash);
+            Assert.NotEqual(report.externalKey, again.externalKey);
+            await client.DisposeAsync();
+            await app.StopAsync();
+        }
+
+        [Fact]
+        public async Task BindsLooksUpAndDropsKeys()
+        {
+            var (app, url) = await StartStoreServer(new Config.LiteChunkStore { location = TempDir() });
+            var client = await DeDupStoreClient.CreateAsync(url);
+            var blob = RandomBlob(300_000, 2);
+            var report = await Store(client, blob);
+
+            var boundKey = Guid.NewGuid();
+            Assert.True(await client.BindExternalKey(boundKey, report.blobKey, blob.Length, "bound"));
+            var info = await client.GetBlobBasicInfo(boundKey, false);
+            Assert.Equal(report.blobKey.hash, info.blobKey.hash);
+            Assert.Equal("bound", info.userProperty);
+
+            // A key never stored comes back as an empty record.
+            var missing = await client.GetBlobBasicInfo(Guid.NewGuid(), false);
+            Assert.Equal(Guid.Empty, missing.externalKey);
+            Assert.Equal("", missing.blobKey.hash);
+
+            // Marked deleted, the key's chunks go once the background process has dereferenced them.
+            var level0 = await client.GetLevel0List(report.blobKey);
+            await client.UnBindExternalKey(boundKey);
+            Assert.True(await client.DeleteBlob(report.externalKey, 0));
+            await TestUtil.Until(() => !client.ChunkExist(level0[0]).GetAwaiter().GetResult(), 20000);
+            Assert.False(await client.ChunkExist(report.blobKey.hash));
+            await client.DisposeAsync();
+            await app.StopAsync();
+        }
+
+        [Fact]
+        public async Task PoolHandsOutAndTakesBackClients()
+        {
+            var (app, url) = await StartStoreServer(new Config.LiteChunkStore { location = TempDir() });
+            var pool = await DeDupStoreClientPool.Create(url, _ => Task.FromResult("token"), default);
+            var client = await pool.GetAsync(default);
+            Assert.True(await client.IsConnectedAsync());
+            await pool.PutAsync(client);
+            Assert.Same(client, await pool.GetAsync(default));
+            await client.DisposeAsync();
+            await app.StopAsync();
+        }
+
+        [Fact]
+        public async Task TcpServiceServesOverTcp()
+        {
+            int port = TestUtil.FreePort();
+            var service = await TcpService.Create(new Config { store = new Config.LiteChunkStore { location = TempDir() } }, port);
+            Assert.NotNull(service);
+            await using var client = await DeDupStoreClient.CreateAsync($"tcp://127.0.0.1:{port}");
+            var blob = RandomBlob(100_000, 3);
+            var report = await Store(client, blob);
+            Assert.Equal(blob, await Fetch(client, report.externalKey));
+        }
+
+        [Fact]
+        public async Task LiteStoreListsAllChunksAndSizesMissingAsMinusOne()
+        {
+            var store = new BlobTransfer.ChunkStore.LiteChunkStore(TempDir(), default);
+            var (ok, _, hash) = await store.StoreBlobAsync(new byte[] { 1, 2, 3 });
+            Assert.True(ok);
+            Assert.Contains(hash, (await store.ListChunks(-1, 0)).Keys);
+            Assert.Equal(3, await store.FetchBlobSize(new[] { hash }));
+            Assert.Equal(-1, await store.FetchBlobSize(new[] { hash, BlobTransfer.ChunkStore.ChunkStore.ComputeHashStr(new byte[] { 9 }) }));
+        }
+    }
+}
