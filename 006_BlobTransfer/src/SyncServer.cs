@@ -5,7 +5,7 @@ using BlobTransfer.DeDupStore;
 using Garrato.CsUtils.Drapi;
 using Garrato.CsUtils.Drapi.Ws;
 using Garrato.CsUtils.Actor;
-using Ralneren.BlobTransfer.Sync_V0;
+using SyncReport = Ralneren.BlobTransfer.Sync_V0.SyncReport;
 using BlobTransfer.Impl;
 
 
@@ -206,14 +206,11 @@ namespace BlobTransfer
 
             alog_.LogInformation($"Sync({Convert.ToBase64String(externalKey.ToByteArray())})");
 
-            // Unlike SyncAsync, this writes the linked token into the shared config, so later
-            // calls link to this call's token, which is disposed in the finally block.
+            // The linked token goes only into this sync's copy of the config, as in SyncAsync.
             var info = CancellationTokenSource.CreateLinkedTokenSource(syncConfig_.cancellationToken);
 
             try
             {
-                syncConfig_.cancellationToken = info.Token;
-
                 SyncReport lastSr = null;
                 // Only a non-InProgress report is kept, so lastSr holds the final status once the
                 // actor ends.
@@ -468,9 +465,8 @@ namespace BlobTransfer
 
 
         /// <summary>
-        /// Wraps the caller's callback so that any final report other than Success removes the
-        /// sync's entry and stops its actor. A Success report leaves the entry in the map until
-        /// CancelSync or detach.
+        /// Wraps the caller's callback so that a final report removes the sync's entry and stops
+        /// its actor.
         /// </summary>
         async Task<ReportCollector> MakeReportCollector(Action<SyncReport> reportCallback)
         {
@@ -479,7 +475,7 @@ namespace BlobTransfer
                 reportCallback(sr);
 
                 // If sr is not OnGoing, then stop everything associated to this.
-                if (sr.status != SyncReport.Status.InProgress && sr.status != SyncReport.Status.Success)
+                if (sr.status != SyncReport.Status.InProgress && sr.status != SyncReport.Status.InVerification)
                 {
                     AsyncInfo? info;
                     if (asyncInfoMap_.TryRemove(sr.asyncContext, out info))

@@ -15,15 +15,6 @@ namespace DeDupStore.Tests
 {
     public class DeDupStoreTests
     {
-        public static string TempDir() => Path.Combine(Path.GetTempPath(), "dedup" + Guid.NewGuid().ToString("N"));
-
-        public static byte[] RandomBlob(int size, int seed)
-        {
-            var blob = new byte[size];
-            new Random(seed).NextBytes(blob);
-            return blob;
-        }
-
         /// <summary>The store bound at /ws/dedupstore the way the blob service program binds it.</summary>
         public static async Task<(WebApplication app, string url)> StartStoreServer(Config.StoreBase store)
         {
@@ -35,46 +26,20 @@ namespace DeDupStore.Tests
             return (await WsHost.Start(port, serverConfig), $"ws://127.0.0.1:{port}/ws/dedupstore");
         }
 
-        public static async Task<StoreReport> Store(DeDupStoreClient client, byte[] blob, string userProperty = "")
-        {
-            const int part = 1 << 20;
-            int offset = Math.Min(part, blob.Length);
-            Assert.True(await client.BeginStore(blob[..offset]));
-            for (; blob.Length - offset > part; offset += part)
-                Assert.True(await client.AppendStore(blob[offset..(offset + part)]));
-            return await client.StoreFinal(blob[offset..], userProperty);
-        }
-
-        public static async Task<byte[]> Fetch(DeDupStoreClient client, Guid key)
-        {
-            Assert.True(await client.BeginFetch(key));
-            var result = new MemoryStream();
-            while (true)
-            {
-                var part = await client.FetchNextPart();
-                if (part.status == FetchPartReport.Status.TEMPORARY_UNAVAILABLE)
-                    continue;
-                Assert.True(part.status == FetchPartReport.Status.OK || part.status == FetchPartReport.Status.DONE, part.status + " " + part.errMsg);
-                result.Write(part.blobPart);
-                if (part.status == FetchPartReport.Status.DONE)
-                    return result.ToArray();
-            }
-        }
-
         [Fact]
         public async Task StoresBlobReadsItBackAndStoresItOnlyOnce()
         {
-            var (app, url) = await StartStoreServer(new Config.LiteChunkStore { location = TempDir() });
+            var (app, url) = await StartStoreServer(new Config.LiteChunkStore { location = DeDupHelpers.TempDir() });
             var client = await DeDupStoreClient.CreateAsync(url);
-            var blob = RandomBlob(5_000_000, 1);
+            var blob = DeDupHelpers.RandomBlob(5_000_000, 1);
 
-            var report = await Store(client, blob, "first");
+            var report = await DeDupHelpers.Store(client, blob, "first");
             Assert.Equal(StoreReport.Status.Ok, report.status);
             Assert.Equal(Convert.ToBase64String(SHA256.HashData(blob)), report.blobHash);
             Assert.True(report.blobKey.level >= 2);
             Assert.True(report.storeStatistic.noofNewChunks > 0);
 
-            Assert.Equal(blob, await Fetch(client, report.externalKey));
+            Assert.Equal(blob, await DeDupHelpers.Fetch(client, report.externalKey));
             var info = await client.GetBlobBasicInfo(report.externalKey, true);
             Assert.Equal(blob.Length, info.length);
             Assert.Equal("first", info.userProperty);
@@ -85,7 +50,7 @@ namespace DeDupStore.Tests
             Assert.All(levels.Where(l => l.Key > 0).SelectMany(l => l.Value), chunk => Assert.Equal(0, chunk.Value % 44));
             Assert.Equal(blob.Length, levels[0].Sum(chunk => (long)chunk.Value));
 
-            var again = await Store(client, blob);
+            var again = await DeDupHelpers.Store(client, blob);
             Assert.Equal(0, again.storeStatistic.noofNewChunks);
             Assert.Equal(report.blobKey.hash, again.blobKey.hash);
             Assert.NotEqual(report.externalKey, again.externalKey);
@@ -96,10 +61,10 @@ namespace DeDupStore.Tests
         [Fact]
         public async Task BindsLooksUpAndDropsKeys()
         {
-            var (app, url) = await StartStoreServer(new Config.LiteChunkStore { location = TempDir() });
+            var (app, url) = await StartStoreServer(new Config.LiteChunkStore { location = DeDupHelpers.TempDir() });
             var client = await DeDupStoreClient.CreateAsync(url);
-            var blob = RandomBlob(300_000, 2);
-            var report = await Store(client, blob);
+            var blob = DeDupHelpers.RandomBlob(300_000, 2);
+            var report = await DeDupHelpers.Store(client, blob);
 
             var boundKey = Guid.NewGuid();
             Assert.True(await client.BindExternalKey(boundKey, report.blobKey, blob.Length, "bound"));
@@ -125,7 +90,7 @@ namespace DeDupStore.Tests
         [Fact]
         public async Task PoolHandsOutAndTakesBackClients()
         {
-            var (app, url) = await StartStoreServer(new Config.LiteChunkStore { location = TempDir() });
+            var (app, url) = await StartStoreServer(new Config.LiteChunkStore { location = DeDupHelpers.TempDir() });
             var pool = await DeDupStoreClientPool.Create(url, _ => Task.FromResult("token"), default);
             var client = await pool.GetAsync(default);
             Assert.True(await client.IsConnectedAsync());
@@ -139,18 +104,18 @@ namespace DeDupStore.Tests
         public async Task TcpServiceServesOverTcp()
         {
             int port = TestUtil.FreePort();
-            var service = await TcpService.Create(new Config { store = new Config.LiteChunkStore { location = TempDir() } }, port);
+            var service = await TcpService.Create(new Config { store = new Config.LiteChunkStore { location = DeDupHelpers.TempDir() } }, port);
             Assert.NotNull(service);
             await using var client = await DeDupStoreClient.CreateAsync($"tcp://127.0.0.1:{port}");
-            var blob = RandomBlob(100_000, 3);
-            var report = await Store(client, blob);
-            Assert.Equal(blob, await Fetch(client, report.externalKey));
+            var blob = DeDupHelpers.RandomBlob(100_000, 3);
+            var report = await DeDupHelpers.Store(client, blob);
+            Assert.Equal(blob, await DeDupHelpers.Fetch(client, report.externalKey));
         }
 
         [Fact]
         public async Task LiteStoreListsAllChunksAndSizesMissingAsMinusOne()
         {
-            var store = new BlobTransfer.ChunkStore.LiteChunkStore(TempDir(), default);
+            var store = new BlobTransfer.ChunkStore.LiteChunkStore(DeDupHelpers.TempDir(), default);
             var (ok, _, hash) = await store.StoreBlobAsync(new byte[] { 1, 2, 3 });
             Assert.True(ok);
             Assert.Contains(hash, (await store.ListChunks(-1, 0)).Keys);

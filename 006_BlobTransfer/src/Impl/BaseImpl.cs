@@ -3,6 +3,7 @@ using Garrato.CsUtils.Logging;
 using Garrato.CsUtils.Drapi;
 using Garrato.CsUtils.Drapi.Ws;
 using Garrato.CsUtils.Actor;
+using CommonActors = Garrato.CsUtils.Actor.CommonActors;
 
 namespace BlobTransfer.Impl
 {

@@ -1,8 +1,6 @@
-using BlobTransferApi;
 using Garrato.CsUtils.Actor;
 using Garrato.CsUtils.Actor.CommonActors;
 using Garrato.CsUtils.Logging;
-using DeDupStore = Ralneren.BlobTransfer.DeDupStore_V0;
 using BTApi = Ralneren.BlobTransfer.RemoteProxy_V0;
 
 namespace BlobTransfer.Impl;
@@ -72,7 +70,7 @@ public abstract class CommunicationManagerBase : ActorWithKeyStart {
         public CancellationTokenSource orderCancellationSource = new ();
         public long totalSize = 0;
     }
-    public override async Task<bool> StartAsync(string blobStoreId, CancellationToken ct){
+    public override async Task<bool> StartAsync(string blobStoreId, CancellationToken ct = default){
         cancellationToken_ = ct;
         blobStoreId_ = blobStoreId;
         return await (base.StartAsync(null));

@@ -1,10 +1,6 @@
-using BlobTransfer.BlobTransferApi;
 using System.Net.WebSockets;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
-using Ralneren.BlobTransfer.Reply;
-using Ralneren.BlobTransfer.Request;
-using Google.Protobuf.WellKnownTypes;
 using Garrato.CsUtils.Actor;
 using Garrato.CsUtils.Common;
 using Garrato.CsUtils.Drapi.Ws;

@@ -1,4 +1,3 @@
-using BlobTransfer.BlobTransferApi;
 
 namespace BlobTransfer.Impl;
 /// <summary>

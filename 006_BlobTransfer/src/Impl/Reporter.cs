@@ -50,7 +50,7 @@ namespace BlobTransfer.Impl
 
         // ----
         // Ths is the main create.
-        public static async Task<Reporter?> Create(string context, Guid externalKey, string userProperty, bool inbound)
+        public static async Task<Reporter?> Create(string context, Guid externalKey, string userProperty = "", bool inbound = false)
         {
             Reporter reporter = new Reporter(context, externalKey, userProperty, inbound);
 
@@ -153,7 +153,7 @@ namespace BlobTransfer.Impl
         /// <summary>
         /// bmg is absolute. ReporterThread keeps it only if it is larger than the current value.
         /// </summary>
-        public void ReportBMG(long bmg, bool inVerification)
+        public void ReportBMG(long bmg, bool inVerification = false)
         {
             ReporterThread.BmgReport pr = new ReporterThread.BmgReport();
             pr.BMG = bmg;

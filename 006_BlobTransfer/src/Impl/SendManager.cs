@@ -1,4 +1,3 @@
-using BlobTransfer.BlobTransferApi;
 using BlobTransfer.DeDupStoreApi;
 using BlobTransfer.Impl;
 

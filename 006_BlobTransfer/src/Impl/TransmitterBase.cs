@@ -2,15 +2,11 @@ using System.Net.WebSockets;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using Ralneren.BlobTransfer;
-using Ralneren.BlobTransfer.Reply;
-using Ralneren.BlobTransfer.Request;
-using Google.Protobuf.WellKnownTypes;
 using Garrato.CsUtils.Actor;
 using Garrato.CsUtils.Common;
 using Garrato.CsUtils.Drapi.Ws;
 using Garrato.CsUtils.Logging;
 
-using BlobTransfer.BlobTransferApi;
 using BlobTransfer.DeDupStore;
 
 namespace BlobTransfer.Impl;
@@ -89,8 +85,6 @@ public abstract class TransmitterBase : ActorBase
 
         /// <summary>
         /// Copies the reference to hashesTransmitted, so the clone and the source share one set.
-        /// remainingInTransmitter and numBytesTransmitted are not copied and get their default
-        /// values.
         /// </summary>
         public TransmitReply(TransmitReply rhs)
         {
@@ -99,6 +93,8 @@ public abstract class TransmitterBase : ActorBase
             context = rhs.context;
             errMsg = rhs.errMsg;
             hashesTransmitted = rhs.hashesTransmitted;
+            remainingInTransmitter = rhs.remainingInTransmitter;
+            numBytesTransmitted = rhs.numBytesTransmitted;
         }
 
         public override Message Clone()
@@ -207,7 +203,7 @@ public abstract class TransmitterBase : ActorBase
         confirmedTransmitted_.Clear();
         numBytesConfirmedTransmitted_ = 0;
         // Sends a clone, so later changes to reply do not reach the manager's copy. The clone
-        // shares the hash set, and the copy constructor does not carry numBytesTransmitted over.
+        // shares the hash set.
         manager_.Send(reply.Clone());
     }
 

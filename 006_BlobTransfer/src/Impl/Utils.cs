@@ -2,12 +2,9 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 
-using BlobTransfer.BlobTransferApi;
 using Garrato.CsUtils.Drapi.Ws;
 using Garrato.CsUtils.Logging;
-using Google.Protobuf.WellKnownTypes;
 using Ralneren.BlobTransfer;
-using Ralneren.BlobTransfer.Reply;
 
 #pragma warning disable CS8602 // Dereferencing null!
 #pragma warning disable CS8600 // Converting nul to not nullable!

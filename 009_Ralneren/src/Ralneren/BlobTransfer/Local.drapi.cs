@@ -64,7 +64,16 @@ namespace Ralneren.BlobTransfer {
 	            ConnectionError = -9,
 	            InProgress = 0,
 	            InVerification = 1,
-	            Completed = 2
+	            Completed = 2,
+	            // The names the sync code uses, on the same wire values.
+	            EReportAddContinue = InProgress,
+	            EReportVerifying = InVerification,
+	            EReportAddCompleted = Completed,
+	            Success = Completed,
+	            EReportStopped = -1,
+	            EReportAddError = -2,
+	            TimedOut = -3,
+	            InternalError = -4
             }
             public Status status;
             public Guid externalKey;
