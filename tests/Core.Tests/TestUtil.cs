@@ -1,35 +1,12 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Garrato.CsUtils.Actor;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Core.Tests
 {
-    public static class TestUtil
+    public static partial class TestUtil
     {
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        public static async Task Until(Func<bool> condition, int ms = 5000)
-        {
-            var end = DateTime.UtcNow.AddMilliseconds(ms);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < end, "condition not met in time");
-                await Task.Delay(20);
-            }
-        }
-
         public static async Task<T> Receive<T>(Address address, int ms = 5000) where T : Message
         {
             var end = DateTime.UtcNow.AddMilliseconds(ms);
