@@ -111,7 +111,6 @@ namespace LanvoTec.BlobService.Client
                 .ConfigureWebHostDefaults(webBuilder =>
                 {
                     webBuilder.UseStartup<Startup>();
-                    webBuilder.UseUrls();
                     webBuilder.UseKestrel();
                 });
 
