@@ -172,9 +172,9 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 		var existing = await DirectoryExists(fsPath, cancellationToken);
 
 		fsPath = FixPath(fsPath);
-		// Splits on the platform separator. CreateFolders then checks and creates each prefix of
-		// these parts in turn.
-		var paths = fsPath.Split(Path.DirectorySeparatorChar);
+		// Splits on the SMB separator. CreateFolders then checks and creates each prefix of these
+		// parts in turn.
+		var paths = fsPath.Split('\\');
 
 		if (!existing)
 			await CreateFolders(paths, cancellationToken);
@@ -787,7 +787,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 		for (int i = 0; i < path.Length; i++)
 		{
 			var pathParts = path.Take(path.Length - i).ToArray();
-			var pathToCheck = Path.Combine(pathParts);
+			var pathToCheck = string.Join('\\', pathParts);
 
 			if (await InternalDirectoryExists(fs, pathToCheck, cancellationToken))
 				break;
@@ -801,7 +801,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 
 		foreach (var pathParts in directoriesToCreate)
 		{
-			var pathToCreate = Path.Combine(pathParts);
+			var pathToCreate = string.Join('\\', pathParts);
 			await InternalCreateFolder(fs, pathToCreate, cancellationToken);
 		}
 	}
@@ -1040,8 +1040,8 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 		if (!fullPath.StartsWith(searchKey))
 			return fullPath;
 
-		// The +1 skips the backslash that follows the share name.
-		var path = fullPath.Substring(searchKey.Length + 1);
+		// The +1 skips the backslash that follows the share name; the share root itself is "".
+		var path = fullPath.Length > searchKey.Length ? fullPath.Substring(searchKey.Length + 1) : "";
 		// One trailing backslash is dropped, so dir\ becomes dir.
 		if (path.EndsWith("\\"))
 			path = path.Substring(0, path.Length - 1);
