@@ -15,6 +15,17 @@ namespace DeDupStore.Tests
 {
     public class DeDupStoreTests
     {
+        public static TheoryData<string> Stores => new() { "lite", "mongo" };
+
+        /// <summary>A Lite store in a temp folder, or a Mongo store on a MongoDB stand-in of its own.</summary>
+        public static (Config.StoreBase store, MongoServer.MongoStandIn? mongo) MakeStore(string kind)
+        {
+            if (kind == "lite")
+                return (new Config.LiteChunkStore { location = DeDupHelpers.TempDir() }, null);
+            var mongo = MongoServer.MongoStandIn.Start();
+            return (new Config.MongoChunkStore { connectionString = $"mongodb://127.0.0.1:{mongo.Port}", db = "dedup" }, mongo);
+        }
+
         /// <summary>The store bound at /ws/dedupstore the way the blob service program binds it.</summary>
         public static async Task<(WebApplication app, string url)> StartStoreServer(Config.StoreBase store)
         {
@@ -26,10 +37,13 @@ namespace DeDupStore.Tests
             return (await WsHost.Start(port, serverConfig), $"ws://127.0.0.1:{port}/ws/dedupstore");
         }
 
-        [Fact]
-        public async Task StoresBlobReadsItBackAndStoresItOnlyOnce()
+        [Theory]
+        [MemberData(nameof(Stores))]
+        public async Task StoresBlobReadsItBackAndStoresItOnlyOnce(string kind)
         {
-            var (app, url) = await StartStoreServer(new Config.LiteChunkStore { location = DeDupHelpers.TempDir() });
+            var (store, mongo) = MakeStore(kind);
+            await using var _ = mongo;
+            var (app, url) = await StartStoreServer(store);
             var client = await DeDupStoreClient.CreateAsync(url);
             var blob = DeDupHelpers.RandomBlob(5_000_000, 1);
 
@@ -40,6 +54,7 @@ namespace DeDupStore.Tests
             Assert.True(report.storeStatistic.noofNewChunks > 0);
 
             Assert.Equal(blob, await DeDupHelpers.Fetch(client, report.externalKey));
+            Assert.True(mongo == null || mongo.Documents("dedup", "BlobTransferChunks").Count > 0);
             var info = await client.GetBlobBasicInfo(report.externalKey, true);
             Assert.Equal(blob.Length, info.length);
             Assert.Equal("first", info.userProperty);
@@ -58,10 +73,13 @@ namespace DeDupStore.Tests
             await app.StopAsync();
         }
 
-        [Fact]
-        public async Task BindsLooksUpAndDropsKeys()
+        [Theory]
+        [MemberData(nameof(Stores))]
+        public async Task BindsLooksUpAndDropsKeys(string kind)
         {
-            var (app, url) = await StartStoreServer(new Config.LiteChunkStore { location = DeDupHelpers.TempDir() });
+            var (store, mongo) = MakeStore(kind);
+            await using var _ = mongo;
+            var (app, url) = await StartStoreServer(store);
             var client = await DeDupStoreClient.CreateAsync(url);
             var blob = DeDupHelpers.RandomBlob(300_000, 2);
             var report = await DeDupHelpers.Store(client, blob);
@@ -87,10 +105,13 @@ namespace DeDupStore.Tests
             await app.StopAsync();
         }
 
-        [Fact]
-        public async Task PoolHandsOutAndTakesBackClients()
+        [Theory]
+        [MemberData(nameof(Stores))]
+        public async Task PoolHandsOutAndTakesBackClients(string kind)
         {
-            var (app, url) = await StartStoreServer(new Config.LiteChunkStore { location = DeDupHelpers.TempDir() });
+            var (store, mongo) = MakeStore(kind);
+            await using var _ = mongo;
+            var (app, url) = await StartStoreServer(store);
             var pool = await DeDupStoreClientPool.Create(url, _ => Task.FromResult("token"), default);
             var client = await pool.GetAsync(default);
             Assert.True(await client.IsConnectedAsync());
@@ -100,11 +121,14 @@ namespace DeDupStore.Tests
             await app.StopAsync();
         }
 
-        [Fact]
-        public async Task TcpServiceServesOverTcp()
+        [Theory]
+        [MemberData(nameof(Stores))]
+        public async Task TcpServiceServesOverTcp(string kind)
         {
             int port = TestUtil.FreePort();
-            var service = await TcpService.Create(new Config { store = new Config.LiteChunkStore { location = DeDupHelpers.TempDir() } }, port);
+            var (store, mongo) = MakeStore(kind);
+            await using var _ = mongo;
+            var service = await TcpService.Create(new Config { store = store }, port);
             Assert.NotNull(service);
             await using var client = await DeDupStoreClient.CreateAsync($"tcp://127.0.0.1:{port}");
             var blob = DeDupHelpers.RandomBlob(100_000, 3);
