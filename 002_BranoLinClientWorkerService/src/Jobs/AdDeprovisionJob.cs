@@ -54,8 +54,8 @@ namespace BranoLin.Client.Worker.Service.Jobs
             using ActiveDirectoryService adService = new(config, _logger);
             var configAccounts = allAccounts.Where(a => a.GroupIds.Intersect(config.AccountGroupIds).Any()).ToArray();
             // Directory names are lowercased so comparisons with stored emails ignore case.
-            var activeAdUsers = adService.ListUsers(findInInactiveOu: false).Select(x => x.ToLower()).ToList();
-            var inactiveOuUsers = adService.ListUsers(findInInactiveOu: true).Select(x => x.ToLower()).ToList();
+            var activeAdUsers = adService.ListUsers(listFromInactiveEntry: false).Select(x => x.ToLower()).ToList();
+            var inactiveOuUsers = adService.ListUsers(listFromInactiveEntry: true).Select(x => x.ToLower()).ToList();
 
             if (config.OuSettings.DeleteFromInactiveOuEnabled)
             {

@@ -11,6 +11,7 @@ namespace BranoLin.Client.Worker.Service.Jobs;
 /// database: adds new ones, overwrites existing ones, and deletes rows whose Id the service no
 /// longer returns.
 /// </summary>
+[PersistJobDataAfterExecution]
 public class GetConfigJob : IJob
 {
     private IConfigurationService configurationService;

@@ -49,6 +49,14 @@ public class JobFailureHandler(ILogger<JobFailureHandler> logger) : IJobListener
         {
             // Success resets the counter, so the next failure starts again at the shortest delay.
             context.JobDetail.JobDataMap.Put(Constants.NumTriesKey, 0);
+            // A retry that succeeds hands the job back to its regular trigger, unless that one is
+            // still scheduled (a manual run failed).
+            if (context.Trigger.Key.Group == Constants.TriggerGroup &&
+                _originalTriggers.TryGetValue(context.JobDetail.Key.Name, out var regularTrigger) &&
+                await context.Scheduler.GetTrigger(regularTrigger.Key, ct) == null)
+            {
+                await context.Scheduler.RescheduleJob(context.Trigger.Key, regularTrigger, ct);
+            }
             return;
         }
 

@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Seafarer.Identity.Shared.Dtos;
 
-namespace BranoLin.Client.Services;
+namespace BranoLin.Client.Common.Services;
 
 public interface IConfigurationService
 {

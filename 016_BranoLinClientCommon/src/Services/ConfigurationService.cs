@@ -6,7 +6,7 @@ using LanvoTec.Services.DigitalPlaformClient;
 using Microsoft.Extensions.Logging;
 using Seafarer.Identity.Shared.Dtos;
 
-namespace BranoLin.Client.Services;
+namespace BranoLin.Client.Common.Services;
 
 /// <summary>
 /// Fetches access client settings from the lanvotec under one fixed config name.
@@ -51,6 +51,16 @@ public record AccessClientConfig
     /// Null when the platform record carries no application settings.
     /// </summary>
     public ApplicationConfiguration? ApplicationConfiguration { get; set; }
+
+    /// <summary>
+    /// Null when the platform record carries no AD provisioning settings.
+    /// </summary>
+    public AdProvisioningConfiguration? AdProvisioningConfiguration { get; set; }
+}
+
+public record AdProvisioningConfiguration
+{
+    public required AdProvisioningDto AdProvisioningDto { get; set; }
 }
 
 public record ApplicationConfiguration

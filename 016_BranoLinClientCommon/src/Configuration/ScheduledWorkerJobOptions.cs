@@ -1,4 +1,4 @@
-namespace BranoLin.Client.Configuration;
+namespace BranoLin.Client.Common.Configuration;
 
 public class ScheduledWorkerJobOptions
 {
