@@ -137,9 +137,9 @@ namespace BranoLin.Client
                 .AddServer(options =>
                 {
                     options.SetAuthorizationEndpointUris("connect/authorize")
-                           .SetLogoutEndpointUris("connect/logout")
+                           .SetEndSessionEndpointUris("connect/logout")
                            .SetTokenEndpointUris("connect/token")
-                           .SetUserinfoEndpointUris("connect/userinfo")
+                           .SetUserInfoEndpointUris("connect/userinfo")
                            .SetIntrospectionEndpointUris("connect/introspect")
                            .SetRevocationEndpointUris("connect/revoke");
 
@@ -159,9 +159,9 @@ namespace BranoLin.Client
 
                     options.UseAspNetCore()
                            .EnableAuthorizationEndpointPassthrough()
-                           .EnableLogoutEndpointPassthrough()
+                           .EnableEndSessionEndpointPassthrough()
                            .EnableTokenEndpointPassthrough()
-                           .EnableUserinfoEndpointPassthrough()
+                           .EnableUserInfoEndpointPassthrough()
                            .EnableStatusCodePagesIntegration()
                            .DisableTransportSecurityRequirement();
 
@@ -176,7 +176,7 @@ namespace BranoLin.Client
 
                     options.RemoveEventHandler(OpenIddictServerHandlers.Session.ValidatePostLogoutRedirectUriParameter.Descriptor);
                     options.RemoveEventHandler(OpenIddictServerHandlers.Session.ValidateClientPostLogoutRedirectUri.Descriptor);
-                    options.AddEventHandler<OpenIddictServerEvents.ValidateLogoutRequestContext>(builder =>
+                    options.AddEventHandler<OpenIddictServerEvents.ValidateEndSessionRequestContext>(builder =>
                     {
                         builder.UseInlineHandler(context =>
                         {

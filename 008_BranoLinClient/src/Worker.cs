@@ -76,7 +76,7 @@ public class Worker : BackgroundService
 			Permissions =
 			{
 				OpenIddictConstants.Permissions.Endpoints.Authorization,
-				OpenIddictConstants.Permissions.Endpoints.Logout,
+				OpenIddictConstants.Permissions.Endpoints.EndSession,
 				OpenIddictConstants.Permissions.Endpoints.Token,
 				OpenIddictConstants.Permissions.Endpoints.Revocation,
 				OpenIddictConstants.Permissions.ResponseTypes.Code,
@@ -123,7 +123,7 @@ public class Worker : BackgroundService
 			Permissions =
 			{
 				OpenIddictConstants.Permissions.Endpoints.Authorization,
-				OpenIddictConstants.Permissions.Endpoints.Logout,
+				OpenIddictConstants.Permissions.Endpoints.EndSession,
 				OpenIddictConstants.Permissions.Endpoints.Revocation,
 				OpenIddictConstants.Permissions.GrantTypes.RefreshToken,
 				OpenIddictConstants.Permissions.Endpoints.Token,

@@ -27,7 +27,7 @@ public static class ClaimHelper
     /// For acting as another user: the subject is the target user and the origin claims hold the
     /// signed-in user.
     /// </summary>
-    public static IEnumerable<Claim> GetClaimsFromUser(AccountDomain user, AccountDomain originUser)
+    public static IEnumerable<Claim> GetClaimsFromUser(this AccountDomain user, AccountDomain originUser)
     {
         var claims = new List<Claim>();
         claims.AddRange(GetClaimsFromUser(user));

@@ -102,7 +102,7 @@ public class IndexModel : PageModel
                 var principal = new ClaimsPrincipal(identity);
 
                 var clientId = PageModelHelper.GetClientIdFromReturnUrl(Input.ReturnUrl);
-                await _userActivityService.StoreUserActivity(Success, principal, isInteractive: true, clientId, default);
+                await _userActivityService.StoreUserActivity(Success, principal, isOAuth: true, clientId, default);
 
                 var authProperties = new AuthenticationProperties()
                 {

@@ -95,15 +95,15 @@ public class IndexModel : PageModel
         {
             var initialClaims = PrepareInitialClaims();
             var clientId = PageModelHelper.GetClientIdFromReturnUrl(Input.ReturnUrl);
-            await _userActivityService.StoreUserActivity(UserActivityAccessDetailsHelper.Failed(rpcException.Status.Detail), initialClaims, isInteractive: true, clientId, default);
-            if (rpcException.StatusCode == StatusCode.PermissionDenied)
+            await _userActivityService.StoreUserActivity(UserActivityAccessDetailsHelper.Failed(rpcException.Status.Detail), initialClaims, isOAuth: true, clientId, default);
+            if (rpcException.StatusCode == Grpc.Core.StatusCode.PermissionDenied)
             {
                 ShowUserDirectLoginForbidden();
                 return Page();
             }
 
             // show invalid credentials to user
-            if (rpcException.StatusCode == StatusCode.Unauthenticated)
+            if (rpcException.StatusCode == Grpc.Core.StatusCode.Unauthenticated)
             {
                 ModelState.AddModelError("Input.Username", rpcException.Status.Detail);
                 return Page();
