@@ -43,7 +43,7 @@ namespace BranoLin.Client
         {
            
             services.AddControllers();
-            services.AddRazorPages();
+            services.AddRazorPages(options => options.RootDirectory = "/src/Pages");
             AddOpenIdDict(services);
 
             services.AddAuthentication(options => { options.DefaultScheme = CookieAuthenticationDefaults.AuthenticationScheme; })

@@ -6,9 +6,7 @@ namespace BranoLin.Client.Utils;
 public static class PageModelHelper
 {
     /// <summary>
-    /// Parses the whole URL as a query string, so "/connect/authorize?client_id=imap" yields
-    /// "imap"; if client_id is the first parameter after the path, the key includes the path and
-    /// the lookup fails.
+    /// Parses the query of the URL, so "/connect/authorize?client_id=imap" yields "imap".
     /// </summary>
     public static string? GetClientIdFromReturnUrl(string returnUrl)
     {
@@ -16,7 +14,7 @@ public static class PageModelHelper
         {
             return null;
         }
-        var parsedUrl = HttpUtility.ParseQueryString(returnUrl);
+        var parsedUrl = HttpUtility.ParseQueryString(returnUrl[(returnUrl.IndexOf('?') + 1)..]);
         
         return parsedUrl.Get("client_id");
     }

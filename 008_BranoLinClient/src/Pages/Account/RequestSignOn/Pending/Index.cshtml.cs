@@ -41,7 +41,6 @@ namespace BranoLin.Client.Pages.Account.RequestSignOn.Pending
             {
                 case HireStatus.Approved:
                     return RedirectToPage("/Account/ChooseRole/Index", new { returnUrl = Input?.ReturnUrl });
-                case HireStatus.Pending:
                 case HireStatus.Denied:
                     await HttpContext.SignOutAsync("RoleInitialSetup");
                     return RedirectToPage("/Account/Login/Index", new { returnUrl = Input?.ReturnUrl });
