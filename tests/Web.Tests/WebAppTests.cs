@@ -41,9 +41,13 @@ namespace Web.Tests
 
         public string[] Settings => new[] { $"ServiceAddressOptions:LinkClientAddress=http://127.0.0.1:{LinkPort}", $"ServiceAddressOptions:ShipApiGrpcAddress=http://127.0.0.1:{ShipPort}" };
 
-        /// <summary>The program keeps its database in the working directory; each test starts without one.</summary>
-        public static void DeleteDatabase()
+        /// <summary>
+        /// Each start of the program in this process begins without its database (kept in the working directory)
+        /// and without the logger factory of an earlier, stopped host that Quartz keeps in a static.
+        /// </summary>
+        public static void ResetProgramState()
         {
+            Quartz.Logging.LogContext.SetCurrentLogProvider(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             foreach (var file in Directory.GetFiles(".", "BranoLin.sqlite3*"))
                 File.Delete(file);
@@ -61,8 +65,9 @@ namespace Web.Tests
 
         public async ValueTask DisposeAsync()
         {
-            await linkApp.StopAsync();
-            await shipApp.StopAsync();
+            // A program left running keeps its link open; it is not waited for.
+            await linkApp.StopAsync(new CancellationTokenSource(1000).Token);
+            await shipApp.StopAsync(new CancellationTokenSource(1000).Token);
         }
     }
 
@@ -75,9 +80,7 @@ namespace Web.Tests
         /// <summary>The program's own start runs on: it creates the database and runs the host.</summary>
         protected override IHost CreateHost(IHostBuilder builder)
         {
-            StandIns.DeleteDatabase();
-            // Quartz keeps the logger factory of the last host in a static; an earlier test's host has disposed it.
-            Quartz.Logging.LogContext.SetCurrentLogProvider(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
+            StandIns.ResetProgramState();
             return base.CreateHost(builder);
         }
 
@@ -98,7 +101,7 @@ namespace Web.Tests
         {
             await using var standIns = await StandIns.StartAsync();
             int httpPort = TestUtil.FreePort(), grpcPort = TestUtil.FreePort();
-            StandIns.DeleteDatabase();
+            StandIns.ResetProgramState();
             var args = standIns.Settings.Concat(new[] { $"Kestrel:Endpoints:Http:Url=http://127.0.0.1:{httpPort}", $"Kestrel:Endpoints:Grpc:Url=http://127.0.0.1:{grpcPort}", "Kestrel:Endpoints:Grpc:Protocols=Http2" })
                 .Select(s => "--" + s).ToArray();
             new Thread(() => { try { typeof(Startup).Assembly.EntryPoint!.Invoke(null, new object[] { args }); } catch (Exception e) { Console.WriteLine("WEB: " + e); } }) { IsBackground = true }.Start();
