@@ -115,7 +115,7 @@ public class AccountService(ShipApiSettings settings) : Account.AccountBase
         var dto = new AccountDto
         {
             Id = account.Id, Email = account.Email, Name = account.Name, IsStationary = account.IsStationary,
-            HasHire = account.HasHire || settings.Hires.GetValueOrDefault(account.Id) == HireStatus.Approved,
+            HasHire = account.HasHire,
             ForceChangePassword = account.ForceChangePassword && !settings.Passwords.ContainsKey(account.Email)
         };
         return Task.FromResult(new AuthenticationReply { SuccessfulAuthenticationReply = new SuccessfulAuthenticationReply { AccountDto = dto } });
