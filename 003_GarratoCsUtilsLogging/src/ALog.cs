@@ -36,8 +36,8 @@ namespace Garrato.CsUtils.Logging
 		private Address												ibAddress_;
 
 		/// <summary>
-		/// This stays null until a non-null value is added. It is handed to messages by reference,
-		/// so a later change can show up in a message that is still queued.
+		/// This stays null until a non-null value is added. Each message gets a copy, so a later
+		/// change does not show up in a message that is still queued.
 		/// </summary>
 		private ConcurrentDictionary<string, object>		runContext_;
 
@@ -161,9 +161,8 @@ namespace Garrato.CsUtils.Logging
 			if (logLevel < ALogBroker.CurrentLogLevel)
 				return;
 
-			// Only Debug through Critical are sent. Trace messages are dropped even when
-			// CurrentLogLevel allows them, and None is never sent.
-			if (logLevel >= LogLevel.Debug && logLevel < LogLevel.None)
+			// Trace through Critical are sent; None is never sent.
+			if (logLevel >= LogLevel.Trace && logLevel < LogLevel.None)
 				DoLog( logLevel, null, str, args);
 		}
 
@@ -172,7 +171,7 @@ namespace Garrato.CsUtils.Logging
 			if (logLevel < ALogBroker.CurrentLogLevel)
 				return;
 
-			if (logLevel >= LogLevel.Debug && logLevel < LogLevel.None)
+			if (logLevel >= LogLevel.Trace && logLevel < LogLevel.None)
 				DoLog( logLevel, exception, str, args);
 		}
 
@@ -226,8 +225,6 @@ namespace Garrato.CsUtils.Logging
 		{
 			if (runContext_ != null)
 			{
-				// The dictionary is cleared in place rather than replaced, so messages that
-				// already hold a reference to it will see it empty.
 				runContext_.Clear();
 			}
 
@@ -342,7 +339,7 @@ namespace Garrato.CsUtils.Logging
 				timeAtLogging = DateTime.UtcNow,
 				exeption = exeption,
 				codeContext = codeContext_,
-				runContext = runContext_
+				runContext = runContext_ == null ? null : new ConcurrentDictionary<string, object>( runContext_)
 			};
 
 			ibAddress_.Send( logMessage);

@@ -24,8 +24,7 @@ namespace Garrato.CsUtils.Logging
 		public string												codeContext = "";
 
 		/// <summary>
-		/// This is the sender's live dictionary, not a copy, so it can change while the message is
-		/// still queued.
+		/// A copy of the sender's run context when the message was logged.
 		/// </summary>
 		public ConcurrentDictionary<string, object>			runContext;
 	}

@@ -188,13 +188,12 @@ namespace Garrato.CsUtils.Actor
             done_ = true;
             if (reportDeadTo_ != null)
             {
-                // Send is a non-blocking try-write, so a full bounded mailbox at the receiver
-                // drops the death notice.
-                reportDeadTo_.Send(new ActorDeadMessage
+                // Waits for room in a full bounded mailbox, so the death notice is not dropped.
+                await reportDeadTo_.SendAsync(new ActorDeadMessage
                 {
                     deadActor = this,
                     addressToDeadActor = GetAddress()
-                });
+                }, CancellationToken.None);
             }
         }
 

@@ -119,10 +119,6 @@ namespace Garrato.CsUtils.Actor
                 if (_inBox.Writer.TryWrite(message))
                     return true;
                 await _inBox.Writer.WriteAsync(message, ct);
-                // A cancellation that arrives just after the write still reports false although
-                // the message was queued.
-                if (ct.IsCancellationRequested)
-                    return false;
                 return true;
             }
             catch (System.Exception)
@@ -133,9 +129,8 @@ namespace Garrato.CsUtils.Actor
 
         public async Task<bool> SendAsync(Message message, int timeoutMillSec)
         {
-            var ctsTimeout = new CancellationTokenSource();
+            using var ctsTimeout = new CancellationTokenSource();
             
-            // The timeout source is never disposed, so its timer runs until it fires.
             ctsTimeout.CancelAfter (timeoutMillSec);
 
             var ret = await SendAsync (message, ctsTimeout.Token);
@@ -199,8 +194,8 @@ namespace Garrato.CsUtils.Actor
             var ok = await SendAsync(request, timeout, ct);
             if (ok == false)
                 return null;
-            // The reply wait has no time limit; only ct can end it early.
-            var reply = await replyAddress.WaitAsync(-1, ct);
+            // The reply wait has the same time limit; ct can end it early.
+            var reply = await replyAddress.WaitAsync(timeout, ct);
             if (reply is RESPONSE_TYPE reponse)
                 return reponse;
             // A reply of some other type, such as stop or timeout, gives null.
@@ -216,10 +211,16 @@ namespace Garrato.CsUtils.Actor
 
         // Private Methods (2) 
 
-        private Task<Message> WaitToReadAsync(CancellationToken ct)
+        private async Task<Message> WaitToReadAsync(CancellationToken ct)
         {
-            // Reads without the token, so only a completed mailbox ends this wait.
-            return _inBox.Reader.ReadAsync(default).AsTask();
+            try
+            {
+                return await _inBox.Reader.ReadAsync(ct);
+            }
+            catch (System.OperationCanceledException)
+            {
+                return new Message(Message.MessageOperation.Stop);
+            }
         }
 
         private async Task<Message> WaitToReadAsync(int milliSec, CancellationToken ct)

@@ -72,11 +72,10 @@ namespace Garrato.CsUtils.Actor
                     return true;
                 if (timeBeforeGiveUp >= 0)
                 {
-                    // A timed-out join still returns true, only done_ stays unchanged.
                     bool joined = runner_!.Join(timeBeforeGiveUp);
                     if (joined)
                         done_ = true;
-                    return true;
+                    return joined;
                 }
                 else
                 {
@@ -125,11 +124,11 @@ namespace Garrato.CsUtils.Actor
             done_ = true;
             if (reportDeadTo_ != null)
             {
-                reportDeadTo_.Send(new TrActorDeadMessage
+                reportDeadTo_.SendAsync(new TrActorDeadMessage
                 {
                     deadActor = this,
                     addressToDeadActor = GetAddress ()
-                });
+                }, CancellationToken.None).GetAwaiter().GetResult();
             }
         }
 

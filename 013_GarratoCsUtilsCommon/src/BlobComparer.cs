@@ -25,12 +25,14 @@ namespace Garrato.CsUtils.Common
         {
             // A null segment becomes an empty Memory, so null and an empty segment compare equal
             // here.
-            return System.Collections.StructuralComparisons.StructuralEqualityComparer.Equals(obj1.AsMemory(), obj2.AsMemory());
+            return obj1.AsMemory().Span.SequenceEqual(obj2.AsMemory().Span);
         }
 
         public int GetHashCode(DisposableArraySegment<byte> obj)
         {
-            return System.Collections.StructuralComparisons.StructuralEqualityComparer.GetHashCode(obj.AsMemory());
+            var hash = new HashCode();
+            hash.AddBytes(obj.AsMemory().Span);
+            return hash.ToHashCode();
         }
 
 

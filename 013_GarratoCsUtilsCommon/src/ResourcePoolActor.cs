@@ -90,8 +90,8 @@ namespace Garrato.CsUtils.Common
 
         /// <summary>
         /// Restarts InnerRun after any exception, waiting 300 ms first so a failure that repeats
-        /// does not spin. State is cleared after every pass, so resources held at that moment are
-        /// dropped without FreeResource being called.
+        /// does not spin. After every pass the pooled resources are freed and every pending
+        /// request is answered with null.
         /// </summary>
         protected override async Task Run()
         {
@@ -108,8 +108,7 @@ namespace Garrato.CsUtils.Common
                     await Task.Delay(300);
                 }
 
-                resources_.Clear();
-                pendingResourceAllocations_.Clear();
+                await CleanUp();
             }
             while (KeepOn());
         }
@@ -154,15 +153,16 @@ namespace Garrato.CsUtils.Common
                     {
                         var pendingConnectionRequest = spm.Value;
                         var pendingConnectionId = spm.Key;
-                        // The task is already complete, so the await below does not block the
-                        // loop. If the task faulted, the await throws into Run, which clears the
-                        // whole pool.
+                        // The task is already complete, so reading it does not block the loop. A
+                        // faulted or cancelled task gives the caller null.
                         if (pendingConnectionRequest.fetchResourceTask.IsCompleted)
                         {
                             var replyTo = pendingConnectionRequest.getResourceMessage.ReplyTo;
+                            if (pendingConnectionRequest.fetchResourceTask.IsCompletedSuccessfully == false)
+                                alog_.LogError($"Resource allocation failed: {pendingConnectionRequest.fetchResourceTask.Exception?.GetBaseException().Message}");
                             var replyMsg = new GetResourceReply
                             {
-                                resource = await pendingConnectionRequest.fetchResourceTask,
+                                resource = pendingConnectionRequest.fetchResourceTask.IsCompletedSuccessfully ? pendingConnectionRequest.fetchResourceTask.Result : null,
                                 numResourcesInPool = resources_.Count
                             };
                             replyTo.Send(replyMsg);
@@ -230,9 +230,9 @@ namespace Garrato.CsUtils.Common
                     {
                         configMessage_.FreeResource = (r, s, h) => Task.CompletedTask;
                     }
-                    // Replaces the token given to StartAsync. A default token in the config
-                    // therefore makes the pool ignore the earlier one.
-                    cancellationToken_ = cfgm.ctForPool;
+                    // Replaces the token given to StartAsync, unless the config carries none.
+                    if (cfgm.ctForPool.CanBeCanceled)
+                        cancellationToken_ = cfgm.ctForPool;
                     continue; // Go back to wait for next message
                 }
                 else if (msg is GetResourceMessage grm && grm.ReplyTo != null)
@@ -332,10 +332,9 @@ namespace Garrato.CsUtils.Common
                     {
                         // Remove (or rather find max n resources in pool) - discard old ones.
                         StoreEntry entryToRemove; 
-                        // Evicting only one entry keeps the count unchanged. If maxNumResources is
-                        // lowered at runtime, the pool shrinks only through TTL expiry and failed
-                        // checks.
-                        if(resources_.TryDequeue(out entryToRemove))
+                        // Evicts down to below maxNumResources, so a limit lowered at runtime
+                        // shrinks the pool.
+                        while (resources_.Count >= configMessage_.maxNumResources && resources_.TryDequeue(out entryToRemove))
                         {
                             // Release it
                             await DoFreeResource(entryToRemove.resource, "Queue full. Dequeue oldest", resources_.Count);
@@ -353,7 +352,15 @@ namespace Garrato.CsUtils.Common
 
             } while (KeepOn());
 
-            // Clean up code
+            await CleanUp();
+            alog_.LogInformation("InnerRun End. Cancellation: ", cancellationToken_.IsCancellationRequested);
+        }
+
+        /// <summary>
+        /// Frees every pooled resource and answers every pending request with null.
+        /// </summary>
+        private async Task CleanUp()
+        {
             while (resources_.Count > 0)
             {
                 StoreEntry entryToRemove;
@@ -380,8 +387,6 @@ namespace Garrato.CsUtils.Common
                 }
             }
             pendingResourceAllocations_.Clear();
-
-            alog_.LogInformation("InnerRun End. Cancellation: ", cancellationToken_.IsCancellationRequested);
         }
 
         /// <summary>

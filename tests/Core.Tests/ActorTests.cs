@@ -20,6 +20,20 @@ namespace Core.Tests
         }
 
         [Fact]
+        public async Task CallEndsAtItsTimeLimitOrToken()
+        {
+            var silent = new Address(10);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Null(await silent.Call<Ping, Ping>(new Ping(), 500).WaitAsync(System.TimeSpan.FromSeconds(5)));
+            Assert.InRange(watch.ElapsedMilliseconds, 400, 3000);
+
+            using var cts = new System.Threading.CancellationTokenSource(300);
+            watch.Restart();
+            Assert.Null(await silent.Call<Ping, Ping>(new Ping(), -1, cts.Token).WaitAsync(System.TimeSpan.FromSeconds(5)));
+            Assert.InRange(watch.ElapsedMilliseconds, 200, 3000);
+        }
+
+        [Fact]
         public async Task UniqueActorStoreGivesOneStartedActorPerKeyAndStopsThemAll()
         {
             var store = UniqueActorStore<Answerer>.Instance;

@@ -53,6 +53,43 @@ namespace Core.Tests
         }
 
         [Fact]
+        public async Task ResourcePoolAnswersNullWhenCreationThrowsAndKeepsItsLimitAndToken()
+        {
+            var freed = new ConcurrentQueue<Conn>();
+            using var cts = new System.Threading.CancellationTokenSource();
+            var pool = new Pool();
+            Assert.True(await pool.StartAsync("failing", cts.Token));
+            var address = pool.GetAddress();
+            Pool.ConfigMessage Config(int max) => new Pool.ConfigMessage
+            {
+                maxNumResources = max,
+                getNewResourceParam = new ConnParam(),
+                GetNewResource = async p => { await Task.Yield(); throw new InvalidOperationException("connect failed"); },
+                FreeResource = (r, reason, n) => { freed.Enqueue(r); return Task.CompletedTask; }
+            };
+            address.Send(Config(3));
+            var kept = new[] { new Conn { id = 1 }, new Conn { id = 2 }, new Conn { id = 3 } };
+            foreach (var c in kept)
+                address.Send(new Pool.StoreResourceMessage { resource = c });
+            Assert.Same(kept[0], await Get(address));
+            Assert.Same(kept[1], await Get(address));
+            Assert.Same(kept[2], await Get(address));
+            Assert.Null(await Get(address).WaitAsync(TimeSpan.FromSeconds(4)));
+
+            // A lower limit set at runtime shrinks the pool at the next store.
+            foreach (var c in kept)
+                address.Send(new Pool.StoreResourceMessage { resource = c });
+            address.Send(Config(1));
+            address.Send(new Pool.StoreResourceMessage { resource = new Conn { id = 4 } });
+            await TestUtil.Until(() => freed.Count == 3);
+
+            // A config without a token keeps the one given to StartAsync.
+            cts.Cancel();
+            address.Send(new Pool.StoreResourceMessage { resource = new Conn { id = 5 } });
+            await TestUtil.Until(() => !pool.IsRunning());
+        }
+
+        [Fact]
         public void PooledBuffersAndSegments()
         {
             int before = SharedArrayPool<byte>.Instance.GetCount();

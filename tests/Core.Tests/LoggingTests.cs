@@ -92,6 +92,24 @@ namespace Core.Tests
         }
 
         [Fact]
+        public async Task TraceLinesArriveWithTheContextOfTheirTime()
+        {
+            var sink = new ListSink();
+            await ALogBroker.RegisterAsync(new Serilog.LoggerConfiguration().MinimumLevel.Verbose().WriteTo.Sink(sink).CreateLogger());
+            await SetLevel(ALog.LogLevel.Trace);
+            var log = new ALog("Traced");
+            log.AddRunContext("req", 1);
+            log.LogTrace("first request");
+            log.AddRunContext("req", 2);
+            await TestUtil.Until(() => !sink.events.IsEmpty);
+            sink.events.TryPeek(out var ev);
+            Assert.Equal(LogEventLevel.Verbose, ev.Level);
+            Assert.Equal("first request", ev.RenderMessage());
+            Assert.Equal("1", ev.Properties["req"].ToString());
+            await SetLevel(ALog.LogLevel.Debug);
+        }
+
+        [Fact]
         public async Task LiveLogReporterSendsLinesToTcpClient()
         {
             await SetLevel(ALog.LogLevel.Debug);

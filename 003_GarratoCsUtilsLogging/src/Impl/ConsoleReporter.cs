@@ -93,9 +93,8 @@ namespace Garrato.CsUtils.Logging.Impl
 			// placeholders, drops that one message without affecting the reporter loop.
 			try
 			{
-				// "hh" is the 12-hour clock with no AM/PM marker, and the time is UTC. For
-				// example, 13:05 UTC prints as 01:05.
-				string	ts = string.Format( "{0:hh}:{0:mm}:{0:ss}.{0:fff}", logMessage.timeAtLogging);
+				// "HH" is the 24-hour clock, and the time is UTC.
+				string	ts = string.Format( "{0:HH}:{0:mm}:{0:ss}.{0:fff}", logMessage.timeAtLogging);
 				string	msg = "";
 				if (logMessage.args != null && logMessage.args.Length > 0)
 				{
@@ -110,9 +109,8 @@ namespace Garrato.CsUtils.Logging.Impl
 
 				if (logMessage.exeption != null)
 				{
-					// Only the exception's stack trace is appended, not its message. The stack
-					// trace can be null for an exception that was never thrown.
-					msg = msg + Environment.NewLine + logMessage.exeption.StackTrace;
+					// The exception's type, message and stack trace are appended.
+					msg = msg + Environment.NewLine + logMessage.exeption.ToString();
 				}
 
 				bool	specColor = false;

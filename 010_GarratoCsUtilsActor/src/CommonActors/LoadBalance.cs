@@ -67,18 +67,15 @@ namespace Garrato.CsUtils.Actor.CommonActors
                         break;
                 } while (next != initialNext);
 
-                // When every Send fails, the message is sent to the next non-null target anyway,
-                // ignoring the result; if all targets are null, this loops until cancelled.
+                // When every Send fails, the message waits for room at the next non-null target;
+                // if all targets are null, this loops until cancelled.
                 while (!ok)
                 {
                     if (cancellationToken_.IsCancellationRequested)
                         return;
                     tgt = spreadTo_[next];
                     if (tgt != null)
-                    {
-                        tgt.Send(inMsg);
-                        ok = true;
-                    }
+                        ok = await tgt.SendAsync(inMsg, cancellationToken_);
 
                     next = (next + 1) % spreadTo_.Length;
                 }

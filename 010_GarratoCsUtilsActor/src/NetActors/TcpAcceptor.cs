@@ -96,6 +96,7 @@ namespace Garrato.CsUtils.Actor.NetActors
                     break;
                 }
             }
+            tcpListener_.Stop();
         }
 
         #endregion Methods 
@@ -107,9 +108,15 @@ namespace Garrato.CsUtils.Actor.NetActors
             // Runs on a thread-pool thread and returns to the actor only through its mailbox.
             var tcpListener = (TcpListener) ar.AsyncState!;
             var m = new AcceptMessage();
-            // If the listener is stopped while an accept is pending, this call throws on the
-            // callback thread.
-            m.tcpClient = tcpListener.EndAcceptTcpClient(ar);
+            // If the listener is stopped while an accept is pending, this call throws.
+            try
+            {
+                m.tcpClient = tcpListener.EndAcceptTcpClient(ar);
+            }
+            catch (System.Exception)
+            {
+                return;
+            }
             // With a full mailbox the accepted client is dropped, and since the next accept is
             // only started after forwarding, accepting stops.
             GetAddress()!.Send(m);

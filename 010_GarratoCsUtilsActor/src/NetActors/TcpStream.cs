@@ -286,19 +286,8 @@ namespace Garrato.CsUtils.Actor.NetActors
             }
             catch (Exception e)
             {
-                // The error is sent only while the link is still up; otherwise it is saved and
-                // sent by the normal exit path.
-                if (reportTo_ != null && Connected)
-                {
-                    reportTo_.Send(new FromNet(FromNet.NetEvent.Disconnected, Encoding.UTF8.GetBytes(e.Message)));
-                }
-                else
-                {
-                    exitError_ = e.Message;
-                }
-
-                CleanUp();
-                return;
+                // The error is saved and sent by the normal exit path.
+                exitError_ = e.Message;
             }
 
             if (reportTo_ != null)
