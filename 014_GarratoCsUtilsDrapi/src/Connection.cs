@@ -276,14 +276,8 @@ namespace Garrato.CsUtils.Drapi
                 return;
             }
 
-            var tmpCancelSource = new CancellationTokenSource();
-
             try
             {
-                // The timeout token is never passed to any call, so cancelling it has no effect on
-                // the work below.
-                tmpCancelSource.CancelAfter(5000);
-
                 if (toClientMessage.messageType == MessageType.Callback) // Callback
                 {
                     // A callback to instance 0 goes only to the first entry the dictionary yields,

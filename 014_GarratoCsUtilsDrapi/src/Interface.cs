@@ -180,6 +180,8 @@ namespace Garrato.CsUtils.Drapi
                 
                 await internalConnection_.DisConnectAsync();
             }
+            // A later call then fails at once in CheckConnection.
+            connectionAddress_ = null;
         }
 
         // legacy

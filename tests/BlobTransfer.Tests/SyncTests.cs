@@ -98,9 +98,15 @@ namespace BlobTransfer.Tests
             var stored = await DeDupHelpers.Store(storeA, blob);
             var sync = await Client(a);
 
+            // Two syncs at once on one client: each callback gets its own final report.
+            var other = await DeDupHelpers.Store(storeA, DeDupHelpers.RandomBlob(1_000_000, 22));
             var reports = new ConcurrentQueue<Sync_V0.SyncReport>();
+            var otherReports = new ConcurrentQueue<Sync_V0.SyncReport>();
             var context = await sync.SyncAsync(stored.externalKey, reports.Enqueue);
+            var otherContext = await sync.SyncAsync(other.externalKey, otherReports.Enqueue);
             await TestUtil.Until(() => reports.Any(r => r.status == Sync_V0.SyncReport.Status.Completed), 30000);
+            await TestUtil.Until(() => otherReports.Any(r => r.status == Sync_V0.SyncReport.Status.Completed), 30000);
+            Assert.All(otherReports, r => Assert.Equal(otherContext, r.asyncContext));
             var final = reports.First(r => r.status == Sync_V0.SyncReport.Status.Completed);
             Assert.Equal(context, final.asyncContext);
             Assert.Equal(blob.Length, final.bytesMadeGood);

@@ -112,11 +112,24 @@ namespace DeDupStore.Tests
             var (store, mongo) = MakeStore(kind);
             await using var _ = mongo;
             var (app, url) = await StartStoreServer(store);
-            var pool = await DeDupStoreClientPool.Create(url, _ => Task.FromResult("token"), default);
+            using var configuringUser = new System.Threading.CancellationTokenSource();
+            var pool = await DeDupStoreClientPool.Create(url, _ => Task.FromResult("token"), configuringUser.Token);
             var client = await pool.GetAsync(default);
             Assert.True(await client.IsConnectedAsync());
             await pool.PutAsync(client);
             Assert.Same(client, await pool.GetAsync(default));
+
+            // Another user's cancel leaves the pooled client connected.
+            configuringUser.Cancel();
+            await Task.Delay(500);
+            Assert.True(await client.IsConnectedAsync());
+
+            // A call after disconnect fails at once, not at the reply timeout.
+            await client.DisConnectAsync();
+            client.SetReplyTimeout(3000);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            await Assert.ThrowsAsync<DrapiComException>(() => client.ChunkExist("x"));
+            Assert.True(watch.ElapsedMilliseconds < 1000, watch.ElapsedMilliseconds + " ms");
             await client.DisposeAsync();
             await app.StopAsync();
         }

@@ -19,7 +19,6 @@ namespace BlobTransfer
         {
             public string connectString = "";
             public BearerTokenDelegate? tokenFunc; // optional token need for web socket
-            public CancellationToken ctForConnection;
         }
 
         #region Static Methods
@@ -52,7 +51,6 @@ namespace BlobTransfer
             {
                 connectString = connectString,
                 tokenFunc = ddTokenFunc,
-                ctForConnection = remConnCt
             };
             // The pool calls ConnectRemote to make new proxies, CheckConnection to vet them and
             // FreeConnection to drop them; by default idle entries live 180 seconds and at most 10
@@ -108,7 +106,8 @@ namespace BlobTransfer
             if (uri.Scheme == "ws" || uri.Scheme == "wss")
             {
                 var ddClient = new DrapiWsClient(paramSet.tokenFunc);
-                return await Ralneren.BlobTransfer.RemoteProxy_V0.CreateAsync(ddClient, paramSet.connectString, paramSet.ctForConnection);
+                // No caller's token: a pooled proxy outlives the user that made it.
+                return await Ralneren.BlobTransfer.RemoteProxy_V0.CreateAsync(ddClient, paramSet.connectString, default);
             }
             else
                 return null;
@@ -157,11 +156,13 @@ namespace BlobTransfer
         public async Task PutAsync(Ralneren.BlobTransfer.RemoteProxy_V0 remote)
         {
             var pool = await UniqueActorStore<ResourcePoolActor<Ralneren.BlobTransfer.RemoteProxy_V0, RemoteParamSet>>.Instance.GetActorAsync(connectString_);
-            // The token is cleared before the running check, so a proxy handed back to a stopped
-            // pool also drops the caller's token.
             remote.SetCancellationToken(default(CancellationToken));
+            // A proxy handed back to a stopped pool is disconnected.
             if (!pool.IsRunning())
+            {
+                await FreeConnection(remote, "Pool stopped", 0);
                 return;
+            }
             var address = pool.GetAddress();
             await address.Call<ResourcePoolActor<Ralneren.BlobTransfer.RemoteProxy_V0, RemoteParamSet>.StoreResourceMessage>(new ResourcePoolActor<Ralneren.BlobTransfer.RemoteProxy_V0, RemoteParamSet>.StoreResourceMessage { resource = remote});
 

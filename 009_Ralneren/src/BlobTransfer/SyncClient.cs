@@ -23,6 +23,7 @@ namespace BlobTransfer
         };
 
         private Ralneren.BlobTransfer.SyncProxy_V0? remote_;
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, Action<Sync_V0.SyncReport>> reportCallbacks_ = new();
 
         public SyncClient(Ralneren.BlobTransfer.SyncProxy_V0 remote)
         {
@@ -128,23 +129,39 @@ namespace BlobTransfer
         }
 
         /// <summary>
-        /// Network errors are turned into ConnectionError reports for the same callback; with a
-        /// null callback they are dropped. Each call replaces any earlier handlers.
+        /// Each sync's reports go to its own callback, found by the report's external key, until
+        /// its final report. Network errors are turned into ConnectionError reports for every
+        /// waiting callback; a null callback gets nothing.
         /// </summary>
         public async Task<string> SyncAsync(Guid externalKey, Action<Sync_V0.SyncReport>? reportCallback)
         {
-            remote_.CallbackImpl.AsyncReport = reportCallback;
+            if (reportCallback != null)
+                reportCallbacks_[externalKey] = reportCallback;
+            remote_.CallbackImpl.AsyncReport = (Sync_V0.SyncReport report) => {
+                if (!reportCallbacks_.TryGetValue(report.externalKey, out var callback))
+                    return;
+                if (report.status != Sync_V0.SyncReport.Status.InProgress && report.status != Sync_V0.SyncReport.Status.InVerification)
+                    reportCallbacks_.TryRemove(report.externalKey, out _);
+                callback(report);
+            };
             remote_.CallbackImpl._NetworkError = (string errMsg) => { 
-                if (reportCallback != null)    
+                foreach (var callback in reportCallbacks_.Values)
                 { 
                     var ss = new Sync_V0.SyncReport();
                     ss.status = Sync_V0.SyncReport.Status.ConnectionError;
                     ss.errorMsg = errMsg;
-                    reportCallback(ss); 
+                    callback(ss); 
                 }
             };
-            var state = await remote_.SyncAsync(externalKey);
-            return state;
+            try
+            {
+                return await remote_.SyncAsync(externalKey);
+            }
+            catch
+            {
+                reportCallbacks_.TryRemove(externalKey, out _);
+                throw;
+            }
         }
 
         public async Task CancelSync(string asyncContext)

@@ -75,7 +75,6 @@ namespace BlobTransfer.DeDupStore {
       DDParamSet ddParamSet=new DDParamSet() {
         connectString=connectString,
         ddTokenFunc=ddTokenFunc,
-        ctForConnection=ddCt
       };
 
       // The pool calls ConnectToDeDup to create, CheckConnection to validate and FreeConnection to
@@ -112,7 +111,6 @@ namespace BlobTransfer.DeDupStore {
     class DDParamSet {
       public string connectString="";
       public BearerTokenDelegate? ddTokenFunc=null;
-      public CancellationToken ctForConnection=new CancellationToken();
     }
 
     /// <summary>
@@ -149,9 +147,9 @@ namespace BlobTransfer.DeDupStore {
       // The caller's token is detached before returning the client, so a later cancelled token
       // cannot affect the next user.
       dd.SetCancellationToken(new CancellationToken());
-      // When the pool is stopped the client is neither stored nor disconnected here.
+      // When the pool is stopped the client is disconnected here.
       if(!uniqueDd.IsRunning()) {
-        // once pool stopped, we can not be sure that this connection is DisConnected...
+        await FreeConnection(dd, "Pool stopped", 0);
         return;
       }
 
@@ -161,11 +159,11 @@ namespace BlobTransfer.DeDupStore {
     }
 
     /// <summary>
-    /// Token delegate and cancellation token come from the pool's configuration, so every pooled
-    /// client shares them.
+    /// The token delegate comes from the pool's configuration, so every pooled client shares it.
+    /// No caller's token is given: each user's own comes with GetAsync.
     /// </summary>
     private async Task<DeDupStoreClient?> ConnectToDeDup(DDParamSet ddParamSet) {
-      DeDupStoreClient? deDupStore=await DeDupStoreClient.CreateAsync(ddParamSet.connectString, ddParamSet.ddTokenFunc, ddParamSet.ctForConnection);
+      DeDupStoreClient? deDupStore=await DeDupStoreClient.CreateAsync(ddParamSet.connectString, ddParamSet.ddTokenFunc, default);
       bool notOk=deDupStore==null;
       if(!notOk) {
         notOk=!(await deDupStore!.IsConnectedAsync());

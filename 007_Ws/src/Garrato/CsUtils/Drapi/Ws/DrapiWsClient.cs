@@ -144,9 +144,9 @@ namespace Garrato.CsUtils.Drapi.Ws
                     alog_.LogDebug("DrapiWsClient: Bearer Resolver Function Not Set!");
                 }
 
-                // The connect gives up after 60 s; the timeout surfaces as an exception out of
-                // ConnectAsync.
-                var connectCt = new CancellationTokenSource(60000);
+                // The connect gives up after 60 s; the timeout is caught below like a failed
+                // connect.
+                using var connectCt = new CancellationTokenSource(60000);
                 await ws_.ConnectAsync(uri_, connectCt.Token);
                 if (ws_ == null || ws_.State != WebSocketState.Open)
                 {
@@ -158,6 +158,11 @@ namespace Garrato.CsUtils.Drapi.Ws
             catch (WebSocketException e)
             {
                 _lastErrMsg = "DrapiWsClient WebSocketException: " + e.Message + " (" + _connectTo + ")";
+                return false;
+            }
+            catch (OperationCanceledException e)
+            {
+                _lastErrMsg = "DrapiWsClient connect timed out: " + e.Message + " (" + _connectTo + ")";
                 return false;
             }
 

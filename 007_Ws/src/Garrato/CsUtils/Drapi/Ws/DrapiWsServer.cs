@@ -62,14 +62,21 @@ namespace Garrato.CsUtils.Drapi.Ws
             // InnerRun write the token and logger into it.
             var localConfig = config.Clone();
             
-            var ws = await context.WebSockets.AcceptWebSocketAsync();
-            var server = new DrapiWsServer(localConfig, ws, peer, context.Request.Path, ct);
-            server.httpContext_ = context;
-            await server.StartAsync();
-            await server.JoinAsync();
-            // The decrement always pairs with the increment above, provided no earlier step
-            // throws.
-            var left = Interlocked.Decrement(ref currentNumConnections_);
+            DrapiWsServer server = null;
+            int left;
+            try
+            {
+                var ws = await context.WebSockets.AcceptWebSocketAsync();
+                server = new DrapiWsServer(localConfig, ws, peer, context.Request.Path, ct);
+                server.httpContext_ = context;
+                await server.StartAsync();
+                await server.JoinAsync();
+            }
+            finally
+            {
+                // The decrement always pairs with the increment above, also when a step throws.
+                left = Interlocked.Decrement(ref currentNumConnections_);
+            }
             await server.DisposeAsync();
             alog.LogInformation(String.Format("Connection Ended. Connections left: {0}.", left));
             return true;
