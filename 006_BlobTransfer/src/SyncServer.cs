@@ -142,10 +142,10 @@ namespace BlobTransfer
             syncActorConfig.syncServerConfig.cancellationToken = info.combinedCancellationSource.Token;
 
             info.reportCollector = reportCollector;
-            info.syncActor = await SyncActor.Create(syncActorConfig);
-            // The entry is added only after the actor is created; a report that ends the sync
-            // before this line finds no entry to remove.
+            // The entry is added before the actor is created, so a report that ends the sync at
+            // once finds it to remove.
             asyncInfoMap_[asyncContext] = info;
+            info.syncActor = await SyncActor.Create(syncActorConfig);
 
             alog_.LogInformation("SyncAsync returning context: " + asyncContext + ". Sync operation started.");
             return asyncContext;
@@ -213,14 +213,14 @@ namespace BlobTransfer
             {
                 SyncReport lastSr = null;
                 // Only a non-InProgress report is kept, so lastSr holds the final status once the
-                // actor ends.
+                // actor ends. A TimedOut report is not replaced by the error report of the stop.
                 var reportCollector = await MakeReportCollector((sr) =>
                 {
                     if (sr.status == SyncReport.Status.InProgress)
                     {
                         alog_.LogDebug("Sync: InProgress Report: {0}", sr.asyncContext);
                     }
-                    else
+                    else if (lastSr?.status != SyncReport.Status.TimedOut)
                     {
                         alog_.LogDebug("Sync: InProgress Final Report: {0}", sr.status);
                         lastSr = sr;
@@ -283,12 +283,15 @@ namespace BlobTransfer
                 return false; // Connection Error already logged.
             }
 
-            // If DeleteBlob throws, the client is not returned to the pool.
-            bool retVal = await deDupStore.DeleteBlob(externalKey, delayDeleteInDays);
-
-            await ReturnToPool(deDupStore);
-
-            return retVal;
+            // The client goes back to the pool also when DeleteBlob throws.
+            try
+            {
+                return await deDupStore.DeleteBlob(externalKey, delayDeleteInDays);
+            }
+            finally
+            {
+                await ReturnToPool(deDupStore);
+            }
         }
 
         public async Task<bool> DeleteRemoteBlob(Guid externalKey, double delayDeleteInDays)
@@ -299,11 +302,14 @@ namespace BlobTransfer
                 return false; // Connection Error already logged.
             }
 
-            bool retVal = await remoteApi.DeleteBlob(externalKey, delayDeleteInDays);
-
-            await ReturnToPool(remoteApi);
-
-            return retVal;
+            try
+            {
+                return await remoteApi.DeleteBlob(externalKey, delayDeleteInDays);
+            }
+            finally
+            {
+                await ReturnToPool(remoteApi);
+            }
         }
 
         #endregion

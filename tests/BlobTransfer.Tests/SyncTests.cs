@@ -125,7 +125,7 @@ namespace BlobTransfer.Tests
         }
 
         [Fact]
-        public async Task CancelSyncStopsRunningSync()
+        public async Task CancelSyncStopsOneRunningSyncAndSyncTimesOut()
         {
             var (a, b) = await TwoNodes();
             await using var nodeA = a;
@@ -133,14 +133,21 @@ namespace BlobTransfer.Tests
             var storeA = await a.Store();
             var storeB = await b.Store();
             var stored = await DeDupHelpers.Store(storeA, DeDupHelpers.RandomBlob(30_000_000, 31));
+            var other = await DeDupHelpers.Store(storeA, DeDupHelpers.RandomBlob(10_000_000, 32));
             var sync = await Client(a);
 
+            // The other sync runs on while the first is cancelled.
             var reports = new ConcurrentQueue<Sync_V0.SyncReport>();
+            var otherReports = new ConcurrentQueue<Sync_V0.SyncReport>();
             var context = await sync.SyncAsync(stored.externalKey, reports.Enqueue);
+            await sync.SyncAsync(other.externalKey, otherReports.Enqueue);
             await sync.CancelSync(context);
-            await Task.Delay(5000);
+            await TestUtil.Until(() => otherReports.Any(r => r.status == Sync_V0.SyncReport.Status.Completed), 60000);
             Assert.DoesNotContain(reports, r => r.status == Sync_V0.SyncReport.Status.Completed);
             Assert.Equal("", (await storeB.GetBlobBasicInfo(stored.externalKey, false)).blobKey.hash);
+
+            var late = await sync.Sync(stored.externalKey, 200);
+            Assert.True(late.status == Sync_V0.SyncReport.Status.TimedOut, late.status + " " + late.errorMsg);
             await sync.DisposeAsync();
             await storeA.DisposeAsync();
             await storeB.DisposeAsync();

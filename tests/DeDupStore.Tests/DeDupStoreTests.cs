@@ -150,6 +150,28 @@ namespace DeDupStore.Tests
         }
 
         [Fact]
+        public async Task LiteStoreKeepsLegacyChunksAndReportsAFailedDelete()
+        {
+            var dir = DeDupHelpers.TempDir();
+            var store = new BlobTransfer.ChunkStore.LiteChunkStore(dir, default);
+            var (_, _, neighbour) = await store.StoreBlobAsync(new byte[] { 7, 7, 7 });
+            byte[] legacy = { 1, 2, 3 }, other = { 4, 5, 6 };
+            string Hash(byte[] b) => BlobTransfer.ChunkStore.ChunkStore.ComputeHashStr(b);
+            Assert.Equal(new[] { Hash(legacy), Hash(other), Hash(legacy) }, await store.PutChunk_Update_From_Grpc_Version(new() { legacy, other, legacy }));
+
+            // A neighbour in the same container dropping to 0 leaves the legacy chunks' bytes.
+            await store.ChangeRefCount(new HashSet<string> { neighbour }, true);
+            Assert.Equal(legacy, await store.FetchBlobAsync(Hash(legacy)));
+
+            var key = Guid.NewGuid().ToByteArray();
+            Assert.True(await store.BindExternalKey(key, Hash(legacy), 0, 3, ""));
+            using var locker = new SQLite.SQLiteConnection(Path.Combine(dir, "ChunkStore.db"));
+            locker.Execute("BEGIN IMMEDIATE");
+            Assert.False(await store.MarkExternalKeyDeleted(key));
+            locker.Execute("ROLLBACK");
+        }
+
+        [Fact]
         public async Task LiteStoreListsAllChunksAndSizesMissingAsMinusOne()
         {
             var store = new BlobTransfer.ChunkStore.LiteChunkStore(DeDupHelpers.TempDir(), default);

@@ -213,11 +213,12 @@ public abstract class CommunicationManagerBase : ActorWithKeyStart {
                                 break;
                             case CancelPackage cp:
                                 if (currentOrder_ != null){
-                                    // Cancel affects the current order's context only. Its pending
-                                    // sets are cleared, because those chunks must not be recycled
-                                    // into the next order.
-                                    RemoveContext (currentOrder_.context);
-                                    if (allPending_ != null){
+                                    // Cancel affects the named context only. When that is the
+                                    // current order, its pending sets are cleared, because those
+                                    // chunks must not be recycled into the next order.
+                                    bool cancelsCurrent = currentOrder_.context == cp.context;
+                                    RemoveContext (cp.context);
+                                    if (cancelsCurrent && allPending_ != null){
                                         allPending_.Clear();
                                     }
                                 }
@@ -429,15 +430,16 @@ public abstract class CommunicationManagerBase : ActorWithKeyStart {
         }
     }
     /// <summary>
-    /// Removes the current order's context from the queue and cancels the token of each removed
+    /// Removes the given context's orders from the queue and cancels the token of each removed
     /// order, so transmitters working on it can see the cancellation. The new queue head, if there
     /// is one, becomes current.
     /// </summary>
     protected void RemoveContext(string context){
         var newPendingOrders = new Queue<PendingOrder>();
+        var previousOrder = currentOrder_;
 
         foreach (var p in pendingOrders_){
-            if (p.transmitPackage.context != currentOrder_.transmitPackage.context){
+            if (p.transmitPackage.context != context){
                 newPendingOrders.Enqueue(p);
             }
             else {
@@ -452,7 +454,9 @@ public abstract class CommunicationManagerBase : ActorWithKeyStart {
         alog_ = new ALog(managerType_ + "(" + blobStoreId_ + ")");
         if (pendingOrders_.Count > 0) {
             currentOrder_ = pendingOrders_.Peek();
-            level_ = currentOrder_.transmitPackage.level;
+            // A current order that stays keeps the level it has reached.
+            if (currentOrder_ != previousOrder)
+                level_ = currentOrder_.transmitPackage.level;
         }
         else {
             currentOrder_ = null;
@@ -486,8 +490,8 @@ public abstract class CommunicationManagerBase : ActorWithKeyStart {
         transmitters_.Clear();
 
         try {
-            // Only start tasks that have not yet completed are awaited and disposed.
-            var allStartTasks = transmittersPendingStart_.Select (kv=>kv.Value).Where(t=>!t.IsCompleted);
+            // Every start task is awaited and its transmitter disposed.
+            var allStartTasks = transmittersPendingStart_.Select (kv=>kv.Value);
             var allTransmitters = await Task.WhenAll(allStartTasks);
             await Task.WhenAll (allTransmitters.Select (t => t.DisposeAsync().AsTask()));
         } catch {

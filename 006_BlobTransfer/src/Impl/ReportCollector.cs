@@ -44,11 +44,10 @@ namespace BlobTransfer.Impl
         /// </summary>
         protected override async Task Run()
         {
+            // Unbounded until a final report, then 300 ms; the loop ends on stop or timeout.
+            int waitTimeMs = -1; // this is the true way to wait for ever.
             while (true)
             {
-                // waitTimeMs is declared inside the loop, so every wait is unbounded and the 300
-                // ms set below never takes effect. The loop ends only on stop or timeout.
-                int waitTimeMs = -1; // this is the true way to wait for ever.
 
                 Message msg = await WaitAsync(waitTimeMs);
                 if (msg.IsStop() || msg.IsTimeout())

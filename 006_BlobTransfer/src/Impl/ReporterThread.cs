@@ -111,10 +111,6 @@ namespace BlobTransfer.Impl
         // ---- This is the ReporterThread's Actor Loop ---------------
         protected override async Task Run()
         {
-            // This timestamp is shared by all contexts, so a report sent for one context delays
-            // throttled reports for the others.
-            DateTimeOffset lastReportTime = DateTimeOffset.UtcNow;
-
             while (KeepOn())
             {
                 SyncReport? reportSr = null;
@@ -175,6 +171,7 @@ namespace BlobTransfer.Impl
                         ci.lastSr.asyncContext = aReport.asyncContext;
                         ci.lastSr.status = aReport.status;
                         ci.lastSr.userProperty = aReport.userProperty;
+                        ci.lastSr.inbound = aReport.inbound;
 
                         // BlobsSize can be -1 until we know the real blobSize.
                         if (aReport.blobSize >= 0)
@@ -318,16 +315,16 @@ namespace BlobTransfer.Impl
                         // Always send last report. We select the other with custom rules.
                         bool lastReport = (reportSr.status == SyncReport.Status.EReportAddCompleted || reportSr.status == SyncReport.Status.EReportStopped || reportSr.status == SyncReport.Status.EReportAddError); 
                         // Any one of these conditions sends the report: final status, forceOut,
-                        // first report for the context, the chunk-count limit, or the shared time
-                        // interval.
+                        // first report for the context, the chunk-count limit, or the context's own
+                        // time interval.
                         bool sendReport =  lastReport || forceOut || !ci.firstReportSent || ci.numChunksSinceLastReport > MaxNumChunksBetweenReport
-                                          || (DateTimeOffset.UtcNow - lastReportTime).TotalMilliseconds >= ApproximateReportInterval;
+                                          || (DateTimeOffset.UtcNow - ci.lastReportTime).TotalMilliseconds >= ApproximateReportInterval;
 
                         if (sendReport)
                         {
                             ci.firstReportSent = true;
 
-                            lastReportTime = DateTimeOffset.UtcNow;
+                            ci.lastReportTime = DateTimeOffset.UtcNow;
                             ci.numChunksSinceLastReport = 0;
 
                             if (ci.reportTo != null)

@@ -138,8 +138,7 @@ public abstract class TransmitterBase : ActorBase
 
     /// <summary>
     /// The dedup store connects first, then the remote service. If either fails, the connect method
-    /// has already reported the failure, and the early return still reaches the
-    /// DisconnectAll(false) below.
+    /// has already reported the failure, and the early return first calls DisconnectAll(false).
     /// </summary>
     protected override async Task Run()
     {
@@ -149,11 +148,13 @@ public abstract class TransmitterBase : ActorBase
             bool connected = await ConnectToDeDup();
             if (!connected)
             {
+                await DisconnectAll(false);
                 return;
             }
             connected = await ConnectToRemoteBlobTransfer();
             if (!connected)
             {
+                await DisconnectAll(false);
                 return;
             }
             // Sends Ready before any order arrives; this tells the manager the transmitter can
@@ -176,12 +177,11 @@ public abstract class TransmitterBase : ActorBase
     }
 
     /// <summary>
-    /// Ignores exMessage and sends lastErrMsg_ instead, so the failure reply carries the last
-    /// stored error text.
+    /// The failure reply carries the exception's message.
     /// </summary>
     protected void ReportOnException(string exMessage)
     {
-        ReportBackFailure();
+        ReportBackFailure(exMessage);
     }
 
     protected void ReportOkAndready()

@@ -190,20 +190,21 @@ namespace BlobTransfer.ChunkStore
 		{
 			var retVal = new List<string>(chunks.Count);
 			var storeChunks = new Dictionary<string, byte[]>(chunks.Count);
-			// Identical chunks hash to the same key and collapse into one entry. The returned list
-			// can therefore be shorter than the input.
+			// Identical chunks hash to the same key and are stored once.
 			foreach (var chunk in chunks)
 			{
 				var hash = ChunkStore.ComputeHashStr(chunk);
 				storeChunks[hash] = chunk;
+				retVal.Add(hash);
 			}
 			var storedStatusMap = await dbAccess_.StoreMultiBlob(storeChunks, -1, -1);
-			if (storedStatusMap == null || storedStatusMap.Count == 0)
-				return retVal;
-			// Every key in the status map is returned, whether it was stored now or already
-			// present. The order follows dictionary enumeration, not input order.
-			foreach(var storedKvPair in storedStatusMap)
-				retVal.Add(storedKvPair.Key);
+			// One hash per input chunk in input order, stored now or already present; "" for a
+			// chunk that was not stored.
+			for (int i = 0; i < retVal.Count; i++)
+			{
+				if (storedStatusMap == null || !storedStatusMap.ContainsKey(retVal[i]))
+					retVal[i] = "";
+			}
 			return retVal;
 		}
 

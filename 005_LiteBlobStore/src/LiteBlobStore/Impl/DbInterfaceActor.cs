@@ -243,7 +243,7 @@ namespace LiteBlobStore.Impl
                         alog_.LogInformation("MarkExternalKeyDeleted. Marked {0} external keys for deletion.", numChanges);
                     }
                     CloseDb(); // Flush changes to disk.
-                    break;
+                    return new Messages.Response() {ok=true};
                 }
                 catch (Exception e) {
                     lastErrMsg_ = e.Message;
@@ -251,9 +251,8 @@ namespace LiteBlobStore.Impl
                     await Task.Delay(random_.Next(100));
                 }
             }
-            // Reached with ok=true even when all five retries threw. The exception text is only in
-            // lastErrMsg_, which the dispatcher copies into errMsg.
-            return new Messages.Response() {ok=true};
+            // Reached after all five retries threw; the exception text is in lastErrMsg_.
+            return new Messages.Response() {ok=false, errMsg = lastErrMsg_};
         }
 
         async Task<Messages.Response> HandleBindExternalKeyRequest(Messages.BindExternalKeyRequest bindExternalKeyRequest) {
@@ -283,7 +282,8 @@ namespace LiteBlobStore.Impl
                                                         bindExternalKeyRequest.hash, bindExternalKeyRequest.level, 
                                                         bindExternalKeyRequest.length, bindExternalKeyRequest.userProperty, nowStr, nowStr);
                     }
-                    break;
+                    CloseDb(); // Flush changes to disk.
+                    return new Messages.Response() {ok=true};
                 }
                 catch (Exception e) {
                     lastErrMsg_ = e.Message;
@@ -291,8 +291,9 @@ namespace LiteBlobStore.Impl
                     await Task.Delay(random_.Next(100));
                 }
             }
-            CloseDb(); // Flush changes to disk.
-            return new Messages.Response() {ok=true};
+            // Reached after all ten retries threw; the exception text is in lastErrMsg_.
+            CloseDb();
+            return new Messages.Response() {ok=false, errMsg = lastErrMsg_};
         }
 
         async Task<Messages.Response> HandleUpdateLastAccessTime(Messages.UpdateLastAccessTimeRequest updateLastAccessTimeRequest) {
@@ -1395,9 +1396,9 @@ namespace LiteBlobStore.Impl
 
         /// <summary>
         /// Deletes Blob rows with RefCount 0 and removes a container file only when none of its
-        /// rows has RefCount above 0. A container mixing zero and positive rows keeps its file, so
-        /// the zero rows' bytes stay on disk but lose their row. Negative RefCounts are neither
-        /// deleted nor count as in use.
+        /// rows has a RefCount other than 0. A container mixing zero and other rows keeps its file,
+        /// so the zero rows' bytes stay on disk but lose their row. Negative RefCounts (unknown)
+        /// are not deleted and count as in use.
         /// </summary>
         private async Task DeleteRefCountZeroChunks() {
             int retry = 0;
@@ -1418,7 +1419,7 @@ namespace LiteBlobStore.Impl
                     alog_.LogInformation($"DeleteRefCountZeroChunks: Num Containers with some RefCountZero chunks: {zeroEntryCandidates.Count}");
                     int numOldCandidateContainers = zeroEntryCandidates.Count;
                     // Erase all candidates that are in use. (May be additional positive-refcount candidates in addition to the zeroEntryCandiates, thus the optimization with the count)
-                    refCount0Entries = db_.QueryScalars<string>("SELECT distinct PartialPathToContainer from Blob where RefCount > 0");
+                    refCount0Entries = db_.QueryScalars<string>("SELECT distinct PartialPathToContainer from Blob where RefCount <> 0");
                     foreach (string keep in refCount0Entries) {
                         zeroEntryCandidates.Remove (keep);
                         if (zeroEntryCandidates.Count == 0) {
