@@ -861,10 +861,8 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
         }
 
 
-        // The bind result is ignored; success here reflects only the reference count walk.
-        await BindExternalKey(externalKey, blobKey, length, userProperty);
-        
-        return true;
+        // Success needs the bind too.
+        return await BindExternalKey(externalKey, blobKey, length, userProperty);
     }
 
     public async Task<Boolean> Upgrade(Guid externalKey, Ralneren.DeDupStore.BlobKey blobKey, Int64 length, String userProperty)
@@ -1029,6 +1027,10 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
         lastErrMsg_ = "";
 
         var rv = await PutChunksExAsync(chunks);
+        if (rv == null)
+        {
+            return null;
+        }
         var retVal = new List<string>(rv.Count);
         foreach (var addItem in rv)
         {

@@ -39,14 +39,23 @@ namespace BlobTransfer.DeDupStore {
 			var retVal = new DeDupService(ct);
 			// The empty string is passed as the host address argument.
 			retVal.ddHost_ = await DrapiTcpHost.Create(portNo, "", ct);
-			// The result of binding and starting is discarded, so Create returns a service even
-			// when BindIfAndStart returns false; only a null from Create signals failure.
-			await retVal.BindIfAndStart(ddConfig);
+			// A service that cannot bind and start, or whose actor does not start, gives null.
+			if(!await retVal.BindIfAndStart(ddConfig) || !await retVal.StartAsync()) {
+				return null;
+			}
 			
 			return retVal;
 		}
 		
 		private DeDupService(CancellationToken ct = default) : base(null, ct) {}
+		
+		/// <summary>
+		/// Runs until stopped, then stops the TCP host.
+		/// </summary>
+		protected override async Task Run() {
+			await base.Run();
+			await ddHost_.StopAsync();
+		}
 		
 		private DrapiTcpHost	ddHost_ = null!;
 		

@@ -69,6 +69,12 @@ namespace DeDupStore.Tests
             Assert.Equal(0, again.storeStatistic.noofNewChunks);
             Assert.Equal(report.blobKey.hash, again.blobKey.hash);
             Assert.NotEqual(report.externalKey, again.externalKey);
+
+            // A run of zeros is cut at the largest chunk size.
+            var zeros = new byte[1_200_000];
+            var zeroReport = await DeDupHelpers.Store(client, zeros);
+            Assert.All((await client.Dump(zeroReport.blobKey))[0], chunk => Assert.InRange(chunk.Value, 1, 32_736));
+            Assert.Equal(zeros, await DeDupHelpers.Fetch(client, zeroReport.externalKey));
             await client.DisposeAsync();
             await app.StopAsync();
         }
@@ -95,12 +101,19 @@ namespace DeDupStore.Tests
             Assert.Equal(Guid.Empty, missing.externalKey);
             Assert.Equal("", missing.blobKey.hash);
 
+            // A chunk from the legacy upload path survives a later store and the delete of that blob.
+            var legacy = DeDupHelpers.RandomBlob(1000, 5);
+            var legacyHash = (await client.PutChunk_Update_From_Grpc_Version(new() { legacy }))[0];
+            var legacyBlob = await DeDupHelpers.Store(client, legacy);
+            Assert.True(await client.DeleteBlob(legacyBlob.externalKey, 0));
+
             // Marked deleted, the key's chunks go once the background process has dereferenced them.
             var level0 = await client.GetLevel0List(report.blobKey);
             await client.UnBindExternalKey(boundKey);
             Assert.True(await client.DeleteBlob(report.externalKey, 0));
             await TestUtil.Until(() => !client.ChunkExist(level0[0]).GetAwaiter().GetResult(), 20000);
             Assert.False(await client.ChunkExist(report.blobKey.hash));
+            Assert.True(await client.ChunkExist(legacyHash));
             await client.DisposeAsync();
             await app.StopAsync();
         }
@@ -147,6 +160,19 @@ namespace DeDupStore.Tests
             var blob = DeDupHelpers.RandomBlob(100_000, 3);
             var report = await DeDupHelpers.Store(client, blob);
             Assert.Equal(blob, await DeDupHelpers.Fetch(client, report.externalKey));
+
+            Assert.True(service.IsRunning());
+            await service.StopAsync();
+            Assert.Null(await DeDupStoreClient.CreateAsync($"tcp://127.0.0.1:{port}"));
+        }
+
+        [Fact]
+        public async Task MongoStoreConnectsWithAShortConnectionString()
+        {
+            // "0" reaches this machine on the default port, 11 characters in all.
+            await using var mongo = MongoServer.MongoStandIn.Start(27017);
+            var store = await BlobTransfer.ChunkStore.MongoChunkStore.Create("mongodb://0", "dedup", default);
+            Assert.True(store != null && store.Ready());
         }
 
         [Fact]

@@ -77,10 +77,9 @@ namespace BlobTransfer.DeDupStore.Impl
                     previousHash = Hash(blob, windowBegin - bufOffset, previousHash);
                 }
 
-                // A zero hash never marks a border, even when the length limit has been reached.
-                if (previousHash != 0)
+                // A zero hash never marks a border by itself, but the length limit always does.
                 {
-                    if (previousHash % SeekChunkSize == 0 || pos - overallBufPos >= MaxChunkSize)
+                    if ((previousHash != 0 && previousHash % SeekChunkSize == 0) || pos - overallBufPos >= MaxChunkSize)
                     {
                         //When true. A breaking-condition has been found. The Chunk can be made... 
                         // -goModulo_ must be zero, or chunk/block-end is on a mod block.  FALSE: Continue to look for chunk/block-end (loop again)...

@@ -109,7 +109,14 @@ namespace BlobTransfer.DeDupStore.Impl
 				nextChunk_ += hashes.Count;
 				using var part = new MemoryStream();
 				if (!await chunkStore_.FetchBlobsAsync(hashes, part))
-					return new FetchReply { status = FetchPartReport.Status.NOT_COMPLETE, errMsg = "Missing chunk: " + chunkStore_.GetLastError() };
+				{
+					// The report names the chunk itself; the store's last error may be stale.
+					string? missing = null;
+					foreach (var hash in hashes)
+						if (missing == null && !await chunkStore_.Exist(hash))
+							missing = hash;
+					return new FetchReply { status = FetchPartReport.Status.NOT_COMPLETE, errMsg = "Missing chunk: " + (missing ?? chunkStore_.GetLastError()) };
+				}
 				return new FetchReply
 				{
 					status = nextChunk_ >= level0.Count ? FetchPartReport.Status.DONE : FetchPartReport.Status.OK,

@@ -165,9 +165,7 @@ namespace BlobTransfer.ChunkStore
             lastErrorMsg_ = "";
             try
             {
-                // The range [..15] throws when the connection string is shorter than 15
-                // characters; the catch below then turns that into a failed connect.
-                alog_?. LogDebug ($"Need reconnect to Mongo DB ({mongoConnectionString_[..15]} ..., {mongoDatabaseName_})");
+                alog_?. LogDebug ($"Need reconnect to Mongo DB ({mongoConnectionString_[..Math.Min (15, mongoConnectionString_.Length)]} ..., {mongoDatabaseName_})");
                 var connStrBuilder = MongoClientSettings . FromConnectionString (mongoConnectionString_);
                 if ( null == connStrBuilder )
                 {
@@ -224,7 +222,7 @@ namespace BlobTransfer.ChunkStore
                     alog_ ?. LogError (lastErrorMsg_);
                     return false;
                 }
-                alog_?. LogDebug ($"Reconnect to DB ({mongoConnectionString_[..15]}, {mongoDatabaseName_}) {Ready ()}!");
+                alog_?. LogDebug ($"Reconnect to DB ({mongoConnectionString_[..Math.Min (15, mongoConnectionString_.Length)]}, {mongoDatabaseName_}) {Ready ()}!");
                 // The final answer comes from IsConnectedAsync, so it is true only when both
                 // collections and the client are set.
                 return await IsConnectedAsync ();
@@ -305,13 +303,11 @@ namespace BlobTransfer.ChunkStore
             var checkBlobResult = await checkBlobTask;
             if ( checkBlobResult != null )
             {
-                // The increment reads the count and writes back count + 1 in two steps, so
-                // concurrent stores of the same chunk can lose an increment.
-                int oldRefCount = checkBlobResult . RefCount;
-
-                // Add one to Mongo DB.
-                var modSetTask = Builders<BlobEntry> . Update . Set (x => x . RefCount, oldRefCount + 1);
-                var filter = Builders<BlobEntry> . Filter . Eq (x => x . Key, blobHashKey);
+                // An atomic increment, so concurrent stores of the same chunk lose none. A negative
+                // (unknown) count stays as it is, as in the Lite store.
+                var modSetTask = Builders<BlobEntry> . Update . Inc (x => x . RefCount, 1);
+                var filter = Builders<BlobEntry> . Filter . And (Builders<BlobEntry> . Filter . Eq (x => x . Key, blobHashKey),
+                                                                 Builders<BlobEntry> . Filter . Gte (x => x . RefCount, 0));
                 UpdateResult up;
                 
                 try
@@ -567,12 +563,14 @@ namespace BlobTransfer.ChunkStore
                 return null;
             
             Dictionary<string, byte[]> retVal = new ();
-            // A single hash goes through FetchBlobAsync; a missing chunk then appears in the
-            // result as a null value instead of being left out.
+            // A single hash goes through FetchBlobAsync; a missing chunk is left out, as in the
+            // branch for several hashes.
             if ( blobHashes . Count == 1 )
             {
                 // No need for more complex code.
-                retVal [blobHashes [0]] = (await FetchBlobAsync (blobHashes [0])) !;
+                var blob = await FetchBlobAsync (blobHashes [0]);
+                if ( blob != null )
+                    retVal [blobHashes [0]] = blob;
                 return retVal;
             }
 
@@ -1034,8 +1032,8 @@ namespace BlobTransfer.ChunkStore
             {
                 var skip2      = skip > 0 ? skip : 0;
                 // Example: skip 0, maxNum 10 and 2 bad keys give a follow-up read of 2 entries
-                // starting after entry 9.
-                var extraSkip  = skip2 + 1 + (maxNum - cntInvalidExKeys);
+                // starting at entry 10, just after this page.
+                var extraSkip  = skip2 + maxNum;
                 var extraCount = await GetTopKeys (categoryToList, cntInvalidExKeys, extraSkip);
                 foreach ( var inf in extraCount )
                 {
@@ -1099,8 +1097,8 @@ namespace BlobTransfer.ChunkStore
                     else
                         alog_ ! . LogInformation ($"ChangeRefCount 1 : Incremeneted RefCount on {up.ModifiedCount} chunks.");
 
-                    // After an increment, chunks with no count or a count of 0 or less are set to
-                    // 1, since the first update did not touch them.
+                    // After an increment, chunks with no count or a count of 0 are set to 1, since
+                    // the first update did not touch them. A negative (unknown) count stays.
                     if ( !decrement )
                     {
                         // Attempt to set all RefCounts that was not set to one.
@@ -1111,7 +1109,7 @@ namespace BlobTransfer.ChunkStore
                                     Builders<BlobEntry> . Filter . Or 
                                     (
                                         Builders<BlobEntry> . Filter . Exists (x => x . RefCount, false),
-                                        Builders<BlobEntry> . Filter . Lte (x => x . RefCount, 0)
+                                        Builders<BlobEntry> . Filter . Eq (x => x . RefCount, 0)
                                     )
                             );
                         up = await blobCollection_! . UpdateManyAsync (fl, st);
