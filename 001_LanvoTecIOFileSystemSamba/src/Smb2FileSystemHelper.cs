@@ -134,6 +134,8 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 		}
 		else
 		{
+			// The connected client is disconnected before the next attempt makes a new one.
+			client.Disconnect();
 			throw new Samba2Exception(loginResult, "An error occurred while logging in to the samba share.");
 		}
 
@@ -251,11 +253,16 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 					ShareAccess.Read | ShareAccess.Write | ShareAccess.Delete, CreateDisposition.FILE_OPEN,
 					CreateOptions.FILE_NON_DIRECTORY_FILE | CreateOptions.FILE_SYNCHRONOUS_IO_NONALERT, null, token);
 
-				// Returns false only when the open both failed and reported a status other than
-				// opened.
-				if (status != NTStatus.STATUS_SUCCESS && fileStatus != FileStatus.FILE_OPENED)
+				// Only the two not-found statuses mean the file is absent. Any other failure throws.
+				if (status == NTStatus.STATUS_OBJECT_NAME_NOT_FOUND ||
+					status == NTStatus.STATUS_OBJECT_PATH_NOT_FOUND)
 				{
 					return false;
+				}
+
+				if (status != NTStatus.STATUS_SUCCESS)
+				{
+					throw new Samba2Exception(status, fileStatus, "An error occurred while checking if a file exists on the samba share: Could not access the file.", path);
 				}
 
 				return true;
@@ -305,7 +312,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 			_ => FileShare.Read,
 		};
 
-		return ReadFromFile(path, FileAccess.Read, fileShare, cancellationToken);
+		return ReadFromFile(path, access, fileShare, cancellationToken);
 	}
 
 	public async Task<Stream> ReadFromFile(string path, FileAccess access, FileShare fileShare, CancellationToken cancellationToken)
@@ -320,7 +327,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 			{
 				FileShare.Read => ShareAccess.Read,
 				FileShare.Write => ShareAccess.Write,
-				FileShare.ReadWrite => ShareAccess.Write,
+				FileShare.ReadWrite => ShareAccess.Read | ShareAccess.Write,
 				FileShare.Delete => ShareAccess.Delete,
 				FileShare.None => ShareAccess.None,
 				_ => ShareAccess.Read,
@@ -336,10 +343,9 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 
 			var fsPath = FixPath(state.path);
 
-			// FILE_OPEN_IF creates an empty file when the path does not exist, so reading a
-			// missing file yields a zero-length stream. The handle is not closed here, because the
-			// returned stream takes it over.
-			var (status, handle, fileStatus) = await state.fs.CreateFile(fsPath, access, 0, shareAccess, CreateDisposition.FILE_OPEN_IF, CreateOptions.FILE_NON_DIRECTORY_FILE | CreateOptions.FILE_SEQUENTIAL_ONLY, null, token);
+			// FILE_OPEN fails on a missing file and creates nothing. The handle is not closed here,
+			// because the returned stream takes it over.
+			var (status, handle, fileStatus) = await state.fs.CreateFile(fsPath, access, 0, shareAccess, CreateDisposition.FILE_OPEN, CreateOptions.FILE_NON_DIRECTORY_FILE | CreateOptions.FILE_SEQUENTIAL_ONLY, null, token);
 			if (status != NTStatus.STATUS_SUCCESS)
 			{
 				throw new Samba2Exception(status, fileStatus, "An error occurred while opening a file on the samba share while trying to open file for reading.", fsPath);
@@ -349,7 +355,8 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 			// another information type.
 			var length = await GetFileInfo(state.fs, fileStatus, handle, fsPath, token);
 
-			return new Samba2Stream(state.fs, Samba2StreamMode.Read, handle, length);
+			// A handle opened for writing only gives a write stream.
+			return new Samba2Stream(state.fs, state.access == FileAccess.Write ? Samba2StreamMode.Write : Samba2StreamMode.Read, handle, length);
 		}, (path, access, fileShare, fs), cancellationToken);
 	}
 
@@ -695,7 +702,8 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 					CreateDisposition.FILE_OPEN, CreateOptions.FILE_NON_DIRECTORY_FILE | CreateOptions.FILE_SYNCHRONOUS_IO_NONALERT, null, token);
 
 				// A missing file counts as already deleted, which makes repeated deletes harmless.
-				if (fileStatus == FileStatus.FILE_DOES_NOT_EXIST)
+				if (status == NTStatus.STATUS_OBJECT_NAME_NOT_FOUND ||
+					status == NTStatus.STATUS_OBJECT_PATH_NOT_FOUND)
 					return;
 
 				if (status != NTStatus.STATUS_SUCCESS &&
@@ -1033,11 +1041,11 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 
 	private string FixPath(string fullPath)
 	{
-		// Paths carry the UNC prefix of the configured server address and share, matched exactly.
+		// Paths carry the UNC prefix of the configured server address and share, in any case.
 		// For \\srv\share\dir\f.txt with the prefix \\srv\share, the result is dir\f.txt. A path
 		// without the prefix is returned unchanged.
 		var searchKey = "\\\\" + _config.ServerAddress + "\\" + _config.ShareName;
-		if (!fullPath.StartsWith(searchKey))
+		if (!fullPath.StartsWith(searchKey, StringComparison.OrdinalIgnoreCase))
 			return fullPath;
 
 		// The +1 skips the backslash that follows the share name; the share root itself is "".

@@ -111,6 +111,7 @@ namespace LanvoTec.BlobService.Client
                 .ConfigureWebHostDefaults(webBuilder =>
                 {
                     webBuilder.UseStartup<Startup>();
+                    webBuilder.UseUrls();
                     webBuilder.UseKestrel();
                 });
 

@@ -19,10 +19,11 @@ namespace BlobService.Tests
         /// <summary>The program's own host, on its own port, store folder and blob transfer path.</summary>
         static async Task<IHost> StartInstance(int port, string linkClientUrl, string blobTransferUrl)
         {
+            // The URL comes from the environment, as a user gives it.
+            Environment.SetEnvironmentVariable("Urls", $"http://127.0.0.1:{port}");
             var host = BlobServiceProgram.CreateHostBuilder()
                 .ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(new Dictionary<string, string?>
                 {
-                    ["Urls"] = $"http://127.0.0.1:{port}",
                     ["LinkClientUrl"] = linkClientUrl,
                 }))
                 .ConfigureServices(services =>
@@ -62,6 +63,7 @@ namespace BlobService.Tests
             var (link, _) = await LinkClientServer.StartAsync(new[] { "--urls", linkUrl, "--LinkClient:ServerUrl", $"http://127.0.0.1:{portB}" });
             SyncClient? sync = null;
             await TestUtil.Until(() => (sync = SyncClient.CreateAsync($"ws://127.0.0.1:{portA}/ws/blobtransfer", _ => Task.FromResult("")).GetAwaiter().GetResult()) != null, 30000);
+            await TestUtil.Until(() => sync!.CheckRemoteConnection().GetAwaiter().GetResult(), 30000);
 
             var blob = DeDupHelpers.RandomBlob(2_000_000, 51);
             var stored = await DeDupHelpers.Store(storeA!, blob);

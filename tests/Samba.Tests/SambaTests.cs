@@ -104,6 +104,20 @@ namespace Samba.Tests
 
             Assert.True(await helper.FileExists(@"top\middle\file.bin", ct));
             Assert.False(await helper.FileExists(@"top\middle\none.bin", ct));
+            Assert.True(await helper.DirectoryExists(@"\\127.0.0.1\SHARE\top", ct));
+
+            // Reading a missing file fails and creates nothing.
+            await Assert.ThrowsAsync<Samba2Exception>(() => helper.ReadFromFile(@"top\middle\none.bin", FileAccess.Write, FileShare.None, ct));
+            Assert.False(File.Exists(Path.Combine(server.dir, "share", "top", "middle", "none.bin")));
+
+            // A file held open for writing is not deleted, and the delete says so.
+            await using (var held = await helper.ReadFromFile(@"top\middle\file.bin", FileAccess.Write, ct))
+            {
+                Assert.True(held.CanWrite);
+                await using var other = Helper();
+                await Assert.ThrowsAsync<Samba2Exception>(() => other.DeleteFile(@"top\middle\file.bin", ct));
+                Assert.True(File.Exists(Path.Combine(server.dir, "share", "top", "middle", "file.bin")));
+            }
             var file = Assert.Single(await helper.EnumerateFiles(@"top\middle", ct));
             Assert.Equal(("file.bin", 300_000L), (file.Name, file.Length));
             Assert.Equal(new[] { "leaf" }, await helper.EnumerateDirectories(@"top\middle", ct));
