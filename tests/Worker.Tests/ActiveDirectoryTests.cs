@@ -76,6 +76,10 @@ namespace Worker.Tests
             return response.Entries.Count == 0 ? null : response.Entries[0];
         }
 
+        /// <summary>Denies everyone the tree delete of one object.</summary>
+        public Task DenyDelete(string dn) =>
+            Run("samba-tool", $"dsacl set -H {dir}/private/sam.ldb --objectdn=\"{dn}\" --sddl=\"(D;;DT;;;WD)\"");
+
         public static LdapConnection Connect(string user, string password)
         {
             var ldap = new LdapConnection(new LdapDirectoryIdentifier("127.0.0.1", 636), new NetworkCredential(user, password), AuthType.Basic);
@@ -86,7 +90,7 @@ namespace Worker.Tests
         }
     }
 
-    public class ActiveDirectoryTests : IClassFixture<SambaAdServer>
+    public class ActiveDirectoryTests(SambaAdServer server) : IClassFixture<SambaAdServer>
     {
         static readonly byte[] Key = RandomNumberGenerator.GetBytes(32);
 
@@ -114,7 +118,8 @@ namespace Worker.Tests
         {
             var shipData = Path.Combine(Path.GetTempPath(), "ship-" + Guid.NewGuid().ToString("N") + ".json");
             WriteAccounts(shipData, Account(1, "anna.berg@ship.example", "Anna Berg", 10), Account(2, "per.lund@ship.example", "Per Lund", 10),
-                Account(3, "office@ship.example", "Ship Office", 10, stationary: true), Account(4, "new.hand@ship.example", "New Hand", 10, hire: false));
+                Account(3, "office@ship.example", "Ship Office", 10, stationary: true), Account(4, "new.hand@ship.example", "New Hand", 10, hire: false),
+                Account(5, "Lars.Eriksen@ship.example", "Lars Eriksen", 10));
             int linkPort = TestUtil.FreePort(), shipPort = TestUtil.FreePort();
             var (link, _) = await LinkClientServer.StartAsync(new[] { "--urls", $"http://127.0.0.1:{linkPort}", "--LinkClient:EncryptionKey", Convert.ToBase64String(Key) });
             var ship = await ShipApi.ShipApiServer.StartAsync(new[] { "--urls", $"http://127.0.0.1:{shipPort}", "--ShipApi:EncryptionKey", Convert.ToBase64String(Key), "--ShipApi:DataFile", shipData });
@@ -156,25 +161,35 @@ namespace Worker.Tests
             Assert.Null(SambaAdServer.Find("OU=Crew", "new.hand@ship.example"));
 
             // A changed account is updated; one that left the groups moves to the inactive OU.
-            WriteAccounts(shipData, Account(1, "anna.berg@ship.example", "Anna Lind", 10), Account(2, "per.lund@ship.example", "Per Lund", 30));
+            WriteAccounts(shipData, Account(1, "anna.berg@ship.example", "Anna Lind", 10), Account(2, "per.lund@ship.example", "Per Lund", 30),
+                Account(5, "Lars.Eriksen@ship.example", "Lars Eriksen", 30));
             await RunJob<AdProvisionJob>(provider);
             Assert.Equal("Anna Lind", SambaAdServer.Find("OU=Crew", "anna.berg@ship.example")!.Attributes["displayName"][0]);
             await RunJob<AdDeprovisionJob>(provider);
             Assert.Null(SambaAdServer.Find("OU=Crew", "per.lund@ship.example"));
             Assert.NotNull(SambaAdServer.Find("OU=FormerCrew", "per.lund@ship.example"));
 
-            // Within the retention it stays there; after it, it is deleted.
+            // Within the retention it stays there; after it, it is deleted. A failed delete keeps its row.
             await RunJob<AdDeprovisionJob>(provider);
+            Assert.NotNull(SambaAdServer.Find("OU=FormerCrew", "per.lund@ship.example"));
+            Assert.NotNull(SambaAdServer.Find("OU=FormerCrew", "Lars.Eriksen@ship.example"));
+            await server.DenyDelete(SambaAdServer.Find("OU=FormerCrew", "per.lund@ship.example")!.DistinguishedName);
+            using (var scope = provider.CreateScope())
+            {
+                var context = scope.ServiceProvider.GetRequiredService<BranoLinProvisioningContext>();
+                await context.AccountToBeProvisionedEntities.Where(a => a.Email != "anna.berg@ship.example")
+                    .ExecuteUpdateAsync(a => a.SetProperty(x => x.MovedToInactiveDirectoryEntryAt, DateTimeOffset.UtcNow.AddDays(-2)));
+            }
+            await RunJob<AdDeprovisionJob>(provider);
+            Assert.Null(SambaAdServer.Find("OU=FormerCrew", "Lars.Eriksen@ship.example"));
             Assert.NotNull(SambaAdServer.Find("OU=FormerCrew", "per.lund@ship.example"));
             using (var scope = provider.CreateScope())
             {
                 var context = scope.ServiceProvider.GetRequiredService<BranoLinProvisioningContext>();
-                var per = await context.AccountToBeProvisionedEntities.SingleAsync(a => a.Email == "per.lund@ship.example");
-                per.MovedToInactiveDirectoryEntryAt = DateTimeOffset.UtcNow.AddDays(-2);
-                await context.SaveChangesAsync();
+                var emails = await context.AccountToBeProvisionedEntities.Select(a => a.Email).ToListAsync();
+                Assert.Contains("per.lund@ship.example", emails);
+                Assert.DoesNotContain("Lars.Eriksen@ship.example", emails);
             }
-            await RunJob<AdDeprovisionJob>(provider);
-            Assert.Null(SambaAdServer.Find("OU=FormerCrew", "per.lund@ship.example"));
 
             // One that comes back is restored from the inactive OU.
             WriteAccounts(shipData, Account(1, "anna.berg@ship.example", "Anna Lind", 30));

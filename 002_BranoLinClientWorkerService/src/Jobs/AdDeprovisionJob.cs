@@ -104,12 +104,11 @@ namespace BranoLin.Client.Worker.Service.Jobs
 
             if (successfullyDeletedUsers.Count > 0)
             {
-                // Rows are removed for every name in the list once at least one directory delete
-                // succeeds, including names whose delete failed; the match is on Email exactly as
-                // stored, while the list holds lowercased values.
+                // Only the rows of users whose directory delete succeeded are removed; the list holds
+                // lowercased values, so the stored Email is lowercased to match.
                 await _context.AccountToBeProvisionedEntities
-                    .Where(x => toDelete.Contains(x.Email))
-                    .ExecuteDeleteAsync(); // Delete all from deleted entries table (even if it doesn't exist in AD)
+                    .Where(x => successfullyDeletedUsers.Contains(x.Email.ToLower()))
+                    .ExecuteDeleteAsync();
             }
             _logger.LogInformation("{Count} users deleted for ConfigId: {ConfigId}.", successfullyDeletedUsers.Count, config.Id);
         }
