@@ -117,7 +117,7 @@ var host = Host
         });
 
         // Add MediatR
-        services.AddMediatR(config => config.RegisterServicesFromAssembly(Assembly.GetExecutingAssembly()));
+        services.AddMediatR(config => config.RegisterServicesFromAssemblies(Assembly.GetExecutingAssembly(), typeof(BranoLin.Client.Common.Handlers.LanvoTecMessageHandler).Assembly));
     })
     .UseLanvoTecLogging(config =>
     {

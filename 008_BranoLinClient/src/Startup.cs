@@ -118,7 +118,7 @@ namespace BranoLin.Client
                 options.LanvoTecUrl = GetLinkClientAddress(Configuration) + "/clientLink";
             });
 
-            services.AddMediatR(config => config.RegisterServicesFromAssembly(System.Reflection.Assembly.GetExecutingAssembly()));
+            services.AddMediatR(config => config.RegisterServicesFromAssemblies(System.Reflection.Assembly.GetExecutingAssembly(), typeof(BranoLin.Client.Common.Handlers.LanvoTecMessageHandler).Assembly));
 
             services.AddPushLogsOnRequestFromServer();
         }

@@ -60,12 +60,11 @@ public class Worker : BackgroundService
 
 		// Roundcube
 		var rouncubeClientSecret = FindClientSecretFor(ClientIds.Roundcube, clientSecretsResponse);
-		// A missing secret stops the rest of setup, and ExecuteAsync treats this return as
-		// success, so no retry follows.
+		// A missing secret fails this attempt, and ExecuteAsync retries the whole setup.
 		if(string.IsNullOrEmpty(rouncubeClientSecret))
 		{
 			_logger.LogError("Client secret for {clientId} not found", ClientIds.Roundcube);
-			return;
+			throw new InvalidOperationException($"Client secret for {ClientIds.Roundcube} not found");
 		}
 		var roundcubeApplication = new OpenIddictApplicationDescriptor
 		{
@@ -161,7 +160,7 @@ public class Worker : BackgroundService
 			if(string.IsNullOrEmpty(imapClientSecret))
 			{
 				_logger.LogError("Client secret for {clientId} not found", ClientIds.Imap);
-				return;
+				throw new InvalidOperationException($"Client secret for {ClientIds.Imap} not found");
 			}
 
 			var createdDescription =
@@ -190,7 +189,7 @@ public class Worker : BackgroundService
 			if(string.IsNullOrEmpty(ldapClientSecret))
 			{
 				_logger.LogError("Client secret for {clientId} not found", ClientIds.Ldap);
-				return;
+				throw new InvalidOperationException($"Client secret for {ClientIds.Ldap} not found");
 			}
 
 			var createdDescription =
@@ -219,7 +218,7 @@ public class Worker : BackgroundService
 			if(string.IsNullOrEmpty(shipApiClientSecret))
 			{
 				_logger.LogError("Client secret for {clientId} not found", ClientIds.ShipApi);
-				return;
+				throw new InvalidOperationException($"Client secret for {ClientIds.ShipApi} not found");
 			}
 
 			var createdDescription =
@@ -248,7 +247,7 @@ public class Worker : BackgroundService
 			if(string.IsNullOrEmpty(smtpClientSecret))
 			{
 				_logger.LogError("Client secret for {clientId} not found", ClientIds.Smtp);
-				return;
+				throw new InvalidOperationException($"Client secret for {ClientIds.Smtp} not found");
 			}
 
 			var createdDescription =
@@ -277,7 +276,7 @@ public class Worker : BackgroundService
 			if(string.IsNullOrEmpty(pop3ClientSecret))
 			{
 				_logger.LogError("Client secret for {clientId} not found", ClientIds.Pop3);
-				return;
+				throw new InvalidOperationException($"Client secret for {ClientIds.Pop3} not found");
 			}
 
 			var createdDescription =

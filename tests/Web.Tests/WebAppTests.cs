@@ -153,8 +153,11 @@ namespace Web.Tests
 
             // A changed configuration updates its client; a missing one takes its activities with it.
             app.Query(c => { c.UserActivities.Add(new UserActivity { Details = "{}", Timestamp = DateTime.UtcNow, Application = c.Set<AccessApplication>().Find(b) }); return c.SaveChanges(); });
+            // The link client's ConfigChanged topic runs the job at once.
             standIns.WriteConfigs(StandIns.App(a, "App A2", "a-secret"));
-            await app.RunJob<GetConfigJob>();
+            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{standIns.LinkPort}/") };
+            await TestUtil.Until(() => http.PostAsync("api/notify", new StringContent("{\"topic\":\"GarratoSeafarerOnPrem.ConfigChanged\"}", System.Text.Encoding.UTF8, "application/json"))
+                .Result.Content.ReadAsStringAsync().Result.Contains("\"reached\":1"), 15000);
             await TestUtil.Until(() => Apps().Count == 1, 10000);
             Assert.Equal(new[] { (a, "App A2", "confidential", true) }, Apps());
             Assert.Equal(0, app.Query(c => c.UserActivities.Count()));

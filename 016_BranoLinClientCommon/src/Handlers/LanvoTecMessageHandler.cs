@@ -1,8 +1,9 @@
 using LanvoTec.Messages;
 using MediatR;
+using Microsoft.Extensions.Logging;
 using Quartz;
 
-namespace BranoLin.Client.Worker.Service.Handlers;
+namespace BranoLin.Client.Common.Handlers;
 
 public class LanvoTecMessageHandler(ILogger<LanvoTecMessageHandler> logger, ISchedulerFactory factory) : INotificationHandler<LanvoTecNotification>
 {
