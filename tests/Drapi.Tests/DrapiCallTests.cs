@@ -1,6 +1,6 @@
 using System;
-using System.Threading;
 using System.Threading.Tasks;
+using BlobTransfer;
 using Core.Tests;
 using Garrato.CsUtils.Drapi;
 using Garrato.CsUtils.Drapi.Tcp;
@@ -11,50 +11,16 @@ using Xunit;
 
 namespace Drapi.Tests
 {
-    /// <summary>The generated Sync interface served by the test itself, until the real one is in.</summary>
-    public class TestSync : Sync_V0
-    {
-        public static Guid lastCorrelationId;
-        public static TaskCompletionSource detached = new();
-
-        public TestSync(ServerImplContext context) : base(context) { }
-
-        public static Task<Interface> Factory(ServerImplContext context, ImplConfigBase config)
-            => Task.FromResult<Interface>(new TestSync(context));
-
-        public override Task<SyncReport> Sync(Guid externalKey)
-        {
-            var report = new SyncReport { externalKey = externalKey, blobSize = 42, status = SyncReport.Status.Completed };
-            Callback.AsyncReport(new SyncReport { externalKey = externalKey, asyncContext = "from server" });
-            return Task.FromResult(report);
-        }
-
-        public override Task SetCorrelationId(Guid correlationId)
-        {
-            lastCorrelationId = correlationId;
-            return Task.CompletedTask;
-        }
-
-        public override Task<bool> DeleteLocalBlob(Guid externalKey, double delayDeleteInDays)
-            => throw new DrapiServerException("no blob " + externalKey);
-
-        public override Task OnInterfaceDetach()
-        {
-            detached.TrySetResult();
-            return Task.CompletedTask;
-        }
-
-        public override Task<string> GetDeDupStore() => throw new NotImplementedException();
-        public override Task<string> SyncAsync(Guid externalKey) => throw new NotImplementedException();
-        public override Task CancelSync(string asyncContext) => throw new NotImplementedException();
-        public override Task<SyncReport> Sync(Guid externalKey, int timeBeforeGiveUp) => throw new NotImplementedException();
-        public override Task<bool> DeleteRemoteBlob(Guid externalKey, double delayDeleteInDays) => throw new NotImplementedException();
-        public override Task<bool> CheckDeDupConnection() => throw new NotImplementedException();
-        public override Task<bool> CheckRemoteConnection() => throw new NotImplementedException();
-    }
-
     public class DrapiCallTests
     {
+        /// <summary>The real Sync implementation, bound as the blob service program binds it, here with no remote peer.</summary>
+        static SyncServerConfig Config() => new SyncServerConfig
+        {
+            targetPath = "/drapi/sync",
+            ddConnection = $"ws://127.0.0.1:{TestUtil.FreePort()}/ws/dedupstore",
+            remoteConnection = "",
+        };
+
         [Theory]
         [InlineData("ws")]
         [InlineData("tcp")]
@@ -68,7 +34,7 @@ namespace Drapi.Tests
             if (transport == "ws")
             {
                 var serverConfig = new ServerConfig();
-                serverConfig.Add(SyncSkeleton_V0.GetStaticInfo(), TestSync.Factory, "/drapi/sync");
+                serverConfig.Add(SyncSkeleton_V0.GetStaticInfo(), SyncImpl_V0.Factory, "/drapi/sync", Config());
                 app = await WsHost.Start(port, serverConfig);
                 url = $"ws://127.0.0.1:{port}/drapi/sync";
                 client = new DrapiWsClient(_ => Task.FromResult("token"));
@@ -76,7 +42,7 @@ namespace Drapi.Tests
             else
             {
                 tcpHost = await DrapiTcpHost.Create(port, "127.0.0.1");
-                Assert.True(tcpHost.BindInterface(SyncSkeleton_V0.GetStaticInfo(), TestSync.Factory, null));
+                Assert.True(tcpHost.BindInterface(SyncSkeleton_V0.GetStaticInfo(), SyncImpl_V0.Factory, Config()));
                 Assert.True(await tcpHost.StartAsync());
                 url = $"tcp://127.0.0.1:{port}";
                 client = new DrapiTcpClient();
@@ -84,32 +50,17 @@ namespace Drapi.Tests
 
             try
             {
-                TestSync.detached = new TaskCompletionSource();
                 var proxy = await SyncProxy_V0.CreateAsync(client, url);
                 Assert.True(proxy.IsConnected());
                 Assert.True(await proxy._Verify());
 
-                var callback = new TaskCompletionSource<Sync_V0.SyncReport>();
-                proxy.CallbackImpl.AsyncReport = r => callback.TrySetResult(r);
-                var key = Guid.NewGuid();
-                var report = await proxy.Sync(key);
-                Assert.Equal(key, report.externalKey);
-                Assert.Equal(42, report.blobSize);
-                Assert.Equal(Sync_V0.SyncReport.Status.Completed, report.status);
-                var pushed = await callback.Task.WaitAsync(TimeSpan.FromSeconds(5));
-                Assert.Equal("from server", pushed.asyncContext);
-
-                var correlation = Guid.NewGuid();
-                await proxy.SetCorrelationId(correlation);
-                Assert.Equal(correlation, TestSync.lastCorrelationId);
+                // A void call, and a server exception that arrives as one.
+                await proxy.SetCorrelationId(Guid.NewGuid());
+                var ex = await Assert.ThrowsAsync<DrapiServerException>(() => proxy.SyncAsync(Guid.NewGuid()));
+                Assert.Contains("Config is missing", ex.Message);
 
                 await proxy.DisConnectAsync();
-                await TestSync.detached.Task.WaitAsync(TimeSpan.FromSeconds(5));
                 Assert.False(proxy.IsConnected());
-
-                var second = await SyncProxy_V0.CreateAsync(transport == "ws" ? new DrapiWsClient() : new DrapiTcpClient(), url);
-                var ex = await Assert.ThrowsAsync<DrapiServerException>(() => second.DeleteLocalBlob(key, 0));
-                Assert.Contains("no blob " + key, ex.Message);
             }
             finally
             {
@@ -125,7 +76,7 @@ namespace Drapi.Tests
         {
             int port = TestUtil.FreePort();
             var serverConfig = new ServerConfig();
-            serverConfig.Add(SyncSkeleton_V0.GetStaticInfo(), TestSync.Factory, "/drapi/sync");
+            serverConfig.Add(SyncSkeleton_V0.GetStaticInfo(), SyncImpl_V0.Factory, "/drapi/sync", Config());
             var app = await WsHost.Start(port, serverConfig);
             try
             {

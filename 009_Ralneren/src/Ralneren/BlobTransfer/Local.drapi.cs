@@ -65,11 +65,11 @@ namespace Ralneren.BlobTransfer {
 	            InProgress = 0,
 	            InVerification = 1,
 	            Completed = 2,
-	            // The names the sync code uses, on the same wire values.
+	            // The names the sync code uses for the values above.
 	            EReportAddContinue = InProgress,
 	            EReportVerifying = InVerification,
 	            EReportAddCompleted = Completed,
-	            Success = Completed,
+	            // Further failures that the sync code reports.
 	            EReportStopped = -1,
 	            EReportAddError = -2,
 	            TimedOut = -3,
