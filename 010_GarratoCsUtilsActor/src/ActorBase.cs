@@ -15,7 +15,7 @@ namespace Garrato.CsUtils.Actor
 
         // Public Methods (3) 
 
-        public virtual async Task<bool> StartAsync ( Address? reportDeadTo = null )
+        public virtual Task<bool> StartAsync ( Address? reportDeadTo = null )
         {
 
             // The death address is stored even when the actor is already running, so a repeated
@@ -23,13 +23,16 @@ namespace Garrato.CsUtils.Actor
             reportDeadTo_ = reportDeadTo;
             AssureAddressIsSet ();
             
-            if (IsRunning ())
-                return true;
+            // The check and the start are one step, so two callers starting at once get one run.
+            lock (startLock_)
+            {
+                if (IsRunning ())
+                    return Task.FromResult(true);
 
-            bool res = await InternalStartAsync();
-            
-            return res;
+                return InternalStartAsync();
+            }
         }
+        private readonly object startLock_ = new object();
 
         public virtual async Task<bool> StopAsync ()
         {

@@ -132,17 +132,19 @@ namespace BlobTransfer.Tests
             await using var nodeB = b;
             var storeA = await a.Store();
             var storeB = await b.Store();
-            var stored = await DeDupHelpers.Store(storeA, DeDupHelpers.RandomBlob(30_000_000, 31));
-            var other = await DeDupHelpers.Store(storeA, DeDupHelpers.RandomBlob(10_000_000, 32));
+            var stored = await DeDupHelpers.Store(storeA, DeDupHelpers.RandomBlob(10_000_000, 31));
+            var other = await DeDupHelpers.Store(storeA, DeDupHelpers.RandomBlob(30_000_000, 32));
             var sync = await Client(a);
 
-            // The other sync runs on while the first is cancelled.
+            // A sync whose order waits behind the other's is cancelled; the other runs on.
             var reports = new ConcurrentQueue<Sync_V0.SyncReport>();
             var otherReports = new ConcurrentQueue<Sync_V0.SyncReport>();
-            var context = await sync.SyncAsync(stored.externalKey, reports.Enqueue);
             await sync.SyncAsync(other.externalKey, otherReports.Enqueue);
+            var context = await sync.SyncAsync(stored.externalKey, reports.Enqueue);
+            await Task.Delay(1500);
             await sync.CancelSync(context);
-            await TestUtil.Until(() => otherReports.Any(r => r.status == Sync_V0.SyncReport.Status.Completed), 60000);
+            await TestUtil.Until(() => otherReports.Any(r => r.status != Sync_V0.SyncReport.Status.InProgress), 60000);
+            Assert.True(otherReports.Any(r => r.status == Sync_V0.SyncReport.Status.Completed), string.Join("; ", otherReports.Select(r => r.status + " " + r.errorMsg)));
             Assert.DoesNotContain(reports, r => r.status == Sync_V0.SyncReport.Status.Completed);
             Assert.Equal("", (await storeB.GetBlobBasicInfo(stored.externalKey, false)).blobKey.hash);
 

@@ -46,9 +46,14 @@ namespace Core.Tests
             using var c2 = new TcpClient();
             await c1.ConnectAsync("127.0.0.1", port);
             await c2.ConnectAsync("127.0.0.1", port);
-            await Task.Delay(300);
 
-            distributor.GetAddress().Send(new TcpDistributor.DistributeMessage { data = Encoding.UTF8.GetBytes("all") });
+            // Sent again until both accepted clients have had one.
+            await TestUtil.Until(() =>
+            {
+                distributor.GetAddress().Send(new TcpDistributor.DistributeMessage { data = Encoding.UTF8.GetBytes("all") });
+                System.Threading.Thread.Sleep(100);
+                return c1.Available > 0 && c2.Available > 0;
+            });
             Assert.Equal("all", await ReadText(c1.GetStream(), 3));
             Assert.Equal("all", await ReadText(c2.GetStream(), 3));
             await distributor.StopAsync();
