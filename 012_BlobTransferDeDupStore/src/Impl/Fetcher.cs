@@ -113,8 +113,13 @@ namespace BlobTransfer.DeDupStore.Impl
 					// The report names the chunk itself; the store's last error may be stale.
 					string? missing = null;
 					foreach (var hash in hashes)
-						if (missing == null && !await chunkStore_.Exist(hash))
+					{
+						if (!await chunkStore_.Exist(hash))
+						{
 							missing = hash;
+							break;
+						}
+					}
 					return new FetchReply { status = FetchPartReport.Status.NOT_COMPLETE, errMsg = "Missing chunk: " + (missing ?? chunkStore_.GetLastError()) };
 				}
 				return new FetchReply
