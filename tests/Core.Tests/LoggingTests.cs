@@ -78,6 +78,24 @@ namespace Core.Tests
         }
 
         [Fact]
+        public async Task AFileReporterThatCannotWriteHoldsNoOtherReporter()
+        {
+            await SetLevel(ALog.LogLevel.Debug);
+            // The log folder would lie under a regular file, so no line can be written.
+            var blocker = Path.GetTempFileName();
+            Assert.NotEqual("", await ALogBroker.RegisterFileLoggerAsync(Path.Combine(blocker, "logs", "app.log"), "Blocked"));
+            var ilogger = new ListLogger();
+            await ALogBroker.RegisterAsync(ilogger);
+
+            // A dead reporter holds the broker a second for each line past its 100 queued ones.
+            var log = new ALog("Blocked");
+            for (int i = 0; i < 150; i++)
+                log.LogWarning("line {0}", i);
+            await TestUtil.Until(() => ilogger.lines.Contains("Warning [Blocked] line 149"), 20000);
+            File.Delete(blocker);
+        }
+
+        [Fact]
         public async Task LevelFilterHolds()
         {
             var ilogger = new ListLogger();

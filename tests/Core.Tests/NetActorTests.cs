@@ -1,8 +1,10 @@
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Garrato.CsUtils.Actor;
 using Garrato.CsUtils.Actor.NetActors;
+using Garrato.CsUtils.Logging;
 using Xunit;
 
 namespace Core.Tests
@@ -57,6 +59,23 @@ namespace Core.Tests
             Assert.Equal("all", await ReadText(c1.GetStream(), 3));
             Assert.Equal("all", await ReadText(c2.GetStream(), 3));
             await distributor.StopAsync();
+        }
+
+        [Fact]
+        public async Task APortInUseGivesNoDistributorAndNoLiveLogger()
+        {
+            var taken = new TcpListener(IPAddress.Any, 0);
+            taken.Start();
+            int port = ((IPEndPoint)taken.LocalEndpoint).Port;
+            try
+            {
+                Assert.Null(await TcpDistributor.Create(port));
+                Assert.Equal("", await ALogBroker.RegisterLiveLoggerAsync(port, "Busy"));
+            }
+            finally
+            {
+                taken.Stop();
+            }
         }
     }
 }

@@ -38,18 +38,27 @@ namespace Garrato.CsUtils.Logging.Impl
 			if (!ContextQualified( logMessage.codeContext))
 				return;
 
-			string	fName = AsFormatString( logMessage.timeAtLogging, fNameTemplate_);
-			if (fName != currentFName_)
+			// A line that cannot be written is dropped without ending the reporter loop, and the
+			// next line opens the file again.
+			try
 			{
-				await CloseAsync();
-				string	dir = Path.GetDirectoryName( Path.GetFullPath( fName));
-				Directory.CreateDirectory( dir);
-				writer_ = new StreamWriter( new FileStream( fName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
-				currentFName_ = fName;
-			}
+				string	fName = AsFormatString( logMessage.timeAtLogging, fNameTemplate_);
+				if (fName != currentFName_)
+				{
+					await CloseAsync();
+					string	dir = Path.GetDirectoryName( Path.GetFullPath( fName));
+					Directory.CreateDirectory( dir);
+					writer_ = new StreamWriter( new FileStream( fName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
+					currentFName_ = fName;
+				}
 
-			await writer_.WriteLineAsync( FormatLine( logMessage));
-			await writer_.FlushAsync();
+				await writer_.WriteLineAsync( FormatLine( logMessage));
+				await writer_.FlushAsync();
+			}
+			catch( Exception)
+			{
+				currentFName_ = null;
+			}
 		}
 
 		protected override async Task CloseAsync()

@@ -67,6 +67,16 @@ namespace Garrato.CsUtils.Actor.NetActors
             if (tcpListener_ == null)
                 throw new System.Exception(string.Format("Failed to create a Listener for: {0}:{1}", localIpAddr_, portNo_));
 
+            // The port is bound here, so a port in use fails the start.
+            try
+            {
+                tcpListener_.Start();
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+
             // A null death address: nobody is told when the acceptor ends.
             return await StartAsync(null);
         }
@@ -77,7 +87,6 @@ namespace Garrato.CsUtils.Actor.NetActors
         {
             if (tcpListener_ == null)
                 return;
-            tcpListener_.Start();
             // Only one accept is pending at a time; the next one is started after the previous
             // client has been forwarded.
             tcpListener_.BeginAcceptTcpClient(ConnectCallback, tcpListener_);

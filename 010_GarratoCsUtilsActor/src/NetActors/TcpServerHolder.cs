@@ -37,6 +37,8 @@ namespace Garrato.CsUtils.Actor.NetActors
             // The acceptor is given this holder's address, so every accepted client arrives here
             // as a TcpAcceptor.AcceptMessage.
             var ar = await TcpAcceptor.Create(tcpSrv.GetAddress(), portNo, localIpAddr, ct);
+            if (ar == null)
+                return null;
             tcpSrv.internalAcceptor_ = ar;
 
             return tcpSrv;
