@@ -148,7 +148,10 @@ namespace BlobTransfer.Tests
             Assert.DoesNotContain(reports, r => r.status == Sync_V0.SyncReport.Status.Completed);
             Assert.Equal("", (await storeB.GetBlobBasicInfo(stored.externalKey, false)).blobKey.hash);
 
-            var late = await sync.Sync(stored.externalKey, 200);
+            // The time limit is checked on a blob that nothing has sent yet, too large to cross
+            // in 200 ms.
+            var fresh = await DeDupHelpers.Store(storeA, DeDupHelpers.RandomBlob(20_000_000, 33));
+            var late = await sync.Sync(fresh.externalKey, 200);
             Assert.True(late.status == Sync_V0.SyncReport.Status.TimedOut, late.status + " " + late.errorMsg);
             await sync.DisposeAsync();
             await storeA.DisposeAsync();
