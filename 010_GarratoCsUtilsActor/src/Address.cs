@@ -63,7 +63,8 @@ namespace Garrato.CsUtils.Actor
             // more.
             if (!_disposedValue & disposing == true)
             {
-                _inBox.Writer.Complete();
+                // TryComplete: a poisoned mailbox is already complete.
+                _inBox.Writer.TryComplete();
                 _cts.Cancel();
             }
             GC.SuppressFinalize(this);
@@ -74,7 +75,7 @@ namespace Garrato.CsUtils.Actor
         {
             if (!_disposedValue)
             {
-                _inBox.Writer.Complete();
+                _inBox.Writer.TryComplete();
                 _cts.Cancel();
                 _disposedValue = true;
             }
@@ -221,10 +222,16 @@ namespace Garrato.CsUtils.Actor
             {
                 return new Message(Message.MessageOperation.Stop);
             }
+            catch (ChannelClosedException)
+            {
+                // A poisoned or disposed mailbox that is empty.
+                return new Message(Message.MessageOperation.Stop);
+            }
         }
 
         private async Task<Message> WaitToReadAsync(int milliSec, CancellationToken ct)
         {
+            var end = Environment.TickCount64 + milliSec;
             var delayTask = Task.Delay(milliSec);
             var readTask = _inBox.Reader.WaitToReadAsync(ct).AsTask();
 
@@ -237,11 +244,18 @@ namespace Garrato.CsUtils.Actor
                     return new Message(Message.MessageOperation.Stop);
                 return new Message(Message.MessageOperation.Timeout);
             }
+            // False: the mailbox is completed and empty.
+            if (readTask.Result == false)
+                return new Message(Message.MessageOperation.Stop);
 
-            // Another reader may take the message first, in which case this read waits for the
-            // next one.
-            Message message = await _inBox.Reader.ReadAsync(default);
-            return message;
+            // Another reader may take the message first; then this waits again for what is left
+            // of the time.
+            if (_inBox.Reader.TryRead(out Message message))
+                return message;
+            var left = end - Environment.TickCount64;
+            if (left <= 0)
+                return new Message(Message.MessageOperation.Timeout);
+            return await WaitToReadAsync((int)left, ct);
         }
 
         #endregion Methods 

@@ -158,9 +158,10 @@ namespace Garrato.CsUtils.Actor
                 {
                     cs = new CancellationTokenSource(TimeSpan.MaxValue);
                 }
-                var ctx = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken_, cs.Token);
+                using var ctx = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken_, cs.Token);
                 // Blocks until the pause expires or the actor's token is cancelled.
                 ctx.Token.WaitHandle.WaitOne();
+                cs.Dispose();
 
                 if (pleaseStop_ || cancellationToken_.IsCancellationRequested)
                     return false;

@@ -34,6 +34,16 @@ namespace Core.Tests
         }
 
         [Fact]
+        public async Task AnEmptyPoisonedMailboxGivesStopAndDisposes()
+        {
+            var box = new Address(10);
+            box.Poison();
+            Assert.True((await box.WaitAsync(-1).WaitAsync(System.TimeSpan.FromSeconds(5))).IsStop());
+            Assert.True((await box.WaitAsync(1000).WaitAsync(System.TimeSpan.FromSeconds(5))).IsStop());
+            box.Dispose();
+        }
+
+        [Fact]
         public async Task UniqueActorStoreGivesOneStartedActorPerKeyAndStopsThemAll()
         {
             var store = UniqueActorStore<Answerer>.Instance;

@@ -40,6 +40,49 @@ namespace Core.Tests
         }
 
         [Fact]
+        public async Task APeerThatClosesGivesOneDisconnectedAndEndsTheStream()
+        {
+            int port = TestUtil.FreePort();
+            var events = new Address(20);
+            var acceptor = await TcpAcceptor.Create(events, port, "127.0.0.1");
+            var client = new TcpClient();
+            await client.ConnectAsync("127.0.0.1", port);
+            var accepted = await TestUtil.Receive<TcpAcceptor.AcceptMessage>(events);
+            var stream = await TcpStream.Create(accepted.tcpClient, events);
+
+            client.Close();
+            var gone = await TestUtil.Receive<TcpStream.FromNet>(events);
+            Assert.Equal(TcpStream.FromNet.NetEvent.Disconnected, gone.netEvent);
+            await TestUtil.Until(() => !stream.IsRunning());
+            await acceptor.StopAsync();
+        }
+
+        [Fact]
+        public async Task AServerHolderClosesAClientItsSessionCannotTakeAndServesTheNext()
+        {
+            int port = TestUtil.FreePort();
+            var events = new Address(20);
+            int n = 0;
+            var holder = await TcpServerHolder.Create(async (tcp, cert, ct) =>
+            {
+                if (++n == 1)
+                    throw new System.Exception("no session");
+                return await TcpStream.Create(tcp, events);
+            }, port, "127.0.0.1");
+            await holder.StartAsync((Address)null);
+
+            using var refused = new TcpClient();
+            await refused.ConnectAsync("127.0.0.1", port);
+            Assert.Equal(0, await refused.GetStream().ReadAsync(new byte[1]).AsTask().WaitAsync(System.TimeSpan.FromSeconds(5)));
+
+            using var served = new TcpClient();
+            await served.ConnectAsync("127.0.0.1", port);
+            await served.GetStream().WriteAsync(Encoding.UTF8.GetBytes("hi"));
+            Assert.Equal("hi", Encoding.UTF8.GetString((await TestUtil.Receive<TcpStream.FromNet>(events)).data));
+            await holder.StopAsync();
+        }
+
+        [Fact]
         public async Task DistributorSendsToEveryClient()
         {
             int port = TestUtil.FreePort();

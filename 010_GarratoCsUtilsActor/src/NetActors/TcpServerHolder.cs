@@ -105,17 +105,22 @@ namespace Garrato.CsUtils.Actor.NetActors
         async Task Run()
         {
             // Actor based on messages.
-            while (KeepOn())
+            try
             {
-                var msg = await WaitAsync();
-                await HandleMessage(msg);
+                while (KeepOn())
+                {
+                    var msg = await WaitAsync();
+                    await HandleMessage(msg);
+                }
             }
-
-            // The acceptor is stopped before the pool, so no new client can be added while the
-            // sessions are being shut down.
-            if (internalAcceptor_ != null)
-                await internalAcceptor_.StopAsync();
-            await serverPool_.StopAll();
+            finally
+            {
+                // The acceptor is stopped before the pool, so no new client can be added while the
+                // sessions are being shut down.
+                if (internalAcceptor_ != null)
+                    await internalAcceptor_.StopAsync();
+                await serverPool_.StopAll();
+            }
         }
         protected virtual
         async Task<bool>
@@ -127,7 +132,18 @@ namespace Garrato.CsUtils.Actor.NetActors
             {
                 // Create a ActorBase to handle the client.
 
-                await serverPool_.AddAsync(await serverConstructor_(ar.tcpClient, serverCertificate_, cancellationToken_));
+                ActorBase session;
+                try
+                {
+                    session = await serverConstructor_(ar.tcpClient, serverCertificate_, cancellationToken_);
+                }
+                catch (Exception)
+                {
+                    // No session owns the client, so it is closed here and the holder goes on.
+                    ar.tcpClient?.Dispose();
+                    return false;
+                }
+                await serverPool_.AddAsync(session);
                 return true;
             }
 

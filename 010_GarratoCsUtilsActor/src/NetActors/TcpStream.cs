@@ -325,6 +325,9 @@ namespace Garrato.CsUtils.Actor.NetActors
 
                 if (msg is FromNet fn)
                 {
+                    // The peer has gone: Run tells reportTo once, at exit.
+                    if (fn.netEvent == FromNet.NetEvent.Disconnected)
+                        break;
                     if (reportTo_ != null)
                         reportTo_.Send(fn);
 
