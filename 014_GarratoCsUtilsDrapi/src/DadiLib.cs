@@ -288,7 +288,8 @@ namespace Garrato.CsUtils.Drapi
         /// </summary>
         internal bool BufExhausted(int size)
         {
-            return pos_ + size > inBuffer_.Length;
+            // Compared as what is left, so a size near int.MaxValue cannot overflow the sum.
+            return size > inBuffer_.Length - pos_;
         }
         internal byte GetI8(string typeName)
         {

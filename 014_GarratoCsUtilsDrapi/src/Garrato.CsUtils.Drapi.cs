@@ -102,9 +102,9 @@ namespace Garrato.CsUtils.Drapi
             try 
             {
                 // create a key based off of [ConnectionId][InterfaceNo][Version][InterfaceInstance]
-                var key = call.connectionId.ToString() + 
-                        call.endPoint.interfaceNo.ToString() +
-                            call.endPoint.version.ToString() + 
+                var key = call.connectionId.ToString() + "." +
+                        call.endPoint.interfaceNo.ToString() + "." +
+                            call.endPoint.version.ToString() + "." +
                                 call.endPoint.interfaceInstance.ToString();
 
                 if (!skeletons_.ContainsKey(key))
@@ -323,8 +323,8 @@ namespace Garrato.CsUtils.Drapi
                         }
 
                         reply.SetProtocolVersion( protocolVersion );
-                        // A failed send ends the loop.
-                        keepOn_ = await netServer_.SendAsync(reply);
+                        // A failed send ends the loop, and so does a call that HandleCall stopped it for.
+                        keepOn_ = await netServer_.SendAsync(reply) && keepOn_;
                     }
                 } 
                 else if (msg is ToClientMessage tc)

@@ -116,9 +116,8 @@ namespace Garrato.CsUtils.Drapi
                 interfaceInstance_ = serverImplContext_.interfaceInstance;
 
             version_ = version;
-            // This dereferences serverImplContext even when the null check above fails, so a null
-            // context throws here.
-            cancellationToken_ = serverImplContext.cancellationToken;
+            // A null context leaves the default token.
+            cancellationToken_ = serverImplContext?.cancellationToken ?? default;
         }
 
         public bool IsConnected()
@@ -357,9 +356,9 @@ namespace Garrato.CsUtils.Drapi
             // Runs the wait on the thread pool and blocks on it, which avoids a deadlock on a
             // captured synchronization context.
             Task<ToClientMessage> tr = Task.Run( () => GetReplyAsync(throwOnError) );
-            tr.Wait();
 
-            return tr.Result;
+            // GetResult rethrows the Drapi exception itself, not wrapped in an AggregateException.
+            return tr.GetAwaiter().GetResult();
         }
 
         ToClientMessage CheckMessage(Message actorMessage)

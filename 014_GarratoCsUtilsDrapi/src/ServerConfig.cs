@@ -21,10 +21,10 @@ namespace Garrato.CsUtils.Drapi
         }
         internal void Add(short interfaceNo, string interfaceName, short version, Func<ServerImplContext, Func<ServerImplContext, ImplConfigBase, Task<Interface>>, ImplConfigBase, Task<SkeletonBase>> skeletonFactory, Func<ServerImplContext, ImplConfigBase, Task<Interface>> implFactory, ImplConfigBase implConfigCommon)
         {
-            // Re-adding an interface number replaces its whole InterfaceConfig, so every version
-            // registered earlier for that number is dropped and only this version remains.
-            perInterface_.Remove(interfaceNo);
-            InterfaceConfig interfaceConfig = new InterfaceConfig(interfaceNo, interfaceName);
+            // Re-adding an interface number keeps the versions registered earlier for it; the same
+            // version again replaces that version only.
+            perInterface_.Remove(interfaceNo, out InterfaceConfig interfaceConfig);
+            interfaceConfig ??= new InterfaceConfig(interfaceNo, interfaceName);
             interfaceConfig.Add(version, skeletonFactory, implFactory, implConfigCommon);
 
             perInterface_.Add(interfaceNo, interfaceConfig);

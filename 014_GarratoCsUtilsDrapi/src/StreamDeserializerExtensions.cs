@@ -14,6 +14,9 @@ namespace Garrato.CsUtils.Drapi
 {
   public static class StreamDeserializerExtensions
   {
+    /// <summary>Largest parameter block that compressed parameters may expand to.</summary>
+    public const int MaxDeCompressedSize = 256 * 1024 * 1024;
+
     private static DisposableArraySegment<byte> BrotliDeCompress(DisposableArraySegment<byte> segment)
     {
       // Given the inflation factor, we don't need this to loop millions of times to find an acceptable result size.
@@ -36,8 +39,11 @@ namespace Garrato.CsUtils.Drapi
 
         // Did not fit in resultArr, so have to loop again, but first return the resultArr. 
         if (result == OperationStatus.DestinationTooSmall) {
-          myOutSize = myOutSize * 2;
           SharedArrayPool<byte>.Return(resultArr);
+          // The output may grow no further than MaxDeCompressedSize.
+          if (myOutSize >= MaxDeCompressedSize)
+            throw new DrapiComException($"Deserialize: Brotli data expands beyond {MaxDeCompressedSize} bytes.");
+          myOutSize = (int)Math.Min((long)myOutSize * 2, MaxDeCompressedSize);
           continue;
         }
 
@@ -73,6 +79,8 @@ namespace Garrato.CsUtils.Drapi
         if (serializerVersion != BaseMessage.BuildInVersion && serializerVersion!=1) throw new DrapiComException($"Deserialize: Bad Protocol Version {serializerVersion}. Expected {BaseMessage.BuildInVersion}.");
 
         msg.SetProtocolVersion(serializerVersion);
+        // The byte order follows the version just read.
+        converter = msg.UseBigEndian() ? GarratoBitConverter.Big : GarratoBitConverter.Little;
 
         msg.messageType = (MessageType)await stream.ReadByteAsync(cancellationToken);
 

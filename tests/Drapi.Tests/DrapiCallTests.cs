@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using BlobTransfer;
 using Core.Tests;
 using Garrato.CsUtils.Drapi;
+using Garrato.CsUtils.Drapi.Net;
 using Garrato.CsUtils.Drapi.Tcp;
 using Garrato.CsUtils.Drapi.Ws;
 using Microsoft.AspNetCore.Builder;
@@ -69,6 +70,50 @@ namespace Drapi.Tests
                 if (tcpHost != null)
                     await tcpHost.StopAsync();
             }
+        }
+
+        [Fact]
+        public async Task AVersionOneFrameReadsInItsOwnByteOrder()
+        {
+            var sent = new ToServerMessage(MessageType.Call);
+            sent.SetProtocolVersion(1);
+            sent.endPoint.interfaceNo = 7;
+            sent.endPoint.version = 3;
+            using var frame = new System.IO.MemoryStream();
+            await frame.WriteServerMessage(sent, 0);
+            frame.Position = 0;
+            await foreach (var read in frame.ReadServerMessageAsync(default))
+            {
+                Assert.Equal(7, read.endPoint.interfaceNo);
+                Assert.Equal(3, read.endPoint.version);
+                break;
+            }
+        }
+
+        [Fact]
+        public async Task APathServesEveryVersionAddedToItAndABadAddressGivesANetworkError()
+        {
+            int port = TestUtil.FreePort();
+            var serverConfig = new ServerConfig();
+            serverConfig.Add(SyncSkeleton_V0.GetStaticInfo(), SyncImpl_V0.Factory, "/drapi/sync", Config());
+            var next = SyncSkeleton_V0.GetStaticInfo();
+            next.version++;
+            serverConfig.Add(next, SyncImpl_V0.Factory, "/drapi/sync", Config());
+            var app = await WsHost.Start(port, serverConfig);
+            try
+            {
+                var proxy = await SyncProxy_V0.CreateAsync(new DrapiWsClient(), $"ws://127.0.0.1:{port}/drapi/sync");
+                Assert.True(await proxy._Verify());
+                await proxy.DisConnectAsync();
+            }
+            finally
+            {
+                await app.StopAsync();
+            }
+
+            var events = new Garrato.CsUtils.Actor.Address(5);
+            Assert.False(await new DrapiWsClient().StartAsync(events, "not an address"));
+            Assert.IsType<NetworkError>(await events.WaitAsync(1000));
         }
 
         [Fact]

@@ -165,6 +165,11 @@ namespace Garrato.CsUtils.Drapi.Ws
                 _lastErrMsg = "DrapiWsClient connect timed out: " + e.Message + " (" + _connectTo + ")";
                 return false;
             }
+            catch (UriFormatException e)
+            {
+                _lastErrMsg = "DrapiWsClient bad connection string: " + e.Message + " (" + _connectTo + ")";
+                return false;
+            }
 
             return true;
         }

@@ -76,8 +76,9 @@ namespace Garrato.CsUtils.Drapi.Ws
             {
                 // The decrement always pairs with the increment above, also when a step throws.
                 left = Interlocked.Decrement(ref currentNumConnections_);
+                if (server != null)
+                    await server.DisposeAsync();
             }
-            await server.DisposeAsync();
             alog.LogInformation(String.Format("Connection Ended. Connections left: {0}.", left));
             return true;
         }
