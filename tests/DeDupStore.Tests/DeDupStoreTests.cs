@@ -176,6 +176,22 @@ namespace DeDupStore.Tests
         }
 
         [Fact]
+        public async Task MongoStoreListsLiveKeysAsValidAndMarkedOnesAsInvalid()
+        {
+            await using var mongo = MongoServer.MongoStandIn.Start();
+            var store = await BlobTransfer.ChunkStore.MongoChunkStore.Create($"mongodb://127.0.0.1:{mongo.Port}", "dedup", default);
+            var (_, _, hash) = await store.StoreBlobAsync(new byte[] { 1, 2, 3 });
+            byte[] live = Guid.NewGuid().ToByteArray(), gone = Guid.NewGuid().ToByteArray();
+            Assert.True(await store.BindExternalKey(live, hash, 0, 3, ""));
+            Assert.True(await store.BindExternalKey(gone, hash, 0, 3, ""));
+            Assert.True(await store.MarkExternalKeyDeleted(gone, 1));
+            var valid = await store.GetTopKeys(BlobTransfer.ChunkStore.ChunkStore.TopKeyCategory.VALID);
+            var invalid = await store.GetTopKeys(BlobTransfer.ChunkStore.ChunkStore.TopKeyCategory.ALL_INVALID);
+            Assert.True(valid.ContainsKey(live) && !valid.ContainsKey(gone));
+            Assert.True(invalid.ContainsKey(gone) && !invalid.ContainsKey(live));
+        }
+
+        [Fact]
         public async Task LiteStoreKeepsLegacyChunksAndReportsAFailedDelete()
         {
             var dir = DeDupHelpers.TempDir();

@@ -30,11 +30,11 @@ namespace BlobTransfer.ChunkStore
 			NON_FILTERED = TKC_All,
 			/// <summary>Has a delete time.</summary>
 			TKC_DeleteMarked = 3,
-			VALID = TKC_DeleteMarked,
+			ALL_INVALID = TKC_DeleteMarked,
 			/// <summary>Has no delete time.</summary>
 			TKC_Active = 4,
 			SUCCESS = TKC_Active,
-			ALL_INVALID = TKC_Active
+			VALID = TKC_Active
 		}
 
 		/// <summary>

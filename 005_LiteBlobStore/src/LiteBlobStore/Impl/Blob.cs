@@ -126,8 +126,11 @@ namespace LiteBlobStore.Impl
 					string copyStmt = "CREATE TABLE BlobBackupOnMigrate AS SELECT Key, PartialPathToContainer, Offset, StoreLength, PlainLength FROM Blob";
 					conn.Execute(copyStmt);
 					conn.Execute($"DROP TABLE IF EXISTS {nameof(Blob)}");
-					string recreateStmt = "CREATE TABLE Blob AS SELECT * FROM BlobBackupOnMigrate";
+					// The rebuilt table keeps the key and NOT NULL constraints of CreateTable.
+					string recreateStmt = "CREATE TABLE Blob (Key text PRIMARY KEY, PartialPathToContainer text NOT NULL, " +
+											"Offset integer NOT NULL, StoreLength integer NOT NULL, PlainLength integer)";
 					conn.Execute(recreateStmt);
+					conn.Execute("INSERT INTO Blob SELECT * FROM BlobBackupOnMigrate");
 					// The backup table stays in the database after a successful migration.
 					conn.Commit();
 					alog.LogInformation($"{nameof(MigrateBlobTable)} done. Leave backup table: BlobBackupOnMigrate.");

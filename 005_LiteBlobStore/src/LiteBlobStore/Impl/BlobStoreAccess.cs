@@ -433,8 +433,9 @@ public  class BlobStoreAccess
             (this.config_, generalTimeout, this.config_.cancelSingleton);
 
         // A failed send leaves the flag false, so the next call retries it.
-        this.configSentOk_ = response.ok;
-        return response.ok;
+        // No reply within the time limit counts as a failed send.
+        this.configSentOk_ = response?.ok ?? false;
+        return this.configSentOk_;
     }
 
 

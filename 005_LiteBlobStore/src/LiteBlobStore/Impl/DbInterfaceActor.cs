@@ -55,6 +55,7 @@ namespace LiteBlobStore.Impl
             do {
                 try{
                     await InnerRun();
+                    break; // A normal return is a stop.
                 }
                 catch (Exception e) {
                     lastErrMsg_ = e.Message;
@@ -472,6 +473,7 @@ namespace LiteBlobStore.Impl
             }
 
             HashSet<string> chunkHashes = chunkRefCountRequest.chunkHashes;
+            retVal.ok = true;
 
             int maxNumInSet = 1000;
 
@@ -504,7 +506,8 @@ namespace LiteBlobStore.Impl
                         }
                     }
                     string updateStmt = updateStmtBase + " where Key IN (" + sb.ToString() + ")";
-                    for (int retry = 0; retry < 5; retry++) {
+                    int retry = 0;
+                    for (; retry < 5; retry++) {
                         try {
                             int numChanged = db_!.Execute(updateStmt, hashOfHashList.ToArray());
                             alog_.LogInformation("HandleChunkRefCount: {0} --> {1}.", 
@@ -518,11 +521,14 @@ namespace LiteBlobStore.Impl
                             OpenDb();
                         }
                     }
+                    // A batch that failed all five tries fails the request.
+                    if (retry == 5) {
+                        retVal.ok = false;
+                        retVal.errMsg = "HandleChunkRefCount: update failed.";
+                    }
                     hashOfHashList.Clear();
                 } // end if (operate on MaxNumInStore)
             } // end foreach(ChunkHash)
-            // ok is never set to true here, so callers always get ok=false even when every update
-            // succeeded.
             return retVal;
         }
 
@@ -611,6 +617,11 @@ namespace LiteBlobStore.Impl
             lastEntireFileLength_ = -1;
 
             Dictionary<string, Blob?> dbBlobs = await GetBlobEntriesFromDb(hashList); // Cannot use partialPathToContianer, since type (not-chunk) blob would not map well to details fetched from DB with GetBlobEntriesFromDb
+            // A failed lookup stores nothing, since REPLACE would reset the counts of rows it missed.
+            if (dbBlobs == null) {
+                retVal.errMsg = "HandleStoreMultiBlobRequest: lookup failed.";
+                return retVal;
+            }
             // Setup is done. Verify and sort out existing blobs.
             HashSet<string> alreadyExistSet = new();
             HashSet<string> suspendedSet = new(); // Store-entry where storelength == -1 (set while writing blob to avoid zombie blobs).
@@ -735,6 +746,8 @@ namespace LiteBlobStore.Impl
 			lastContainerPartialPath_ = "";
 			lastEntireFileLength_ = -1;
 
+            // Chunks that all exist already are a success too.
+            retVal.ok = true;
 			foreach (string hash in hashList) {
                 if (alreadyExistSet.Contains(hash))
                 {
@@ -953,6 +966,9 @@ namespace LiteBlobStore.Impl
                             CloseDb();
                         }
                     }
+                    // All five tries failed: null, so no row is taken as missing.
+                    if (dbBlobs == null)
+                        return null;
                     if (dbBlobs != null) {
                         foreach (Blob dbBlob in dbBlobs) {
                             if (mapBackSet.TryGetValue(dbBlob.Key, out string? key) ) {
@@ -1214,6 +1230,7 @@ namespace LiteBlobStore.Impl
                     byteArrayPool_.Return(lastEntireFileBlob_);
                 }
                 lastEntireFileBlob_ = null;
+                lastContainerPartialPath_ = ""; // No container is cached until this one is read.
                 long entireFileSize = GetContainerFileSize(dbBlob.PartialPathToContainer);
                 if (entireFileSize < 0) {
                     lastErrMsg_ = "Non-existing(?) file: " + dbBlob.PartialPathToContainer + ".";

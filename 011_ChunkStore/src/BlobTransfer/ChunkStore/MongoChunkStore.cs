@@ -354,6 +354,8 @@ namespace BlobTransfer.ChunkStore
                 }
                 else
                 {
+                    // A failed insert rethrows here into the catch below.
+                    await insertTask;
                     // Success means a new document was inserted; Stored false tells the caller the
                     // chunk did not exist before.
                     return (true, false);
@@ -944,11 +946,11 @@ namespace BlobTransfer.ChunkStore
             }
             else if ( categoryToList == TopKeyCategory.VALID )
             {
-                result = topKeyCollection_ ! . Find (Builders<TopKey> . Filter . Ne (x => x.DeleteTime, null));
+                result = topKeyCollection_ ! . Find (Builders<TopKey> . Filter . Eq (x => x.DeleteTime, null));
             }
             else if ( categoryToList == TopKeyCategory.ALL_INVALID )
             {
-                result = topKeyCollection_ ! . Find (Builders<TopKey> . Filter . Eq (x => x.DeleteTime, null));
+                result = topKeyCollection_ ! . Find (Builders<TopKey> . Filter . Ne (x => x.DeleteTime, null));
             }
             else if ( categoryToList == TopKeyCategory.NON_FILTERED )
             {
