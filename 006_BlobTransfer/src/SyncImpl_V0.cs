@@ -127,9 +127,8 @@ namespace BlobTransfer
         //
         public override async Task SetCorrelationId(Guid correlationId)
         {
-            // There is no init guard here, so a call after detach throws a null reference
-            // exception instead of the server exception the other methods raise.
-            await impl_!.SetCorrelationId(correlationId);
+            if (impl_ == null) throw new DrapiServerException(NotInitException);
+            await impl_.SetCorrelationId(correlationId);
         }
 
         //

@@ -208,13 +208,16 @@ namespace BlobTransfer
 
             // The linked token goes only into this sync's copy of the config, as in SyncAsync.
             var info = CancellationTokenSource.CreateLinkedTokenSource(syncConfig_.cancellationToken);
+            ReportCollector reportCollector = null;
+            string asyncContext = null;
+            SyncActor syncActor = null;
 
             try
             {
                 SyncReport lastSr = null;
                 // Only a non-InProgress report is kept, so lastSr holds the final status once the
                 // actor ends. A TimedOut report is not replaced by the error report of the stop.
-                var reportCollector = await MakeReportCollector((sr) =>
+                reportCollector = await MakeReportCollector((sr) =>
                 {
                     if (sr.status == SyncReport.Status.InProgress)
                     {
@@ -226,12 +229,12 @@ namespace BlobTransfer
                         lastSr = sr;
                     }
                 });
-                var asyncContext = await Reporter.Register(reportCollector.GetAddress(), externalKey);
+                asyncContext = await Reporter.Register(reportCollector.GetAddress(), externalKey);
 
                 var syncActorConfig = await MakeSyncActorConfig(asyncContext, externalKey);
                 syncActorConfig.syncServerConfig.cancellationToken = info.Token;
 
-                var syncActor = await SyncActor.Create(syncActorConfig);
+                syncActor = await SyncActor.Create(syncActorConfig);
                 // A negative timeBeforeGiveUp is passed on as the default -1; whether that means
                 // wait without limit is up to JoinAsync.
                 var finishedInTime = await syncActor.JoinAsync(timeBeforeGiveUp);
@@ -264,6 +267,12 @@ namespace BlobTransfer
             }
             finally
             {
+                // Also after an exception the actor and collector stop, and the registration goes.
+                if (syncActor != null && syncActor.IsRunning())
+                    await syncActor.StopAsync();
+                reportCollector?.SoftStop();
+                if (asyncContext != null)
+                    await Reporter.UnRegister(asyncContext);
                 info.Dispose();
             }
         }

@@ -184,7 +184,11 @@ public abstract class CommunicationManagerBase : ActorWithKeyStart {
                         t = 0;
                     }
                     if (m.IsTimeout()){
+                        int remainingAtTimeout = t;
                         t = await IdleCheck(t, numChunksRemainingInLastIteration, maxNumTransmitters_, idle);
+                        // The next idle check compares with this one's count, so an idle period
+                        // with no change after it aborts the order.
+                        numChunksRemainingInLastIteration = remainingAtTimeout;
                     }
                     else{
                         // This remembers the remaining count from the last real message, so the
@@ -728,13 +732,14 @@ public abstract class CommunicationManagerBase : ActorWithKeyStart {
     protected void AdvanceOrder(){
         if (currentOrder_ != null){ 
             var pDone = new PackageDone  (){ok=true, totalSize = currentOrder_.totalSize};
-            currentOrder_.replyTo.Send (pDone);        
+            currentOrder_.replyTo?.Send (pDone);        
             alog_.LogInformation($"Order Completed. NumChunks: {currentOrder_.transmitPackage.hashesToTransmit.Count}. NumBytes: {currentOrder_.totalSize}. NumTransmitters: {NumTransmittersAlive()}");
             alog_ = new ALog(managerType_ + "(" + blobStoreId_ + ")");
         }
         var ro = pendingOrders_.Dequeue();
         if (pendingOrders_.Count > 0){
             currentOrder_ = pendingOrders_.Peek();
+            level_ = currentOrder_.transmitPackage.level;
         }
         else {
             currentOrder_ = null;

@@ -253,11 +253,12 @@ namespace BlobTransfer.Impl
 
             TimeMeasure timeMeasure = new TimeMeasure();
             int chunkidx = 0;
+            // Null hashes are skipped and not counted by chunkidx, so the last-batch test counts
+            // only the others.
+            int numToFetch = requestedChunks.Count(h => h != null);
 
             foreach (string hash in requestedChunks)
             {
-                // Null hashes are skipped and not counted by chunkidx, so the last-batch test
-                // against requestedChunks.Count only matches when the list holds no nulls.
                 if (hash == null)
                     continue;
 
@@ -278,7 +279,7 @@ namespace BlobTransfer.Impl
                 chunksInOneRequest.Add(hash);
 
                 // A batch is sent when it is full or the last hash has been added.
-                if (chunksInOneRequest.Count >= numChunksInNextTransmit_ || chunkidx == requestedChunks.Count)
+                if (chunksInOneRequest.Count >= numChunksInNextTransmit_ || chunkidx == numToFetch)
                 {
                     if (config_.cancellationToken.IsCancellationRequested)
                     {
@@ -312,7 +313,7 @@ namespace BlobTransfer.Impl
 
                     // About every 2 s, except on the last batch, the batch size is re-derived from
                     // measured speed.
-                    if (timeMeasure.Get() > 2000 && chunkidx != requestedChunks.Count) // 2 seconds
+                    if (timeMeasure.Get() > 2000 && chunkidx != numToFetch) // 2 seconds
                     {
                         alog_.LogInformation("Fetch OK. Fecthed {0} chunks (time used: {1}). ", sinceLastReport, timeMeasure.Get());
                         timeMeasure = new TimeMeasure();

@@ -277,9 +277,10 @@ namespace BlobTransfer.Impl
                 {
                     if (contextInfoMap_.TryGetValue(snr.context, out ci))
                     {
-                        // A whole new report replaces the old one: externalKey, byte counts and
-                        // the inbound flag all reset to defaults.
-                        ci.lastSr = new SyncReport { blobSize = snr.blobSize, status = SyncReport.Status.EReportAddContinue }; // user property etc?
+                        // The report is updated in place, so externalKey, byte counts and the
+                        // inbound flag keep what has accumulated.
+                        ci.lastSr.blobSize = snr.blobSize;
+                        ci.lastSr.status = SyncReport.Status.EReportAddContinue;
                         ci.lastSr.asyncContext = snr.context;
                         ci.lastSr.userProperty = snr.userProperty;
 

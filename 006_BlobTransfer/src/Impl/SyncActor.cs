@@ -779,9 +779,9 @@ namespace BlobTransfer.Impl
         {
             TimeMeasure clock = new TimeMeasure();
             BlobBasicInfo remoteBasicInfo = await mainRemoteApi_.GetBlobBasicInfo(externalKeyAsGuid_, true);
-            // A negative level or an empty hash from the remote means the blob exists on neither
-            // side.
-            if (remoteBasicInfo.blobKey.level < 0 || remoteBasicInfo.blobKey.hash.Length == 0)
+            // No info, a negative level or an empty hash from the remote means the blob exists on
+            // neither side.
+            if (remoteBasicInfo == null || remoteBasicInfo.blobKey.level < 0 || remoteBasicInfo.blobKey.hash.Length == 0)
             {
                 reporter_.SendError("Blob with Key: " + externalKeyAsStr_ + " is unavailable on Local and Remote.");
                 return null;
