@@ -1053,6 +1053,10 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
     //==================
     public async Task IncrementRefCount(HashSet<string> chunkIncSet)
     {
+        if (!await CheckDbConnectionAsync())
+        {
+            throw new DrapiServerException(GetLastErrorInternal());
+        }
         await chunkStore_!.ChangeRefCount(chunkIncSet, decrement: false);
     }
     //===================
@@ -1130,6 +1134,11 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
             return null;
         }
 
+        if (!await CheckDbConnectionAsync())
+        {
+            throw new DrapiServerException(GetLastErrorInternal());
+        }
+
         // The top chunk's size becomes the int paired with its hash, so the top level has the same
         // form as lower ones.
         var topLen = await chunkStore_!.FetchBlobSize(blobKey.hash);
@@ -1144,6 +1153,10 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
 
     public async Task<List<String>?> PutChunk_Update_From_Grpc_Version(List<byte[]?> chunks)
     {
+        if (!await CheckDbConnectionAsync())
+        {
+            throw new DrapiServerException(GetLastErrorInternal());
+        }
         var hashList = await chunkStore_!.PutChunk_Update_From_Grpc_Version(chunks);
         return hashList;
     }

@@ -33,16 +33,13 @@ namespace BlobTransfer.DeDupStore {
 
 		async Task<bool> Init(ServerImplContext serverImplContext, ImplConfig config) {
 			ddConfig_ = config.ddConfig;
+			if(ddConfig_ == null) {
+				throw new DrapiServerException($@"Null config provided to DedupStoreImpl_V0");
+			}
 			// The store is tied to the server context's token, so cancelling the context reaches
 			// the DeDupStore built below.
 			ddConfig_.cancellationToken = serverImplContext.cancellationToken;
 			alog_.LogTrace($"DedupStoreImpl_V0.Init(). ddConfig_.cancellationToken.GetHashCode: {ddConfig_.cancellationToken.GetHashCode()}.");
-			
-			// This null check comes after ddConfig_ has already been dereferenced above, so a null
-			// config fails there before reaching it.
-			if(ddConfig_ == null) {
-				throw new DrapiServerException($@"Null config provided to DedupStoreImpl_V0");
-			}
 			impl_ = new DeDupStore(ddConfig_, config.parentLogger);
 			// One retry after a 300 ms pause with a fresh DeDupStore; a second failure throws with
 			// the store's last error text.

@@ -64,6 +64,9 @@ namespace DeDupStore.Tests
             var levels = await client.Dump(report.blobKey);
             Assert.All(levels.Where(l => l.Key > 0).SelectMany(l => l.Value), chunk => Assert.Equal(0, chunk.Value % 44));
             Assert.Equal(blob.Length, levels[0].Sum(chunk => (long)chunk.Value));
+            // Dump as the first call on a store that has not connected yet.
+            await using var fresh = new BlobTransfer.DeDupStore.DeDupStore(new Config { store = store }, null);
+            Assert.Equal(blob.Length, (await fresh.Dump(report.blobKey))[0].Sum(chunk => (long)chunk.Value));
 
             var again = await DeDupHelpers.Store(client, blob);
             Assert.Equal(0, again.storeStatistic.noofNewChunks);

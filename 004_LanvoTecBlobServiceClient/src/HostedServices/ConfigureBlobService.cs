@@ -77,7 +77,7 @@ namespace LanvoTec.BlobService.Client.HostedServices
                 // The store is bound before blob transfer, whose config points at this store's
                 // local path.
                 AddDeDupStoreServices(serverConfig);
-                await AddBlobTransferServices(serverConfig);
+                await AddBlobTransferServices(serverConfig, cancellationToken);
 
                 _logger.LogInformation($"Finished configuring blob transfer client");
             }
@@ -87,13 +87,13 @@ namespace LanvoTec.BlobService.Client.HostedServices
             }
         }
 
-        private async Task<SyncServerConfig> GetBlobTransferConfig()
+        private async Task<SyncServerConfig> GetBlobTransferConfig(CancellationToken cancellationToken)
         {
             using var scope = _serviceProvider.CreateScope();
             var clientService = scope.ServiceProvider.GetRequiredService<ILanvoTecClientService>();
-            // Only the server address is retried; token fetches later are not wrapped in the
-            // policy.
-            var blobServerUrl = await _retryPolicy.ExecuteAsync(async () => await clientService.GetServerUrl());
+            // Only the server address is retried, until it answers or the host stops; token fetches
+            // later are not wrapped in the policy.
+            var blobServerUrl = await _retryPolicy.ExecuteAsync(async _ => await clientService.GetServerUrl(), cancellationToken);
 
             // Keeps the server host and port and swaps the scheme: https maps to wss, anything
             // else to ws.
@@ -141,9 +141,9 @@ namespace LanvoTec.BlobService.Client.HostedServices
             };
         }
 
-        private async Task AddBlobTransferServices(ServerConfig serverConfig)
+        private async Task AddBlobTransferServices(ServerConfig serverConfig, CancellationToken cancellationToken)
         {
-            var blobTransferConfig = await GetBlobTransferConfig();
+            var blobTransferConfig = await GetBlobTransferConfig(cancellationToken);
 
             if (blobTransferConfig is null) return;
             // Both interfaces are bound to the same target path; the remote one gets only the
