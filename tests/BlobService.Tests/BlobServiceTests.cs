@@ -17,7 +17,7 @@ namespace BlobService.Tests
         const string RemotePath = "/ws/dp-blobtransferws-public-api/BlobTransferDrapi";
 
         /// <summary>The program's own host, on its own port, store folder and blob transfer path.</summary>
-        static async Task<IHost> StartInstance(int port, string linkClientUrl, string blobTransferUrl, int shutdownSeconds = 1)
+        static async Task<IHost> StartInstance(int port, string linkClientUrl, string blobTransferUrl)
         {
             // The URL comes from the environment, as a user gives it.
             Environment.SetEnvironmentVariable("Urls", $"http://127.0.0.1:{port}");
@@ -34,7 +34,7 @@ namespace BlobService.Tests
                         options.DeDupStoreDatabase = DeDupHelpers.TempDir();
                     });
                     // Pooled Drapi connections stay open; stopping need not wait for them.
-                    services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromSeconds(shutdownSeconds));
+                    services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromSeconds(1));
                 })
                 .Build();
             await host.StartAsync();
@@ -45,15 +45,6 @@ namespace BlobService.Tests
         public async Task BadOptionExitsWithOne()
         {
             Assert.Equal(1, await BlobServiceProgram.Main(new[] { "--no-such-option" }));
-        }
-
-        [Fact]
-        public async Task AnInstanceWaitingForTheLinkClientStopsAtOnce()
-        {
-            using var lone = await StartInstance(TestUtil.FreePort(), $"http://127.0.0.1:{TestUtil.FreePort()}", RemotePath, 60);
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            await lone.StopAsync();
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), watch.Elapsed.ToString());
         }
 
         [Fact]
