@@ -213,8 +213,9 @@ namespace BranoLin.Client
 
                     builder.UseStaticFiles();
 
-                    // Remove CORS as heavily relying on external client.
-                    builder.UseCors(o => o.SetIsOriginAllowed(_ => true).AllowAnyHeader().AllowCredentials().AllowAnyMethod());
+                    // Any origin may call, as external clients rely on it, but without credentials, so a
+                    // foreign page cannot act with the user's cookie.
+                    builder.UseCors(o => o.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod());
 
                     builder.UseRouting();
                     builder.UseAuthentication();

@@ -111,6 +111,11 @@ namespace Web.Tests
             foreach (var prefix in new[] { "", "auth/" })
                 Assert.Contains($"\"token_endpoint\": \"http://127.0.0.1:{httpPort}/{prefix}connect/token\"", await http.GetStringAsync(prefix + ".well-known/openid-configuration"));
 
+            // A page of another site may call, but not with the user's cookie.
+            var crossSite = await http.SendAsync(new HttpRequestMessage(HttpMethod.Get, ".well-known/openid-configuration") { Headers = { { "Origin", "http://other.example" } } });
+            Assert.Equal("*", crossSite.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.False(crossSite.Headers.Contains("Access-Control-Allow-Credentials"));
+
             // The imap client takes the secret the ship API generated for it, and no other.
             var secrets = new ConfigKeyValueClient(GrpcChannel.ForAddress($"http://127.0.0.1:{standIns.ShipPort}").CreateCallInvoker());
             var imapSecret = (await secrets.GenerateClientSecretsAsync(new GenerateClientSecretsRequest { ClientIds = { "imap" } })).ClientDetails[0].ClientSecret;

@@ -112,6 +112,9 @@ namespace BranoLin.Client.Worker.Service.Jobs
                 }
                 catch (Exception ex)
                 {
+                    // An entity that failed to save is dropped, so later saves in this loop do not
+                    // retry it.
+                    _context.ChangeTracker.Clear();
                     _logger.LogWarning(ex, "Failed to provision account with email: {Email}", account.Email);
                 }
             }

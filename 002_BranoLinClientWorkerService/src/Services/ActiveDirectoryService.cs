@@ -57,7 +57,7 @@ namespace BranoLin.Client.Worker.Service.Services
             using DirectorySearcher searcher = new(listFromInactiveEntry ? _inactiveEntry : _activeEntry);
             searcher.Filter = "(objectClass=user)";
             searcher.PropertiesToLoad.Add("mail");
-            SearchResultCollection results = searcher.FindAll();
+            using SearchResultCollection results = searcher.FindAll();
             foreach (SearchResult result in results)
             {
                 if (result.Properties.Contains("mail"))
@@ -109,7 +109,7 @@ namespace BranoLin.Client.Worker.Service.Services
             var result = searcher.FindOne();
             if (result != null)
             {
-                DirectoryEntry user = result.GetDirectoryEntry();
+                using DirectoryEntry user = result.GetDirectoryEntry();
                 UpdateUser(user, account);
                 _logger.LogInformation("Updated user with email: {Email}", account.Email);
             }
@@ -214,6 +214,7 @@ namespace BranoLin.Client.Worker.Service.Services
         public void Dispose()
         {
             _activeEntry.Dispose();
+            _inactiveEntry?.Dispose();
         }
 
         /// <summary>

@@ -111,7 +111,8 @@ public class IndexModel : PageModel
 
                 await HttpContext.SignInAsync(principal, authProperties);
 
-                return LocalRedirect(Input.ReturnUrl);
+                // Without a return URL the sign-in lands on the site root.
+                return LocalRedirect(Input.ReturnUrl ?? "~/");
             }
         }
 

@@ -41,7 +41,9 @@ namespace BranoLin.Client.Pages.Account.ForgotPassword
             {
                 await _accountClient.RequestPasswordChangeAsync(new RequestPasswordChangeRequest
                 {
-                    Email = Input?.Username
+                    // An empty field binds as null, which the message does not take; "" gets the
+                    // service's own answer.
+                    Email = Input?.Username ?? ""
                 });
             }
             catch (RpcException rpcException)
