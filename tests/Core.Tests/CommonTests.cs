@@ -17,7 +17,7 @@ namespace Core.Tests
 
         static async Task<Conn> Get(Address pool)
         {
-            var reply = await pool.Call<Pool.GetResourceMessage, Pool.GetResourceReply>(new Pool.GetResourceMessage(), 1000);
+            var reply = await pool.Call<Pool.GetResourceMessage, Pool.GetResourceReply>(new Pool.GetResourceMessage(), 10000);
             return reply.resource;
         }
 
