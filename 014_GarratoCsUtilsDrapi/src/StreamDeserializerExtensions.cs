@@ -69,7 +69,6 @@ namespace Garrato.CsUtils.Drapi
       while (!cancellationToken.IsCancellationRequested) {
         ToServerMessage msg = new ToServerMessage(MessageType.Call);
         SerializerRawV1.Flags flags;
-        GarratoBitConverter converter = msg.UseBigEndian() ? GarratoBitConverter.Big : GarratoBitConverter.Little;
         byte byteハイ = await stream.ReadByteAsync(cancellationToken);
         if (byteハイ != '>') throw new Exception($"Deserialize: Suspicious packet? Wrong header: {byteハイ}. Expected {'>'}.");
 
@@ -79,8 +78,9 @@ namespace Garrato.CsUtils.Drapi
         if (serializerVersion != BaseMessage.BuildInVersion && serializerVersion!=1) throw new DrapiComException($"Deserialize: Bad Protocol Version {serializerVersion}. Expected {BaseMessage.BuildInVersion}.");
 
         msg.SetProtocolVersion(serializerVersion);
+
         // The byte order follows the version just read.
-        converter = msg.UseBigEndian() ? GarratoBitConverter.Big : GarratoBitConverter.Little;
+        GarratoBitConverter converter = msg.UseBigEndian() ? GarratoBitConverter.Big : GarratoBitConverter.Little;
 
         msg.messageType = (MessageType)await stream.ReadByteAsync(cancellationToken);
 

@@ -966,15 +966,16 @@ namespace LiteBlobStore.Impl
                             CloseDb();
                         }
                     }
-                    // All five tries failed: null, so no row is taken as missing.
-                    if (dbBlobs == null)
-                        return null;
                     if (dbBlobs != null) {
                         foreach (Blob dbBlob in dbBlobs) {
                             if (mapBackSet.TryGetValue(dbBlob.Key, out string? key) ) {
                                 retVal[key] = dbBlob;
                             }
                         }
+                    }
+                    else {
+                        // All five tries failed: null, so no row is taken as missing.
+                        return null;
                     }
                     querySet.Clear();
                     mapBackSet.Clear();
