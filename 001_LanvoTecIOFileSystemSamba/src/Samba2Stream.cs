@@ -6,7 +6,8 @@ namespace LanvoTec.IO.FileSystem.Samba;
 public enum Samba2StreamMode
 {
 	Read,
-	Write
+	Write,
+	ReadWrite
 }
 
 /// <summary>
@@ -29,9 +30,9 @@ public class Samba2Stream : Stream
 		_length = length;
 	}
 
-	public override bool CanRead => _mode == Samba2StreamMode.Read;
+	public override bool CanRead => _mode != Samba2StreamMode.Write;
 	public override bool CanSeek => true;
-	public override bool CanWrite => _mode == Samba2StreamMode.Write;
+	public override bool CanWrite => _mode != Samba2StreamMode.Read;
 	public override long Length => _length;
 
 	public override long Position

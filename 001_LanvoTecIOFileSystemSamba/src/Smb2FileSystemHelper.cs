@@ -355,8 +355,14 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 			// another information type.
 			var length = await GetFileInfo(state.fs, fileStatus, handle, fsPath, token);
 
-			// A handle opened for writing only gives a write stream.
-			return new Samba2Stream(state.fs, state.access == FileAccess.Write ? Samba2StreamMode.Write : Samba2StreamMode.Read, handle, length);
+			// The stream reads, writes or does both, as the handle was opened.
+			var mode = state.access switch
+			{
+				FileAccess.Write => Samba2StreamMode.Write,
+				FileAccess.ReadWrite => Samba2StreamMode.ReadWrite,
+				_ => Samba2StreamMode.Read
+			};
+			return new Samba2Stream(state.fs, mode, handle, length);
 		}, (path, access, fileShare, fs), cancellationToken);
 	}
 

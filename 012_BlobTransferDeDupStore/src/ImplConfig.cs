@@ -13,11 +13,11 @@ namespace BlobTransfer.DeDupStore {
 		
 		/// <summary>
 		/// Copy constructor; ddConfig is cloned, so a copy never shares its Config object with the
-		/// source.
+		/// source. A null ddConfig stays null.
 		/// </summary>
 		public ImplConfig(ImplConfig rhs) : base(rhs)
 		{
-			ddConfig = rhs.ddConfig.Clone();
+			ddConfig = rhs.ddConfig?.Clone()!;
 			tcpPort = rhs.tcpPort;
 			tcpAddress = rhs.tcpAddress;
 		}
