@@ -31,7 +31,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 	private readonly NetworkConfiguration _config;
 	private SMB2Client? _client;
 	private ISMBFileStore? _fileShare;
-	private readonly ResiliencePipeline _pipeLine;
+	private readonly ResiliencePipeline _pipeline;
 
 	public Smb2FileSystemHelper(NetworkConfiguration config, ILogger logger)
 	{
@@ -73,14 +73,14 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 			}
 		};
 
-		_pipeLine = new ResiliencePipelineBuilder()
+		_pipeline = new ResiliencePipelineBuilder()
 			.AddRetry(retryStrategyOptions)
 			.Build();
 	}
 
 	private ValueTask Open(CancellationToken cancellationToken)
 	{
-		return _pipeLine.ExecuteAsync(InternalOpen, cancellationToken);
+		return _pipeline.ExecuteAsync(InternalOpen, cancellationToken);
 	}
 
 	private async ValueTask InternalOpen(CancellationToken cancellationToken)
@@ -95,10 +95,10 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 
 		if (!IPAddress.TryParse(_config.ServerAddress, out var serverAddress))
 		{
-			var addresslist = await Dns.GetHostEntryAsync(_config.ServerAddress, cancellationToken);
+			var addressList = await Dns.GetHostEntryAsync(_config.ServerAddress, cancellationToken);
 			// Only the first IPv4 address is used. A host that resolves to IPv6 only fails with a
 			// bad network name status, which the retry predicate does not retry.
-			serverAddress = addresslist.AddressList
+			serverAddress = addressList.AddressList
 				.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork);
 
 			if (serverAddress == null)
@@ -237,7 +237,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 
 		// TreeConnect runs outside the pipeline, so only the open and close steps here are
 		// retried.
-		return await _pipeLine.ExecuteAsync(async (state, token) =>
+		return await _pipeline.ExecuteAsync(async (state, token) =>
 		{
 			_logger.LogTrace("Checking file existence for {File} with SMB.", state.fullPath);
 
@@ -319,7 +319,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 	{
 		var fs = await TreeConnect(cancellationToken);
 
-		return await _pipeLine.ExecuteAsync(async (state, token) =>
+		return await _pipeline.ExecuteAsync(async (state, token) =>
 		{
 			_logger.LogTrace("Reading file {File} with SMB and access {access}.", state.path, Enum.GetName(typeof(FileAccess), state.access));
 
@@ -370,7 +370,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 	{
 		var fs = await TreeConnect(cancellationToken);
 
-		return await _pipeLine.ExecuteAsync(async (state, token) =>
+		return await _pipeline.ExecuteAsync(async (state, token) =>
 		{
 			_logger.LogTrace("Getting last write time for file {File} with SMB.", path);
 
@@ -494,7 +494,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 	{
 		var fs = await TreeConnect(cancellationToken);
 
-		return await _pipeLine.ExecuteAsync(async (state, token) =>
+		return await _pipeline.ExecuteAsync(async (state, token) =>
 		{
 			_logger.LogTrace("Writing file {File} with SMB.", state.filename);
 
@@ -520,9 +520,9 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 		}, (fs, filename), cancellationToken);
 	}
 
-	private async Task<long> GetFileInfo(ISMBFileStore filstore, FileStatus fileStatus, object handle, string path, CancellationToken cancellationToken)
+	private async Task<long> GetFileInfo(ISMBFileStore fileStore, FileStatus fileStatus, object handle, string path, CancellationToken cancellationToken)
 	{
-		(var status, var result) = await filstore.GetFileInformationAsync(handle, FileInformationClass.FileAllInformation, cancellationToken);
+		(var status, var result) = await fileStore.GetFileInformationAsync(handle, FileInformationClass.FileAllInformation, cancellationToken);
 		if (status != NTStatus.STATUS_SUCCESS)
 		{
 			throw new Samba2Exception(status, fileStatus, "An error occurred while opening a file on the samba share while getting file information.", path);
@@ -543,7 +543,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 	{
 		var fs = await TreeConnect(cancellationToken);
 
-		await _pipeLine.ExecuteAsync(async (state, token) =>
+		await _pipeline.ExecuteAsync(async (state, token) =>
 		{
 			_logger.LogTrace("Setting last write time for file {File} with SMB.", state.path);
 
@@ -641,7 +641,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 	{
 		var fs = await TreeConnect(cancellationToken);
 
-		return await _pipeLine.ExecuteAsync(async (state, token) =>
+		return await _pipeline.ExecuteAsync(async (state, token) =>
 		{
 			_logger.LogTrace("Getting last write time for file {File} with SMB.", path);
 
@@ -672,9 +672,9 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 				var basicInformation = (FileBasicInformation)result;
 
 				// Converted through a Windows file time so the result is a UTC DateTime.
-				var lastAccessTimeUtc = DateTime.FromFileTimeUtc(basicInformation.LastWriteTime.ToFileTimeUtc());
+				var lastWriteTimeUtc = DateTime.FromFileTimeUtc(basicInformation.LastWriteTime.ToFileTimeUtc());
 
-				return lastAccessTimeUtc;
+				return lastWriteTimeUtc;
 			}
 			finally
 			{
@@ -697,7 +697,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 
 	private async Task InternalDeleteFile(ISMBFileStore fs, string path, CancellationToken cancellationToken)
 	{
-		await _pipeLine.ExecuteAsync(async (state, token) =>
+		await _pipeline.ExecuteAsync(async (state, token) =>
 		{
 			object? handle = null;
 			NTStatus status;
@@ -745,7 +745,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 
 	private async Task InternalDeleteDirectory(ISMBFileStore fs, string path, CancellationToken cancellationToken)
 	{
-		await _pipeLine.ExecuteAsync(async (state, token) =>
+		await _pipeline.ExecuteAsync(async (state, token) =>
 		{
 			object? handle = null;
 			NTStatus status;
@@ -822,7 +822,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 
 	private async Task<bool> InternalDirectoryExists(ISMBFileStore fs, string path, CancellationToken cancellationToken)
 	{
-		return await _pipeLine.ExecuteAsync(async (state, token) =>
+		return await _pipeline.ExecuteAsync(async (state, token) =>
 		{
 			object? handle = null;
 			NTStatus status;
@@ -866,7 +866,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 
 	private async Task InternalCreateFolder(ISMBFileStore fs, string pathString, CancellationToken cancellationToken)
 	{
-		await _pipeLine.ExecuteAsync(async (state, token) =>
+		await _pipeline.ExecuteAsync(async (state, token) =>
 		{
 			object? handle = null;
 			NTStatus status;
@@ -974,7 +974,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 
 	private async Task<IEnumerable<string>> InternalEnumerateDirectories(ISMBFileStore fs, string path, bool includeHidden, CancellationToken cancellationToken)
 	{
-		return await _pipeLine.ExecuteAsync(async (state, token) =>
+		return await _pipeline.ExecuteAsync(async (state, token) =>
 		{
 			object? handle = null;
 			NTStatus status;
