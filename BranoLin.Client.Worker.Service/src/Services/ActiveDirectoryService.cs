@@ -1,9 +1,7 @@
 using System.DirectoryServices;
-using System.Runtime.Versioning;
 using System.Text;
 using BranoLin.Client.Worker.Service.Domain;
 using BranoLin.Client.Worker.Service.Helpers;
-using BranoLin.Client.Worker.Service.Iservices;
 using BranoLin.Client.Worker.Service.Db.Entities;
 
 namespace BranoLin.Client.Worker.Service.Services
@@ -141,10 +139,10 @@ namespace BranoLin.Client.Worker.Service.Services
             user.CommitChanges();
             user.Invoke("SetPassword", new object[] { account.Password });
             user.CommitChanges();
-            int userAccountControl = (int)user!.Properties["userAccountControl"].Value!;
+            int userAccountControl = (int)user.Properties["userAccountControl"].Value!;
             // Clearing bit 0x2 (account disabled) enables the account after the password is set,
             // keeping any other flags.
-            user!.Properties["userAccountControl"].Value =
+            user.Properties["userAccountControl"].Value =
                 userAccountControl & ~0x2;
             user.CommitChanges();
         }

@@ -75,10 +75,10 @@ namespace BranoLin.Client.Worker.Service.Jobs
             DateTime cutoffDate = DateTime.UtcNow
                 .AddDays(-Math.Abs(config.OuSettings.InactiveOuPathRetentionDays));
 
-            var deletedFromInactiveEntriesCsIds = await _context.AccountToBeProvisionedEntities.ToListAsync();
+            var provisionedAccounts = await _context.AccountToBeProvisionedEntities.ToListAsync();
             // Entries must be both past retention and still present in the inactive unit, so users
             // already gone from the directory are not retried.
-            var entries = (deletedFromInactiveEntriesCsIds ?? [])
+            var entries = provisionedAccounts
                 .Where(x => x.MovedToInactiveDirectoryEntryAt < cutoffDate) // Has passed the retention time
                 .Where(x => inactiveAdUsers.Contains(x.Email.ToLower())) // Exists in AD
                 .Select(x => x.Email.ToLower()).ToList();
