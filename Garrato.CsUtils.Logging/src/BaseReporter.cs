@@ -20,7 +20,7 @@ namespace Garrato.CsUtils.Logging
 		protected HashSet<string>						avoidContexts_ = new HashSet<string>();
 
 		/// <summary>
-		/// The value 100 is passed to the ActorBase constructor.
+		/// Each reporter has a mailbox of 100 messages.
 		/// </summary>
 		public BaseReporter() : base( 100)
 		{
@@ -137,9 +137,9 @@ namespace Garrato.CsUtils.Logging
 			return msg;
 		}
 
-		protected string LLToString( ALog.LogLevel ll)
+		protected string LogLevelToString( ALog.LogLevel logLevel)
 		{
-			switch( ll)
+			switch( logLevel)
 			{
 				case ALog.LogLevel.Critical:		return "CRI";
 				case ALog.LogLevel.Debug:			return "DBG";
@@ -199,10 +199,10 @@ namespace Garrato.CsUtils.Logging
 				}
 			}
 
-			if (logMessage.exeption != null)
-				msg = msg + Environment.NewLine + logMessage.exeption;
+			if (logMessage.exception != null)
+				msg = msg + Environment.NewLine + logMessage.exception;
 
-			return string.Format( "[{0:yyyy-MM-dd HH:mm:ss.fff} {1}][{2}] {3}{4}", logMessage.timeAtLogging, LLToString( logMessage.logLevel), logMessage.codeContext, msg, ExpandContext( logMessage.runContext));
+			return string.Format( "[{0:yyyy-MM-dd HH:mm:ss.fff} {1}][{2}] {3}{4}", logMessage.timeAtLogging, LogLevelToString( logMessage.logLevel), logMessage.codeContext, msg, ExpandContext( logMessage.runContext));
 		}
 
 		public static string AsFormatString( DateTime dt, string internalFormatString)

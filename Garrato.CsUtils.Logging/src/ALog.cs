@@ -33,7 +33,7 @@ namespace Garrato.CsUtils.Logging
 		/// The broker address is resolved on the first message that gets past the level filter,
 		/// then cached for the life of this instance.
 		/// </summary>
-		private Address												ibAddress_;
+		private Address												brokerAddress_;
 
 		/// <summary>
 		/// This stays null until a non-null value is added. Each message gets a copy, so a later
@@ -305,27 +305,27 @@ namespace Garrato.CsUtils.Logging
 
 	// Private methods
 
-		private void DoLog( LogLevel logLevel, Exception exeption, string str, params object[] args)
+		private void DoLog( LogLevel logLevel, Exception exception, string str, params object[] args)
 		{
 			// The level is checked again here because DoLog can also be reached without going
 			// through Log.
 			if (logLevel < ALogBroker.CurrentLogLevel)
 				return;
 
-			if (ibAddress_ == null)
+			if (brokerAddress_ == null)
 			{
-				var	iBroker = UniqueActorStore< InternalBroker>.Instance;
-				if (!iBroker.IsRunning( "ALOG"))
+				var	broker = UniqueActorStore< InternalBroker>.Instance;
+				if (!broker.IsRunning( "ALOG"))
 				{
 					// This blocks the calling thread until the broker has started, and it happens
 					// only on the first send.
-					iBroker.StartAsync( "ALOG").GetAwaiter().GetResult();
+					broker.StartAsync( "ALOG").GetAwaiter().GetResult();
 				}
 
-				ibAddress_ = UniqueActorStore<InternalBroker>.Instance.GetAddressAsync( "ALOG").GetAwaiter().GetResult();
+				brokerAddress_ = UniqueActorStore<InternalBroker>.Instance.GetAddressAsync( "ALOG").GetAwaiter().GetResult();
 				// If no address is available, the message is dropped and the next call tries to
 				// resolve the address again.
-				if (ibAddress_ == null)
+				if (brokerAddress_ == null)
 					return;
 			}
 
@@ -337,12 +337,12 @@ namespace Garrato.CsUtils.Logging
 				args = args,
 				logLevel = logLevel,
 				timeAtLogging = DateTime.UtcNow,
-				exeption = exeption,
+				exception = exception,
 				codeContext = codeContext_,
 				runContext = runContext_ == null ? null : new ConcurrentDictionary<string, object>( runContext_)
 			};
 
-			ibAddress_.Send( logMessage);
+			brokerAddress_.Send( logMessage);
 		}
 	}
 }

@@ -132,25 +132,25 @@ namespace Garrato.CsUtils.Logging
 			return await RegisterAsync( reporter, null);
 		}
 
-		private static Address GetIbAddress()
+		private static Address GetBrokerAddress()
 		{
-			var encbStore = UniqueActorStore<InternalBroker>.Instance;
+			var brokerStore = UniqueActorStore<InternalBroker>.Instance;
 			// StartAsync must report success before an address is requested. A false result turns
 			// into a null address, and callers treat that as "broker unavailable".
-			if (!encbStore.StartAsync( "ALOG").GetAwaiter().GetResult())
+			if (!brokerStore.StartAsync( "ALOG").GetAwaiter().GetResult())
 				return null;
 				
-			return encbStore.GetAddressAsync( "ALOG").GetAwaiter().GetResult();
+			return brokerStore.GetAddressAsync( "ALOG").GetAwaiter().GetResult();
 		}
 
-		private static async Task<Address> GetIbAddressAsync()
+		private static async Task<Address> GetBrokerAddressAsync()
 		{
-			var	ib = UniqueActorStore< InternalBroker>.Instance;
-			bool started = await ib.StartAsync( "ALOG");
+			var	brokerStore = UniqueActorStore< InternalBroker>.Instance;
+			bool started = await brokerStore.StartAsync( "ALOG");
 			if (!started)
 				return null;
 
-			return await ib.GetAddressAsync( "ALOG");
+			return await brokerStore.GetAddressAsync( "ALOG");
 		}
 
 		/// <summary>
@@ -161,8 +161,8 @@ namespace Garrato.CsUtils.Logging
 		{
 			// The broker address is looked up synchronously, even inside this async method, so the
 			// caller's thread blocks until the broker has started.
-			Address	destaddr = GetIbAddress();
-			if (destaddr == null)
+			Address	brokerAddress = GetBrokerAddress();
+			if (brokerAddress == null)
 				return "";
 
 			var	request = new RegisterReporterRequest
@@ -171,21 +171,21 @@ namespace Garrato.CsUtils.Logging
 				actor = actorTask
 			};
 
-			var	resp = await destaddr.Call<RegisterReporterRequest, RegisterReporterResponse>( request);
+			var	resp = await brokerAddress.Call<RegisterReporterRequest, RegisterReporterResponse>( request);
 			return resp.key;
 		}
 
 		private static async Task<int> GetNumReportersAsync()
 		{
-			Address	destaddr = GetIbAddress();
-			if (destaddr == null)
+			Address	brokerAddress = GetBrokerAddress();
+			if (brokerAddress == null)
 				return 0;
 
 			var	request = new NumReporterRequest
 			{
 			};
 
-			var	resp = await destaddr.Call<NumReporterRequest, NumReporterResponse>( request);
+			var	resp = await brokerAddress.Call<NumReporterRequest, NumReporterResponse>( request);
 			return resp.numReporters;
 		}
 
@@ -201,8 +201,8 @@ namespace Garrato.CsUtils.Logging
 
 		public static void SetLogLevel( ALog.LogLevel _logLevel)
 		{
-			Address	destaddr = GetIbAddress();
-			if (destaddr == null)
+			Address	brokerAddress = GetBrokerAddress();
+			if (brokerAddress == null)
 				return;
 
 			SetLogLevelRequest	request = new SetLogLevelRequest
@@ -212,7 +212,7 @@ namespace Garrato.CsUtils.Logging
 
 			// This is fire-and-forget: the method returns before the broker has applied the new
 			// level.
-			destaddr.Send( request);
+			brokerAddress.Send( request);
 		}
 
 		public static void SetLogLevel( string logLevelStr)
@@ -221,8 +221,8 @@ namespace Garrato.CsUtils.Logging
 			if (logLevelStr == null || logLevelStr.Length == 0)
 				return;
 
-			Address	destaddr = GetIbAddress();
-			if (destaddr == null)
+			Address	brokerAddress = GetBrokerAddress();
+			if (brokerAddress == null)
 				return;
 
 			SetLogLevelRequest	request = new SetLogLevelRequest
@@ -230,7 +230,7 @@ namespace Garrato.CsUtils.Logging
 				logLevel = InternalBroker.FromString( logLevelStr)
 			};
 
-			destaddr.Send( request);
+			brokerAddress.Send( request);
 		}
 
 		public static void SetConfig( IConfigurationSection alogSection)
@@ -238,8 +238,8 @@ namespace Garrato.CsUtils.Logging
 			if (alogSection == null)
 				return;
 
-			Address	destaddr = GetIbAddress();
-			if (destaddr == null)
+			Address	brokerAddress = GetBrokerAddress();
+			if (brokerAddress == null)
 				return;
 
 			SetConfigRequest	request = new SetConfigRequest
@@ -247,7 +247,7 @@ namespace Garrato.CsUtils.Logging
 				alogSection = alogSection
 			};
 
-			destaddr.Send( request);
+			brokerAddress.Send( request);
 		}
 	}
 }

@@ -77,16 +77,16 @@ namespace Garrato.CsUtils.Logging.Impl
 			if (!ContextQualified( logMessage.codeContext))
 				return Task.CompletedTask;
 
-			string	avArgs = "";
+			string	format = "";
 			if (logMessage.args != null && logMessage.args.Length > 0)
 			{
 				// Named placeholders are rewritten only when there are arguments. A message
 				// without arguments is written as it is, braces included.
-				avArgs = GetExpandedMessage( logMessage.msg);
+				format = GetExpandedMessage( logMessage.msg);
 			}
 			else
 			{
-				avArgs = logMessage.msg;
+				format = logMessage.msg;
 			}
 
 			// Any exception, for example from string.Format when the arguments do not match the
@@ -98,19 +98,19 @@ namespace Garrato.CsUtils.Logging.Impl
 				string	msg = "";
 				if (logMessage.args != null && logMessage.args.Length > 0)
 				{
-					msg = string.Format( avArgs, logMessage.args);
+					msg = string.Format( format, logMessage.args);
 				}
 				else
 				{
-					msg = avArgs;
+					msg = format;
 				}
 
 				string	rc = ExpandContext( logMessage.runContext);
 
-				if (logMessage.exeption != null)
+				if (logMessage.exception != null)
 				{
 					// The exception's type, message and stack trace are appended.
-					msg = msg + Environment.NewLine + logMessage.exeption.ToString();
+					msg = msg + Environment.NewLine + logMessage.exception.ToString();
 				}
 
 				bool	specColor = false;
@@ -125,7 +125,7 @@ namespace Garrato.CsUtils.Logging.Impl
 					specColor = true;
 				}
 
-				Console.WriteLine( "[" + ts + " " + LLToString( logMessage.logLevel) + "][" + logMessage.codeContext + "] " + msg + rc);
+				Console.WriteLine( "[" + ts + " " + LogLevelToString( logMessage.logLevel) + "][" + logMessage.codeContext + "] " + msg + rc);
 				// Reset only when a color was set here; otherwise the console keeps whatever color
 				// it already had.
 				if (specColor)

@@ -19,7 +19,7 @@ namespace Garrato.CsUtils.Logging
 
 		public DateTime											timeAtLogging;
 
-		public Exception										exeption;
+		public Exception										exception;
 
 		public string												codeContext = "";
 

@@ -41,7 +41,7 @@ namespace Garrato.CsUtils.Logging.Impl
 				}
 			}
 
-			logger.Write( ToSerilog( logMessage.logLevel), logMessage.exeption, logMessage.msg, logMessage.args ?? new object[0]);
+			logger.Write( ToSerilog( logMessage.logLevel), logMessage.exception, logMessage.msg, logMessage.args ?? new object[0]);
 			return Task.CompletedTask;
 		}
 

@@ -36,7 +36,7 @@ namespace Garrato.CsUtils.Logging.Impl
 			// ALog's levels have the same order and values as Microsoft's.
 			using (logger_.BeginScope( new Dictionary<string, object>( logMessage.runContext ?? new())))
 			{
-				logger_.Log( (LogLevel) logMessage.logLevel, logMessage.exeption, "[" + logMessage.codeContext + "] " + logMessage.msg, logMessage.args ?? new object[0]);
+				logger_.Log( (LogLevel) logMessage.logLevel, logMessage.exception, "[" + logMessage.codeContext + "] " + logMessage.msg, logMessage.args ?? new object[0]);
 			}
 			return Task.CompletedTask;
 		}
