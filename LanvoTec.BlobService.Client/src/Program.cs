@@ -42,16 +42,16 @@ namespace LanvoTec.BlobService.Client
         public static async Task<int> Main(string[] args)
         {
             var exitCode = await Parser.Default.ParseArguments<ApplicationOptions>(args)
-                .MapResult((ApplicationOptions o) => Run(o), errors => HandleParseErrors(errors));
+                .MapResult((ApplicationOptions options) => Run(options), errors => HandleParseErrors(errors));
             return exitCode;
         }
 
-        static async Task<int> Run(ApplicationOptions o)
+        static async Task<int> Run(ApplicationOptions options)
         {
             // Running under a debugger or with --console always forces console mode, even when
             // launched by a service manager.
-            IsService = (!System.Diagnostics.Debugger.IsAttached && !o.IsConsoleApplication);
-            ApplicationOptions = o;
+            IsService = (!System.Diagnostics.Debugger.IsAttached && !options.IsConsoleApplication);
+            ApplicationOptions = options;
             try
             {
                 // Done before the host is built so relative paths, such as the chunk store

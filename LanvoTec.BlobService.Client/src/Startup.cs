@@ -20,7 +20,7 @@ namespace LanvoTec.BlobService.Client
     public class Startup
     {
         public IConfiguration Configuration { get; }
-        private readonly ALog _loggerBroker = new(nameof(Startup));
+        private readonly ALog _log = new(nameof(Startup));
 
         public Startup(IConfiguration configuration)
         {
@@ -31,15 +31,15 @@ namespace LanvoTec.BlobService.Client
         {
             // Copies the parsed command-line values into the options system; if the host is built
             // without Run, the class defaults stay in place.
-            services.AddOptions<ApplicationOptions>().Configure(ao =>
+            services.AddOptions<ApplicationOptions>().Configure(options =>
             {
                 var source = Program.ApplicationOptions;
                 if (source == null) return;
-                ao.IsConsoleApplication = source.IsConsoleApplication;
-                ao.Debug = source.Debug;
-                ao.BlobTransferUrl = source.BlobTransferUrl;
-                ao.DeDupStoreUrl = source.DeDupStoreUrl;
-                ao.DeDupStoreDatabase = source.DeDupStoreDatabase;
+                options.IsConsoleApplication = source.IsConsoleApplication;
+                options.Debug = source.Debug;
+                options.BlobTransferUrl = source.BlobTransferUrl;
+                options.DeDupStoreUrl = source.DeDupStoreUrl;
+                options.DeDupStoreDatabase = source.DeDupStoreDatabase;
             });
 
             services.AddHttpClient<ILanvoTecClientService, LanvoTecClientService>(httpClient =>
@@ -83,7 +83,7 @@ namespace LanvoTec.BlobService.Client
 
             app.Use(async (context, next) =>
             {
-                _loggerBroker.LogInformation($"Incoming Connection. Path: {context.Request.Path}.");
+                _log.LogInformation($"Incoming Connection. Path: {context.Request.Path}.");
                 var serverConfig = context.RequestServices.GetRequiredService<ServerConfig>();
                 // Only socket requests to a path bound in ServerConfig are accepted; every other
                 // request continues down the pipeline.

@@ -36,14 +36,14 @@ namespace LanvoTec.BlobService.Client.HostedServices
         private readonly AsyncRetryPolicy _retryPolicy;
 
         public ConfigureBlobService(IServiceProvider serviceProvider, IConfiguration configuration,
-            IOptions<ApplicationOptions> blobStoreConfig, ILoggerFactory loggerFactory,
+            IOptions<ApplicationOptions> applicationOptions, ILoggerFactory loggerFactory,
             ILogger<ConfigureBlobService> logger)
         {
             _serviceProvider = serviceProvider;
             _configuration = configuration;
             _loggerFactory = loggerFactory;
             _logger = logger;
-            _applicationOptions = blobStoreConfig.Value;
+            _applicationOptions = applicationOptions.Value;
 
             // Retries forever, waiting 1 s, 2 s, up to 10 s, and 10 s for every attempt after the
             // tenth, so startup waits until the platform client answers.
@@ -67,9 +67,8 @@ namespace LanvoTec.BlobService.Client.HostedServices
 
             try
             {
-                _logger.LogInformation($"Configuring blob transfer client");
+                _logger.LogInformation("Configuring blob transfer client");
                 // Stuff going to normal console or file logging (as configured)
-                var logger = _loggerFactory.CreateLogger("DeDup");
 
                 await ALogBroker.RegisterAsync(Log.Logger);
                 var serverConfig = _serviceProvider.GetRequiredService<ServerConfig>();
@@ -79,7 +78,7 @@ namespace LanvoTec.BlobService.Client.HostedServices
                 AddDeDupStoreServices(serverConfig);
                 await AddBlobTransferServices(serverConfig, cancellationToken);
 
-                _logger.LogInformation($"Finished configuring blob transfer client");
+                _logger.LogInformation("Finished configuring blob transfer client");
             }
             catch (Exception e)
             {
@@ -111,7 +110,7 @@ namespace LanvoTec.BlobService.Client.HostedServices
 
             // Each call opens a new scope so the scoped client service is not held past the
             // request; forceRefresh is passed on to GetToken.
-            async Task<string> Fetch(bool forceRefresh = false)
+            async Task<string> FetchToken(bool forceRefresh = false)
             {
                 using var scope = _serviceProvider.CreateScope();
                 var clientService = scope.ServiceProvider.GetRequiredService<ILanvoTecClientService>();
@@ -130,7 +129,7 @@ namespace LanvoTec.BlobService.Client.HostedServices
                 ddTokenFunc = null,
                 // Connection string for the remote sync store
                 remoteConnection = remoteUri.ToString(),
-                remoteTokenFunc = Fetch,
+                remoteTokenFunc = FetchToken,
                 // The max number of concurrent fetchers
                 maxNumFetchers = 3,
                 // The max number of concurrent senders
@@ -175,9 +174,9 @@ namespace LanvoTec.BlobService.Client.HostedServices
 
         private ImplConfig? ConfigureDeDupStore()
         {
-            var location = Path.Combine(_applicationOptions.DeDupStoreDatabase);
+            var location = _applicationOptions.DeDupStoreDatabase;
             // Configure the de-dup store
-            var ddStorePath = Path.Combine(_applicationOptions.DeDupStoreUrl);
+            var ddStorePath = _applicationOptions.DeDupStoreUrl;
 
             var ddStore = new ImplConfig
             {
