@@ -22,7 +22,7 @@ namespace BlobTransfer.ChunkStore
 		/// </summary>
 		public LiteChunkStore(string blobStorageLocation, CancellationToken ct)
 		{
-			var bsConfReq = new ConfigRequest
+			var configRequest = new ConfigRequest
 			{
 				blobStorageLocation = blobStorageLocation,
 				DecodeBlob = DecodeBlob,
@@ -32,8 +32,8 @@ namespace BlobTransfer.ChunkStore
 			};
 
 			cancellationToken_ = ct;
-			Dir.DirCreateOrThrow(bsConfReq.blobStorageLocation);
-			dbAccess_ = new BlobStoreAccess(bsConfReq);
+			Dir.DirCreateOrThrow(configRequest.blobStorageLocation);
+			dbAccess_ = new BlobStoreAccess(configRequest);
 		}
 
 		private BlobStoreAccess dbAccess_;

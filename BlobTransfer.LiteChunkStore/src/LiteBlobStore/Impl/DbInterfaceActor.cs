@@ -486,15 +486,15 @@ namespace LiteBlobStore.Impl
                 updateStmtBase = "UPDATE Blob SET RefCount = RefCount-1";
             }
 
-            int C = 0;
+            int numProcessed = 0;
             foreach (string chunkHash in chunkHashes) {
                 string chunkHashOfHash = config_!.MakeHashOfHash(chunkHash, "");
                 hashOfHashList.Add(chunkHashOfHash);
-                ++C;
-                // Runs one UPDATE per 1000 hashes, plus the final partial batch. C counts
+                ++numProcessed;
+                // Runs one UPDATE per 1000 hashes, plus the final partial batch. numProcessed counts
                 // processed hashes so the last batch is flushed. For example, 2500 hashes give
                 // batches of 1000, 1000 and 500.
-                if (hashOfHashList.Count >= maxNumInSet || C >= chunkHashes.Count) {
+                if (hashOfHashList.Count >= maxNumInSet || numProcessed >= chunkHashes.Count) {
                     // do SQL changes
                     System.Text.StringBuilder sb = new("", (hashOfHashList.Count - 1) * 2 + 1);
                     foreach (string hash in hashOfHashList) {
@@ -724,8 +724,8 @@ namespace LiteBlobStore.Impl
                     string updateStmt = "UPDATE Blob SET RefCount = CASE WHEN RefCount < 0 THEN " + storeMultiBlobRequest.refCountForExistingUnset + " ELSE RefCount + 1 END where Key IN (" + sb.ToString() + ")";
                     // Do not retry type storage operations. Move on! This only affects RefCount which will print a warning every 5Sec until all overdue deletes are done. 
                     try {
-                        var uc = db_!.Execute(updateStmt, updateList.ToArray());
-                        alog_.LogTrace("chunks updated: {0}", uc);
+                        var numUpdated = db_!.Execute(updateStmt, updateList.ToArray());
+                        alog_.LogTrace("chunks updated: {0}", numUpdated);
                     }
                     catch (Exception e) {
                         alog_.LogWarning("Database Exception when updating Blob Table: {0}", e.Message);
@@ -818,11 +818,11 @@ namespace LiteBlobStore.Impl
 
                         // REPLACE overwrites any row with the same key, and RefCount starts from
                         // refCountForNewEntries.
-                        int ckChanged = db_!.Execute("REPLACE INTO Blob (Key, PartialPathToContainer, Offset, StoreLength, PlainLength, RefCount) VALUES(?, ?, ?, ?, ?, ?)"
+                        int rowsChanged = db_!.Execute("REPLACE INTO Blob (Key, PartialPathToContainer, Offset, StoreLength, PlainLength, RefCount) VALUES(?, ?, ?, ?, ?, ?)"
 							, hashOfHash, completePartialPath, offset, encodedBlob.Length, blob.Length, storeMultiBlobRequest.refCountForNewEntries
 						);
-						alog_.LogDebug($"REPLACE Chunk {hash} / {hashOfHash}  {ckChanged}");
-						dbResult = ckChanged == 1;
+						alog_.LogDebug($"REPLACE Chunk {hash} / {hashOfHash}  {rowsChanged}");
+						dbResult = rowsChanged == 1;
 
                         break;
                     }
@@ -1241,9 +1241,8 @@ namespace LiteBlobStore.Impl
                 // one chunk, below the pool's 11,000,000-byte bucket.
                 lastEntireFileLength_ = (int) entireFileSize;
                 lastEntireFileBlob_ = byteArrayPool_.Rent(lastEntireFileLength_);
-                long rlen = entireFileSize;
-                long result1 = await ReadEntireFile(dbBlob.PartialPathToContainer, lastEntireFileBlob_);
-                if (rlen != result1) {
+                long bytesRead = await ReadEntireFile(dbBlob.PartialPathToContainer, lastEntireFileBlob_);
+                if (entireFileSize != bytesRead) {
                     lastErrMsg_ = "Failed to read file containing Blob (" + dbBlob.PartialPathToContainer + ")";
                     lastEntireFileLength_ = -1;
 					// On a short read the rented buffer is dropped without being returned to the

@@ -399,10 +399,10 @@ public  class BlobStoreAccess
     private async Task<Address> GetAddress()
     {
         // get the Address of our blobstore-actor
-        var ac = await  UniqueActorStore<DbInterfaceActor>.Instance.GetActorAsync(config_.blobStorageLocation);
+        var actor = await  UniqueActorStore<DbInterfaceActor>.Instance.GetActorAsync(config_.blobStorageLocation);
 
         // if for any reason we can not get the Blobstore actor we need to reload it
-        if (!ac.IsRunning()) await ac.StartAsync(null);             // always restart
+        if (!actor.IsRunning()) await actor.StartAsync(null);             // always restart
 
         var address = await UniqueActorStore<DbInterfaceActor>.Instance.GetAddressAsync(config_.blobStorageLocation);
         if (address == null) return null;
@@ -410,10 +410,10 @@ public  class BlobStoreAccess
         // if we havent already sent our settings to the actor, do so.
         if (!this.configSentOk_)
         {
-            var resut = await this.SendConfig(address);
+            var configSent = await this.SendConfig(address);
             // A failed config send is treated like a missing address, so no request reaches an
             // unconfigured actor.
-            if (!resut) return null;
+            if (!configSent) return null;
         }
 
         return address;
