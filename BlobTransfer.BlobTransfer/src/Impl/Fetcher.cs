@@ -460,13 +460,13 @@ namespace BlobTransfer.Impl
         private async Task<bool> StoreLocally(Dictionary<string, byte[]>? chunkMap)
         {
             // The count is taken before the call, since PutChunksEx may change the dictionary.
-            int secureSizeAgainstNonConstParam = chunkMap!.Count;
+            int numChunksToStore = chunkMap!.Count;
 
             Dictionary<string, bool>? ok = await deDupStore_!.PutChunksEx(chunkMap);
 
 
 
-            if (ok == null || ok.Count != secureSizeAgainstNonConstParam)
+            if (ok == null || ok.Count != numChunksToStore)
             {
                 lastErrMsg_ = $"Failed to Put {chunkMap!.Count} chunks to local ChunkStore.";
                 alog_.LogError("GetMultiChunks failed: {0}", lastErrMsg_);

@@ -231,8 +231,8 @@ namespace BlobTransfer.Impl
 
                 TimeMeasure clock = new TimeMeasure();
                 accumFetchTime_ = new TimeMeasure();
-                bool okk = await mainRemoteApi_.SetTopLevel(blobKey_.hash, blobKey_.level);
-                if (!okk)
+                bool topLevelSet = await mainRemoteApi_.SetTopLevel(blobKey_.hash, blobKey_.level);
+                if (!topLevelSet)
                 {
                     reporter_.SendError("SetTopLevel failed in Sync operation towards remote site. Please try later.");
                     return;
@@ -650,15 +650,15 @@ namespace BlobTransfer.Impl
 
         private async Task<bool> FetchSingleChunk(string missingChunkHash)
         {
-            byte[] foo = await mainRemoteApi_.GetChunk(missingChunkHash);
-            if (foo == null)
+            byte[] chunk = await mainRemoteApi_.GetChunk(missingChunkHash);
+            if (chunk == null)
             {
                 string txt = "GetChunk operation failed.";
                 reporter_.SendError(txt);
                 alog_.LogError(txt);
                 return false;
             }
-            string hash = await deDupStore_.PutChunk(foo);
+            string hash = await deDupStore_.PutChunk(chunk);
             // An empty hash returned by PutChunk means the store failed.
             return hash.Length > 0;
         }

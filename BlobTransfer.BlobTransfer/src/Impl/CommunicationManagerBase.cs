@@ -105,7 +105,7 @@ public abstract class CommunicationManagerBase : ActorWithKeyStart {
         currentOrder_ = null;
 
         int idle = 30000;
-        int t = 0;
+        int numChunksRemaining = 0;
         int numChunksRemainingInLastIteration = 0;
 
         if (allPending_ != null){
@@ -178,14 +178,14 @@ public abstract class CommunicationManagerBase : ActorWithKeyStart {
                         // The remaining work is undistributed chunks plus chunks handed to
                         // transmitters but not yet confirmed. The order is finished only when both
                         // are zero.
-                        t = currentOrder_.chunkListToTransmit.Count + CountAllPending();
+                        numChunksRemaining = currentOrder_.chunkListToTransmit.Count + CountAllPending();
                     }
                     else{
-                        t = 0;
+                        numChunksRemaining = 0;
                     }
                     if (m.IsTimeout()){
-                        int remainingAtTimeout = t;
-                        t = await IdleCheck(t, numChunksRemainingInLastIteration, maxNumTransmitters_, idle);
+                        int remainingAtTimeout = numChunksRemaining;
+                        numChunksRemaining = await IdleCheck(numChunksRemaining, numChunksRemainingInLastIteration, maxNumTransmitters_, idle);
                         // The next idle check compares with this one's count, so an idle period
                         // with no change after it aborts the order.
                         numChunksRemainingInLastIteration = remainingAtTimeout;
@@ -193,22 +193,22 @@ public abstract class CommunicationManagerBase : ActorWithKeyStart {
                     else{
                         // This remembers the remaining count from the last real message, so the
                         // next idle timeout can tell whether any progress was made.
-                        numChunksRemainingInLastIteration = t;
+                        numChunksRemainingInLastIteration = numChunksRemaining;
                         switch (m){
                             case TransmitterBase.TransmitReply transmitReply:
                                 if (await HandleReplyFromTransmitter (transmitReply)){
                                     if (currentOrder_ != null){
-                                        int pnd = CountAllPending();
-                                        int rml = currentOrder_.chunkListToTransmit.Count;
+                                        int numPending = CountAllPending();
+                                        int numLeftInList = currentOrder_.chunkListToTransmit.Count;
 
-                                        alog_.LogDebug($"{transmitterTypeStr_} {transmitReply.transmitterNo} Done:  numLeftInList: {rml}. numPending: {pnd}");
+                                        alog_.LogDebug($"{transmitterTypeStr_} {transmitReply.transmitterNo} Done:  numLeftInList: {numLeftInList}. numPending: {numPending}");
 
-                                        t = rml + pnd;
-                                        if (t == 0){
+                                        numChunksRemaining = numLeftInList + numPending;
+                                        if (numChunksRemaining == 0){
                                             AdvanceOrder();
                                         }
                                     } else {
-                                        t = 0;
+                                        numChunksRemaining = 0;
                                     }
                                 }
                                 else {
@@ -307,8 +307,8 @@ public abstract class CommunicationManagerBase : ActorWithKeyStart {
                 alog_.LogDebug($"Ready-For-More Report from {transmitReply.transmitterNo}: Remaining: {numChunksRemaining} ({currentOrder_.chunkListToTransmit.Count}+{CountAllPending()}). Total sent: {grandTotalNumChunks_}.");
             }
             else { 
-                int pnd = CountAllPending();
-                alog_.LogDebug($"{transmitterTypeStr_} {transmitReply.transmitterNo}: Report Ready to Work. Undistributed: {currentOrder_.chunkListToTransmit.Count}. Distributed (not sent): {pnd}"); 
+                int numPending = CountAllPending();
+                alog_.LogDebug($"{transmitterTypeStr_} {transmitReply.transmitterNo}: Report Ready to Work. Undistributed: {currentOrder_.chunkListToTransmit.Count}. Distributed (not sent): {numPending}"); 
             }
 
             if (!haveSentNewOrder) {
@@ -615,18 +615,16 @@ public abstract class CommunicationManagerBase : ActorWithKeyStart {
         var wantedListsAsDouble = Math.Round((double)(total)/10);
         int wantedLists = wantedListsAsDouble < 1 ? 1: (int)wantedListsAsDouble;
         if (wantedLists > wantedNumTransmitters_) {
-            wantedLists = (int)(wantedNumTransmitters_);
+            wantedLists = wantedNumTransmitters_;
         }
-
-        var t = total;
-        int numChunksToSend = t/ wantedLists;
+        int numChunksToSend = total/ wantedLists;
         // A slice is raised to at least 10 chunks so small orders are not split into tiny batches.
         // It is then cut back to what is left. With 7 chunks: 7 / 1 = 7, raised to 10, then cut
         // back to 7.
         if (numChunksToSend < MinNumChunksPerTransmitter){
             numChunksToSend = MinNumChunksPerTransmitter;
-            if (t < numChunksToSend){
-                numChunksToSend = t;
+            if (total < numChunksToSend){
+                numChunksToSend = total;
             }
         }
         // The 5000 cap bounds a single order. With 60000 chunks and 4 lists, 15000 is cut to 5000,
@@ -736,7 +734,7 @@ public abstract class CommunicationManagerBase : ActorWithKeyStart {
             alog_.LogInformation($"Order Completed. NumChunks: {currentOrder_.transmitPackage.hashesToTransmit.Count}. NumBytes: {currentOrder_.totalSize}. NumTransmitters: {NumTransmittersAlive()}");
             alog_ = new ALog(managerType_ + "(" + blobStoreId_ + ")");
         }
-        var ro = pendingOrders_.Dequeue();
+        var finishedOrder = pendingOrders_.Dequeue();
         if (pendingOrders_.Count > 0){
             currentOrder_ = pendingOrders_.Peek();
             level_ = currentOrder_.transmitPackage.level;
@@ -744,6 +742,6 @@ public abstract class CommunicationManagerBase : ActorWithKeyStart {
         else {
             currentOrder_ = null;
         }
-        ro?.orderCancellationSource.Dispose();
+        finishedOrder?.orderCancellationSource.Dispose();
     }
 }
