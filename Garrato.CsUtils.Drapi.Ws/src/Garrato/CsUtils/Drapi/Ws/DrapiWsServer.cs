@@ -284,8 +284,8 @@ namespace Garrato.CsUtils.Drapi.Ws
                 readerTask
             });
 
-            var res = await readerTask;
-            if (!res)
+            var written = await readerTask;
+            if (!written)
             {
                 alog_.LogError("HandleOutbound(): pipe.Reader.WritePipeToSocket Failed.");
             }

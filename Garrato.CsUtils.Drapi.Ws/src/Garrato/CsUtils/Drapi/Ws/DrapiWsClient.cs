@@ -257,9 +257,9 @@ namespace Garrato.CsUtils.Drapi.Ws
             ws_.Dispose();
             ws_ = null;
 
-            var res = await mainLoopTask.WaitAsync(1000);
-            alog_.LogDebug(String.Format("DrapiWsClient: Ended Self. Res: {0}", res));
-            if (!res)
+            var stopped = await mainLoopTask.WaitAsync(1000);
+            alog_.LogDebug(String.Format("DrapiWsClient: Ended Self. Stopped: {0}", stopped));
+            if (!stopped)
             {
                 alog_.LogError("DrapiWsClient Failed to stop Task Execution");
             }
@@ -377,8 +377,8 @@ namespace Garrato.CsUtils.Drapi.Ws
 
                 // readerTask has already finished at this point; the await only retrieves its
                 // result.
-                var Ok = await readerTask;
-                if (!Ok)
+                var ok = await readerTask;
+                if (!ok)
                 {
                     GetAddress().Send(new DrapiWsUtils.ReadErrorMessage() 
                         { errMsg = "Web Socket Write failed. " });
@@ -386,7 +386,7 @@ namespace Garrato.CsUtils.Drapi.Ws
 
                 msgToNet.Dispose();
                 alog_.LogTrace("HandleOutbound. Done with ToServerMessage.");
-                return Ok;
+                return ok;
             }
             catch (Exception e)
             {
