@@ -59,9 +59,9 @@ public class Worker : BackgroundService
 
 
 		// Roundcube
-		var rouncubeClientSecret = FindClientSecretFor(ClientIds.Roundcube, clientSecretsResponse);
+		var roundcubeClientSecret = FindClientSecretFor(ClientIds.Roundcube, clientSecretsResponse);
 		// A missing secret fails this attempt, and ExecuteAsync retries the whole setup.
-		if(string.IsNullOrEmpty(rouncubeClientSecret))
+		if(string.IsNullOrEmpty(roundcubeClientSecret))
 		{
 			_logger.LogError("Client secret for {clientId} not found", ClientIds.Roundcube);
 			throw new InvalidOperationException($"Client secret for {ClientIds.Roundcube} not found");
@@ -69,7 +69,7 @@ public class Worker : BackgroundService
 		var roundcubeApplication = new OpenIddictApplicationDescriptor
 		{
 			ClientId = "roundcube",
-			ClientSecret = rouncubeClientSecret,
+			ClientSecret = roundcubeClientSecret,
 			ClientType = OpenIddictConstants.ClientTypes.Confidential,
 			ConsentType = OpenIddictConstants.ConsentTypes.Implicit,
 			Permissions =
@@ -98,7 +98,7 @@ public class Worker : BackgroundService
 			await openIddictApplicationManager.PopulateAsync(roundcubeDbConfig,
 				roundcubeApplication);
 			await openIddictApplicationManager.UpdateAsync(roundcubeDbConfig,
-				rouncubeClientSecret, cancellationToken: cancellationToken);
+				roundcubeClientSecret, cancellationToken: cancellationToken);
 		}
 		else
 		{

@@ -35,9 +35,9 @@ namespace BranoLin.Client.Pages.Account.RequestSignOn.Pending
             {
                 Username = this.Account.Email
             };
-            var getAccHireReply = await _accountClient.GetAccountHireAsync(getAccountHireRequest);
+            var accountHireReply = await _accountClient.GetAccountHireAsync(getAccountHireRequest);
 
-            switch (getAccHireReply.Status)
+            switch (accountHireReply.Status)
             {
                 case HireStatus.Approved:
                     return RedirectToPage("/Account/ChooseRole/Index", new { returnUrl = Input?.ReturnUrl });
