@@ -26,8 +26,8 @@ namespace BlobTransfer
         public static async Task<RemoteBlobTransferPool?> Create(string connectString, BearerTokenDelegate? tokenFunc, CancellationToken remoteCt)
         {
             RemoteBlobTransferPool remotePool = new RemoteBlobTransferPool();
-            var sucessCreate = await remotePool.Init(connectString, tokenFunc, remoteCt);   
-            if (!sucessCreate)
+            var successCreate = await remotePool.Init(connectString, tokenFunc, remoteCt);   
+            if (!successCreate)
                 return null;
             else
                 return remotePool;
@@ -72,10 +72,10 @@ namespace BlobTransfer
 
 
             var addressPool = uniquePool.GetAddress();
-            var sucessCfg = await addressPool.SendAsync(cfg);
+            var successConfig = await addressPool.SendAsync(cfg);
             // A pool that never got its config is stopped so the shared actor is not left running
             // unconfigured.
-            if (!sucessCfg)
+            if (!successConfig)
             {
                 alog_.LogError($"Failed Inject Config to Pool on {connectString_}");
                 await uniquePool.StopAsync();
@@ -142,15 +142,15 @@ namespace BlobTransfer
             if (!pool.IsRunning())
                 return null;
             var address = pool.GetAddress();
-            var res = await address.Call<ResourcePoolActor<Ralneren.BlobTransfer.RemoteProxy_V0, RemoteParamSet>.GetResourceMessage, ResourcePoolActor<Ralneren.BlobTransfer.RemoteProxy_V0, RemoteParamSet>.GetResourceReply>(new ResourcePoolActor<Ralneren.BlobTransfer.RemoteProxy_V0, RemoteParamSet>.GetResourceMessage());
-            if (res == null)
+            var reply = await address.Call<ResourcePoolActor<Ralneren.BlobTransfer.RemoteProxy_V0, RemoteParamSet>.GetResourceMessage, ResourcePoolActor<Ralneren.BlobTransfer.RemoteProxy_V0, RemoteParamSet>.GetResourceReply>(new ResourcePoolActor<Ralneren.BlobTransfer.RemoteProxy_V0, RemoteParamSet>.GetResourceMessage());
+            if (reply == null)
                 return null;
 
 
-            if (res.resource != null)
-                res.resource.SetCancellationToken(ct);
+            if (reply.resource != null)
+                reply.resource.SetCancellationToken(ct);
 
-            return res.resource;
+            return reply.resource;
         }
 
         public async Task PutAsync(Ralneren.BlobTransfer.RemoteProxy_V0 remote)

@@ -147,10 +147,10 @@ namespace BlobTransfer
             remote_.CallbackImpl._NetworkError = (string errMsg) => { 
                 foreach (var callback in reportCallbacks_.Values)
                 { 
-                    var ss = new Sync_V0.SyncReport();
-                    ss.status = Sync_V0.SyncReport.Status.ConnectionError;
-                    ss.errorMsg = errMsg;
-                    callback(ss); 
+                    var errorReport = new Sync_V0.SyncReport();
+                    errorReport.status = Sync_V0.SyncReport.Status.ConnectionError;
+                    errorReport.errorMsg = errMsg;
+                    callback(errorReport); 
                 }
             };
             try

@@ -256,11 +256,11 @@ public class SyncSkeleton_V0 : SyncSkeleton
             var des_DeleteRemoteBlob_Bgu_Bdo = new DeSerializer(_inMessage);
             des_DeleteRemoteBlob_Bgu_Bdo.DeSerialize(ref workGroundId);
             des_DeleteRemoteBlob_Bgu_Bdo.DeSerialize(ref modificationTimeTicks);
-            bool providedkBlobIsNewer = await implementation_.DeleteRemoteBlob(workGroundId, modificationTimeTicks);
+            bool providedBlobIsNewer = await implementation_.DeleteRemoteBlob(workGroundId, modificationTimeTicks);
 
             using(var serializer = new Serializer(_inMessage.GetProtocolVersion()))
             {
-                serializer.Serialize(providedkBlobIsNewer);
+                serializer.Serialize(providedBlobIsNewer);
                 return serializer.TakeStateOwnership();
             }
         }
