@@ -74,8 +74,25 @@ namespace Web.Tests
     /// <summary>The program, with its Startup on a test server.</summary>
     public class WebApp(StandIns standIns) : WebApplicationFactory<Startup>
     {
+        /// <summary>Ends when the activity job's first run (a second after the start), which sends and drops stored activity, has ended.</summary>
+        public readonly TaskCompletionSource FirstActivitySend = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
         protected override void ConfigureWebHost(IWebHostBuilder builder) =>
-            builder.ConfigureAppConfiguration(config => config.AddCommandLine(standIns.Settings.Select(s => "--" + s).ToArray()));
+            builder.ConfigureAppConfiguration(config => config.AddCommandLine(standIns.Settings.Select(s => "--" + s).ToArray()))
+                .ConfigureServices(services => services.AddSingleton<IJobListener>(new JobEnded(nameof(SendUserActivityJob), FirstActivitySend)));
+
+        class JobEnded(string job, TaskCompletionSource ended) : IJobListener
+        {
+            public string Name => "TestJobEnded";
+            public Task JobToBeExecuted(IJobExecutionContext context, CancellationToken ct) => Task.CompletedTask;
+            public Task JobExecutionVetoed(IJobExecutionContext context, CancellationToken ct) => Task.CompletedTask;
+            public Task JobWasExecuted(IJobExecutionContext context, JobExecutionException? e, CancellationToken ct)
+            {
+                if (context.JobDetail.Key.Name == job)
+                    ended.TrySetResult();
+                return Task.CompletedTask;
+            }
+        }
 
         /// <summary>The program's own start runs on: it creates the database and runs the host.</summary>
         protected override IHost CreateHost(IHostBuilder builder)
