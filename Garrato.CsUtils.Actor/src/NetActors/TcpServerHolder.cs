@@ -21,8 +21,8 @@ namespace Garrato.CsUtils.Actor.NetActors
         {
             // This overload has no acceptor, so the holder only reacts to AcceptMessages that
             // other code sends to its address.
-            var tcpr = new TcpServerHolder(serverConstructor, ct);
-            return Task.FromResult(tcpr);
+            var holder = new TcpServerHolder(serverConstructor, ct);
+            return Task.FromResult(holder);
         }
         public static async Task<TcpServerHolder>
         Create(
@@ -36,10 +36,10 @@ namespace Garrato.CsUtils.Actor.NetActors
 
             // The acceptor is given this holder's address, so every accepted client arrives here
             // as a TcpAcceptor.AcceptMessage.
-            var ar = await TcpAcceptor.Create(tcpSrv.GetAddress(), portNo, localIpAddr, ct);
-            if (ar == null)
+            var acceptor = await TcpAcceptor.Create(tcpSrv.GetAddress(), portNo, localIpAddr, ct);
+            if (acceptor == null)
                 return null;
-            tcpSrv.internalAcceptor_ = ar;
+            tcpSrv.internalAcceptor_ = acceptor;
 
             return tcpSrv;
         }

@@ -228,7 +228,7 @@ namespace Garrato.CsUtils.Actor.NetActors
         string targetHostToValidate_ = "";
         Func<object, X509Certificate, X509Chain, SslPolicyErrors, bool> clientSideValidation_
             = DefaultValidateServerCertificate;
-        byte[] myReadBuffer_ = new byte[32*1024];
+        byte[] readBuffer_ = new byte[32*1024];
 
         TcpStream(
             TcpClient                                               tcpClient, 
@@ -314,7 +314,7 @@ namespace Garrato.CsUtils.Actor.NetActors
             AsyncCallback readCallback = new AsyncCallback(ReadCallback);
             // Only one read is ever pending; the next one starts only after the previous result
             // has been handled as a FromNet message.
-            ioStream_.BeginRead(myReadBuffer_, 0, myReadBuffer_.Length, readCallback, ioStream_);
+            ioStream_.BeginRead(readBuffer_, 0, readBuffer_.Length, readCallback, ioStream_);
             while (KeepOn())
             {
                 // A timeout of -1 waits with no limit, so the loop moves only on messages.
@@ -333,7 +333,7 @@ namespace Garrato.CsUtils.Actor.NetActors
 
                     // The next read is issued only after the data has been forwarded, because each
                     // read reuses the same buffer.
-                    ioStream_.BeginRead(myReadBuffer_, 0, myReadBuffer_.Length, readCallback, ioStream_);
+                    ioStream_.BeginRead(readBuffer_, 0, readBuffer_.Length, readCallback, ioStream_);
                 }
                 else if (msg is ToNet tn)
                 {
@@ -448,14 +448,14 @@ namespace Garrato.CsUtils.Actor.NetActors
                 Stream th = (Stream)ar.AsyncState;
                 if (th.CanRead)
                 {
-                    int bytes_read = th.EndRead(ar);
+                    int bytesRead = th.EndRead(ar);
 
                     // A zero-byte read from a connection that is still established is sent on as a
                     // Data message with an empty array.
                     FromNet msg = new FromNet(null);
-                    msg.data = new byte[bytes_read];
+                    msg.data = new byte[bytesRead];
                     msg.tcpStreamAddress = addressToSelf_;
-                    if (bytes_read == 0)
+                    if (bytesRead == 0)
                     {
                         // A zero-byte read does not by itself mean the peer closed, so the OS
                         // table of TCP connections is checked.
@@ -468,7 +468,7 @@ namespace Garrato.CsUtils.Actor.NetActors
                     else
                     {
                         // The bytes are copied out because the buffer is reused by the next read.
-                        Array.Copy(myReadBuffer_, msg.data, bytes_read);
+                        Array.Copy(readBuffer_, msg.data, bytesRead);
                     }
                     addressToSelf_.Send(msg);
                 }
