@@ -29,9 +29,9 @@ namespace BlobTransfer.ChunkStore
         {
             // Construction and async Init are split so a caller never gets a store whose
             // connection or chunk remover failed; any failure yields null instead of an instance.
-            var mcs = new MongoChunkStore (mongoConnectionString, mongoDatabaseName, ct);
-            if ( await mcs . Init () == true )
-                return mcs;
+            var store = new MongoChunkStore (mongoConnectionString, mongoDatabaseName, ct);
+            if ( await store . Init () == true )
+                return store;
             else
                 return null;
         }
@@ -43,26 +43,26 @@ namespace BlobTransfer.ChunkStore
             // The chunk remover actor is only started and configured after the connection
             // succeeds, so a failed connect never leaves a remover running against an unreachable
             // database.
-            bool cres = await ConnectAsync ();
-            if ( cres == true )
+            bool connected = await ConnectAsync ();
+            if ( connected == true )
             {
-                var csr = CommonActors.UniqueActorStore<ChunkRemover>.Instance;
-                var chkRm = await csr . StartAsync ("");
-                if ( chkRm == false ) return false;
+                var removerStore = CommonActors.UniqueActorStore<ChunkRemover>.Instance;
+                var removerStarted = await removerStore . StartAsync ("");
+                if ( removerStarted == false ) return false;
 
                 // The remover gets the connection string, database name and token rather than this
                 // instance, so it opens its own client and does not share this store's client or
                 // collections.
-                var csmCfg = new ChunkRemover.ConfigMessage ();
-                csmCfg . mongoConnectionString = mongoConnectionString_;
-                csmCfg . mongoDatabaseName     = mongoDatabaseName_;
-                csmCfg . ct                    = cancellationToken_;
-                var addr = await csr . GetAddressAsync ("");
+                var removerConfig = new ChunkRemover.ConfigMessage ();
+                removerConfig . mongoConnectionString = mongoConnectionString_;
+                removerConfig . mongoDatabaseName     = mongoDatabaseName_;
+                removerConfig . ct                    = cancellationToken_;
+                var addr = await removerStore . GetAddressAsync ("");
                 // The result of Init is whatever the remover reports for its config message, so a
                 // remover that rejects its configuration makes Create return null even when the
                 // database connection is fine.
-                var res  = await addr . SendAsync (csmCfg);
-                return res;
+                var configSent  = await addr . SendAsync (removerConfig);
+                return configSent;
             }
             return false;
         }
@@ -321,9 +321,9 @@ namespace BlobTransfer.ChunkStore
                     // If we catch an OverFlow, or other exception, just set the refcount to fixed max.
                     // With the background counter updater, this should not really happend more than
                     // rarely. Since the overflow will probably cost a few seconds to resolve.
-                    var modSetTask2 = Builders<BlobEntry> . Update . Set (x => x . RefCount, refCountForExistingUnset);
-                    var filter2     = Builders<BlobEntry> . Filter . Eq (x => x . Key, blobHashKey);
-                    var up2         = await blobCollection_! . UpdateOneAsync (filter2, modSetTask2);
+                    var setFixedCount = Builders<BlobEntry> . Update . Set (x => x . RefCount, refCountForExistingUnset);
+                    var keyFilter     = Builders<BlobEntry> . Filter . Eq (x => x . Key, blobHashKey);
+                    await blobCollection_! . UpdateOneAsync (keyFilter, setFixedCount);
                 }
                 // An existing chunk always reports success with Stored true, even when both the
                 // increment and the fallback update failed to change anything.
@@ -1067,24 +1067,24 @@ namespace BlobTransfer.ChunkStore
 
             List<string> hashOfHashList = new (batchLimit);
 
-            int C = 0;
+            int numSeen = 0;
             // The same list of keys is reused for each batch, so a change set is sent in batches
             // of up to 5000 chunks.
             int adjust = decrement == true ? -1 : 1;
 
             foreach ( var chunk in chunkToChangeSet )
             {
-                C++;
+                numSeen++;
                 var hashOfHash = ChunkStore . MakeHashOfHash (chunk);
                 hashOfHashList . Add (hashOfHash);
 
-                // C counts the elements seen, so the last partial batch is flushed when C reaches
+                // numSeen counts the elements seen, so the last partial batch is flushed when numSeen reaches
                 // the set's size.
-                if ( hashOfHashList . Count >= batchLimit || C == chunkToChangeSet . Count )
+                if ( hashOfHashList . Count >= batchLimit || numSeen == chunkToChangeSet . Count )
                 {
                     // Increment count per chunk.
-                    var st = Builders<BlobEntry> . Update . Inc ("RefCount", adjust);
-                    var fl = Builders<BlobEntry> . Filter .And
+                    var update = Builders<BlobEntry> . Update . Inc ("RefCount", adjust);
+                    var filter = Builders<BlobEntry> . Filter .And
                                 (
                                     Builders<BlobEntry>.Filter.In(x => x.Key, hashOfHashList),
                                     Builders<BlobEntry> . Filter . And 
@@ -1093,19 +1093,19 @@ namespace BlobTransfer.ChunkStore
                                         Builders<BlobEntry> . Filter . Gt (x => x . RefCount, 0)
                                     )
                                 );
-                    var up = await blobCollection_ ! . UpdateManyAsync (fl, st);
+                    var updateResult = await blobCollection_ ! . UpdateManyAsync (filter, update);
                     if ( decrement == true )
-                        alog_ ! . LogInformation ($"ChangeRefCount 1 : Decremented RefCount on {up.ModifiedCount} chunks.");
+                        alog_ ! . LogInformation ($"ChangeRefCount 1 : Decremented RefCount on {updateResult.ModifiedCount} chunks.");
                     else
-                        alog_ ! . LogInformation ($"ChangeRefCount 1 : Incremeneted RefCount on {up.ModifiedCount} chunks.");
+                        alog_ ! . LogInformation ($"ChangeRefCount 1 : Incremeneted RefCount on {updateResult.ModifiedCount} chunks.");
 
                     // After an increment, chunks with no count or a count of 0 are set to 1, since
                     // the first update did not touch them. A negative (unknown) count stays.
                     if ( !decrement )
                     {
                         // Attempt to set all RefCounts that was not set to one.
-                        st = Builders<BlobEntry> . Update . Set (x => x . RefCount, 1);
-                        fl = Builders<BlobEntry> . Filter.And
+                        update = Builders<BlobEntry> . Update . Set (x => x . RefCount, 1);
+                        filter = Builders<BlobEntry> . Filter.And
                             (
                                 Builders<BlobEntry> . Filter . In (x => x . Key, hashOfHashList),
                                     Builders<BlobEntry> . Filter . Or 
@@ -1114,10 +1114,10 @@ namespace BlobTransfer.ChunkStore
                                         Builders<BlobEntry> . Filter . Eq (x => x . RefCount, 0)
                                     )
                             );
-                        up = await blobCollection_! . UpdateManyAsync (fl, st);
-                        if ( up . ModifiedCount > 0 )
+                        updateResult = await blobCollection_! . UpdateManyAsync (filter, update);
+                        if ( updateResult . ModifiedCount > 0 )
                         {
-                            alog_ ! . LogInformation ($"ChangeRefCount: Set RefCount = 1 for {up.ModifiedCount} chunks.");
+                            alog_ ! . LogInformation ($"ChangeRefCount: Set RefCount = 1 for {updateResult.ModifiedCount} chunks.");
                         }
                     }
                     hashOfHashList . Clear ();
