@@ -124,14 +124,14 @@ namespace BlobTransfer.DeDupStore.Impl
             // Rolls the window one byte: it adds the new last byte and takes off the byte that
             // just left, weighted by base^winSize. The signed arithmetic lets the result go below
             // zero before it is wrapped back into range.
-            long hash_tmp = (long)previousHash * (long)prime_base + blob[pos + winSize - 1];
-            hash_tmp %= (long)prime_mod;
-            hash_tmp -= (long)(powerN_ * blob[pos - 1] % prime_mod);
-            if (hash_tmp < 0)
+            long hash = (long)previousHash * (long)prime_base + blob[pos + winSize - 1];
+            hash %= (long)prime_mod;
+            hash -= (long)(powerN_ * blob[pos - 1] % prime_mod);
+            if (hash < 0)
             {
-                hash_tmp += (long)prime_mod;
+                hash += (long)prime_mod;
             }
-            return (ulong)hash_tmp;
+            return (ulong)hash;
         }
 
         /// <summary>

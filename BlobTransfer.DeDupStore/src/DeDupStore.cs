@@ -139,13 +139,13 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
             var alog = new ALog("static");
             alog.LogInformation("StartBackgroundProcess()");
         }
-        var ua = UniqueActorStore<BackgroundProcess>.Instance;
+        var backgroundProcessStore = UniqueActorStore<BackgroundProcess>.Instance;
 
         // Blocks synchronously until the actor has started, because this method is not async.
-        ua.StartAsync("BackgroundProcess").GetAwaiter().GetResult();
+        backgroundProcessStore.StartAsync("BackgroundProcess").GetAwaiter().GetResult();
 
 
-        var address = ua.GetAddressAsync("BackgroundProcess").GetAwaiter().GetResult();
+        var address = backgroundProcessStore.GetAddressAsync("BackgroundProcess").GetAwaiter().GetResult();
         address.Send(new ConfigMessage() { config= config.ddConfig});
 
         return false;
@@ -158,9 +158,9 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
             alog.LogInformation("StopBackgroundProcess()");
         }
 
-        var ua = UniqueActorStore<BackgroundProcess>.Instance;
+        var backgroundProcessStore = UniqueActorStore<BackgroundProcess>.Instance;
 
-        ua.Stop();
+        backgroundProcessStore.Stop();
     }
 
     public async Task<bool> BeginStore(byte[]? firstBlob)
@@ -269,8 +269,8 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
         {
             alog_.LogWarning("Readback Size Failed. Flush and retry.");
             await chunkStore_!.FlushAsync();
-            var blobSize2 = await GetBlobSizeAsync(retVal.blobKey);
-            if (blobSize2 < 0)
+            var blobSizeAfterFlush = await GetBlobSizeAsync(retVal.blobKey);
+            if (blobSizeAfterFlush < 0)
             {
                 return MakeStoreReport("Store Failed. Readback Size Failed!).");
             }
@@ -390,16 +390,16 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
         // A private reply address for this request only; the fetcher answers to it.
         var ourAddress = new Address(1);
 
-        var fr = new FetchRequest();
-        fr.fetchCollector = ourAddress;
+        var request = new FetchRequest();
+        request.fetchCollector = ourAddress;
         // Waits passed to the fetcher in milliseconds: up to 10000 for the level 0 hash list and
         // 500 for the next part block. The reply wait below allows 60000 ms in total.
-        fr.waitForLevel0List = 10000;
-        fr.waitForNextPartBlock = 500;
-        fetcherAddress_.Send(fr);
+        request.waitForLevel0List = 10000;
+        request.waitForNextPartBlock = 500;
+        fetcherAddress_.Send(request);
 
-        var rep = await ourAddress.WaitAsync(milliSec: 60000);
-        var reply = rep as FetchReply;
+        var message = await ourAddress.WaitAsync(milliSec: 60000);
+        var reply = message as FetchReply;
 
         // No reply within 60 s ends the fetch job; a later FetchNextPart reports that no fetch job
         // was started.
@@ -472,10 +472,10 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
 
         var utils = new DeDupUtils(chunkStore_!);
 
-        var ki = await chunkStore_!.GetTopKeyInfo(externalKey.ToByteArray());
+        var topKeyInfo = await chunkStore_!.GetTopKeyInfo(externalKey.ToByteArray());
 
         // A negative level from the store means the external key is unknown.
-        if (ki.blobLevel < 0)
+        if (topKeyInfo.blobLevel < 0)
         {
             lastErrMsg_ = "GetBlobInfo: Key not found: " + externalKey.ToString() + ".";
             alog_.LogInformation(lastErrMsg_);
@@ -484,16 +484,16 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
 
         var retVal = new Ralneren.DeDupStore.BlobBasicInfo()
         {
-            createTime = ki.createTime,
+            createTime = topKeyInfo.createTime,
             blobKey = new Ralneren.DeDupStore.BlobKey()
             {
-                level = ki.blobLevel,
-                hash = ki.blobKey,
+                level = topKeyInfo.blobLevel,
+                hash = topKeyInfo.blobKey,
             },
             externalKey = externalKey,
-            lastAccessTime = ki.lastAccessTime,
+            lastAccessTime = topKeyInfo.lastAccessTime,
 
-            userProperty = ki.userProperty,
+            userProperty = topKeyInfo.userProperty,
         };
 
         if (scanForLength)
@@ -502,7 +502,7 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
         }
         else
         {
-            retVal.length = ki.length;
+            retVal.length = topKeyInfo.length;
         }
 
         // A negative scanned length means the key record exists but its chunks cannot all be read;
@@ -658,32 +658,31 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
 
         foreach (var listRow in list)
         {
-            var ki = listRow.Value;
+            var topKeyInfo = listRow.Value;
             // Only records whose external key is 16 bytes, the size of a Guid, can be turned into
             // a Guid; other rows are skipped, so the list may be shorter than max.
-            if (ki.externalKey.Length == 16)
+            if (topKeyInfo.externalKey.Length == 16)
             {
-                var v = ki.externalKey;
-                var bbi = new Ralneren.DeDupStore.BlobBasicInfo()
+                var basicInfo = new Ralneren.DeDupStore.BlobBasicInfo()
                 {
                     blobKey = new Ralneren.DeDupStore.BlobKey()
                     {
-                        hash = ki.blobKey,
-                        level = ki.blobLevel
+                        hash = topKeyInfo.blobKey,
+                        level = topKeyInfo.blobLevel
                     },
-                    createTime = ki.createTime,
-                    lastAccessTime = ki.lastAccessTime,
-                    userProperty = ki.userProperty,
-                    externalKey = new Guid(ki.externalKey),
-                    deleteTime = ki.deleteTime,
-                    length = ki.length
+                    createTime = topKeyInfo.createTime,
+                    lastAccessTime = topKeyInfo.lastAccessTime,
+                    userProperty = topKeyInfo.userProperty,
+                    externalKey = new Guid(topKeyInfo.externalKey),
+                    deleteTime = topKeyInfo.deleteTime,
+                    length = topKeyInfo.length
                 };
                 if (scanForLength)
                 {
-                    bbi.length = await GetBlobSize(bbi.blobKey);
+                    basicInfo.length = await GetBlobSize(basicInfo.blobKey);
                 }
 
-                retVal.Add(bbi);
+                retVal.Add(basicInfo);
             }
         }
 
@@ -1026,13 +1025,13 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
 
         lastErrMsg_ = "";
 
-        var rv = await PutChunksExAsync(chunks);
-        if (rv == null)
+        var stored = await PutChunksExAsync(chunks);
+        if (stored == null)
         {
             return null;
         }
-        var retVal = new List<string>(rv.Count);
-        foreach (var addItem in rv)
+        var retVal = new List<string>(stored.Count);
+        foreach (var addItem in stored)
         {
             retVal.Add(addItem.Key);
         }
@@ -1295,9 +1294,9 @@ public class DeDupStore : IDeDupStore, IAsyncDisposable
     /// </summary>
     public void DereferenceOutdatedExternalKeys() 
     {
-        var ua = UniqueActorStore<BackgroundProcess>.Instance;
+        var backgroundProcessStore = UniqueActorStore<BackgroundProcess>.Instance;
 
-        var address = ua.GetAddressAsync("BackgroundProcess").GetAwaiter().GetResult();
+        var address = backgroundProcessStore.GetAddressAsync("BackgroundProcess").GetAwaiter().GetResult();
         address.Send(new Ping());
     }
 
