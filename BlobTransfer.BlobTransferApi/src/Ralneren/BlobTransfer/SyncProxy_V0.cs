@@ -23,7 +23,7 @@ namespace Ralneren.BlobTransfer
             // constructor has no CallbackImpl, so pushed reports and network errors are not
             // dispatched to it.
             dispatchCallback_ = _DispatchCallback;
-            networErrorCallback_ = _NetworkErrorCallback;
+            networkErrorCallback_ = _NetworkErrorCallback;
             CallbackImpl = new _CallbackImpl();
             // Only a connection this proxy opened itself is recorded as internal. A connection
             // passed in by the caller is not stored here and stays owned by the caller.

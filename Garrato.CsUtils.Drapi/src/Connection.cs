@@ -165,9 +165,9 @@ namespace Garrato.CsUtils.Drapi
                 {
                     // A failure in the loop is reported to every registered instance, both on its
                     // channel and through its callback, so no caller waits forever for a reply.
-                    var tmpPeerClosed = new NetworkError() { errMsg = e.Message };
-                    v.Value.chFromNet.Send(tmpPeerClosed);
-                    v.Value.networErrorCallback?.Invoke(tmpPeerClosed.errMsg);
+                    var peerClosed = new NetworkError() { errMsg = e.Message };
+                    v.Value.chFromNet.Send(peerClosed);
+                    v.Value.networkErrorCallback?.Invoke(peerClosed.errMsg);
                 }
             }
         }
@@ -201,10 +201,10 @@ namespace Garrato.CsUtils.Drapi
                             // Ids come from a static counter shared by all connections, starting
                             // at 1, so an id is unique across connections within the process. Id 0
                             // is never handed out and serves as a broadcast address.
-                            var tmpResponse = new Internal.InstanceResponse() { interfaceInstance = GetNextInstanceId() };
-                            var instanceInfo = new InstanceInfo() { chFromNet = instanceReq.chFromNet, dispatchCallback = instanceReq.dispatchCallback, networErrorCallback = instanceReq.networErrorCallback };
-                            instanceInfo_.AddOrUpdate(tmpResponse.interfaceInstance, instanceInfo, (key, oldValue) => { return instanceInfo; });
-                            instanceReq.chFromNet.Send(tmpResponse);
+                            var instanceResponse = new Internal.InstanceResponse() { interfaceInstance = GetNextInstanceId() };
+                            var instanceInfo = new InstanceInfo() { chFromNet = instanceReq.chFromNet, dispatchCallback = instanceReq.dispatchCallback, networkErrorCallback = instanceReq.networkErrorCallback };
+                            instanceInfo_.AddOrUpdate(instanceResponse.interfaceInstance, instanceInfo, (key, oldValue) => { return instanceInfo; });
+                            instanceReq.chFromNet.Send(instanceResponse);
                             break;
 
                         case NetworkError networkError:
@@ -216,7 +216,7 @@ namespace Garrato.CsUtils.Drapi
                             foreach (var info in instanceInfo_)
                             {
                                 info.Value.chFromNet.Send(networkError);
-                                info.Value.networErrorCallback?.Invoke(networkError.errMsg);
+                                info.Value.networkErrorCallback?.Invoke(networkError.errMsg);
                             }
                             break;
                     }
@@ -358,7 +358,7 @@ namespace Garrato.CsUtils.Drapi
         {
             public Address chFromNet;
             public Action<ToClientMessage> dispatchCallback;
-            public Action<string> networErrorCallback;
+            public Action<string> networkErrorCallback;
         }
 
         Address netAddress_ = null;

@@ -20,12 +20,12 @@ namespace Garrato.CsUtils.Drapi
     private static DisposableArraySegment<byte> BrotliDeCompress(DisposableArraySegment<byte> segment)
     {
       // Given the inflation factor, we don't need this to loop millions of times to find an acceptable result size.
-      int myOutSize = (segment.Count + 10) * 3;
+      int outSize = (segment.Count + 10) * 3;
 
       var result = OperationStatus.DestinationTooSmall;
 
       while (result == OperationStatus.DestinationTooSmall) {
-        byte[] resultArr = SharedArrayPool<byte>.Rent(myOutSize);
+        byte[] resultArr = SharedArrayPool<byte>.Rent(outSize);
         BrotliDecoder decoder = new BrotliDecoder();
         result = decoder.Decompress(segment.AsSpan(), resultArr, out _, out int outputLength);
 
@@ -41,9 +41,9 @@ namespace Garrato.CsUtils.Drapi
         if (result == OperationStatus.DestinationTooSmall) {
           SharedArrayPool<byte>.Return(resultArr);
           // The output may grow no further than MaxDeCompressedSize.
-          if (myOutSize >= MaxDeCompressedSize)
+          if (outSize >= MaxDeCompressedSize)
             throw new DrapiComException($"Deserialize: Brotli data expands beyond {MaxDeCompressedSize} bytes.");
-          myOutSize = (int)Math.Min((long)myOutSize * 2, MaxDeCompressedSize);
+          outSize = (int)Math.Min((long)outSize * 2, MaxDeCompressedSize);
           continue;
         }
 

@@ -12,7 +12,7 @@ namespace Garrato.CsUtils.Drapi.Internal
     {
         public Address chFromNet;
         public Action<ToClientMessage> dispatchCallback;
-        public Action<string> networErrorCallback;
+        public Action<string> networkErrorCallback;
     }
 
     public class InstanceResponse : Message

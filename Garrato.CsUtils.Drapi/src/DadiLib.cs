@@ -63,15 +63,15 @@ namespace Garrato.CsUtils.Drapi
             outStream.Seek(0, System.IO.SeekOrigin.Begin);
             // A rented array can be longer than len; only the first len bytes are valid, which the
             // segment bounds record.
-            byte[] tmpBuf = SharedArrayPool<byte>.Rent(len);                        
-            outStream.Read(tmpBuf, 0, len);
+            byte[] buffer = SharedArrayPool<byte>.Rent(len);                        
+            outStream.Read(buffer, 0, len);
             if(doDispose)
             {
                 // Disposing here releases the stream, so this serializer's state cannot be written
                 // to or read again afterwards.
                 Dispose();                
             }
-            return new DisposableArraySegment<byte>(tmpBuf, 0, len, () => { SharedArrayPool<byte>.Return(tmpBuf); } );
+            return new DisposableArraySegment<byte>(buffer, 0, len, () => { SharedArrayPool<byte>.Return(buffer); } );
         }
 
         public bool UseBigEndian()
@@ -370,10 +370,10 @@ namespace Garrato.CsUtils.Drapi
                 var msg = string.Format("DeSerialize failed. BufExhausted. _pos({0}) + length({1}) > bufSize({2}).", pos_, length, inBuffer_.Length);
                 if (inBuffer_.Length > pos_)
                 {
-                    ReadOnlyMemory<byte> tmp = inBuffer_.Slice(pos_, (inBuffer_.Length - pos_));
-                    byte[] tmpAsBytes = tmp.ToArray();
-                    string contentAsString = Encoding.UTF8.GetString(tmpAsBytes);
-                    string contentAsHex = string.Concat(tmpAsBytes.Select(b => b.ToString("X2")));
+                    ReadOnlyMemory<byte> remainder = inBuffer_.Slice(pos_, (inBuffer_.Length - pos_));
+                    byte[] remainderBytes = remainder.ToArray();
+                    string contentAsString = Encoding.UTF8.GetString(remainderBytes);
+                    string contentAsHex = string.Concat(remainderBytes.Select(b => b.ToString("X2")));
                     msg += " content: '" + contentAsString + "'. byteContent: " + contentAsHex + " BigEndian?: " + useBigEndian_.ToString();
                 }
                 throw new DrapiComException(msg);
@@ -520,13 +520,13 @@ namespace Garrato.CsUtils.Drapi
         {
             // Reads the raw eight bytes directly; Int64.MinValue is the null marker written by the
             // serializer.
-            var tmp = state_.GetI64("long");
-            if (Int64.MinValue == tmp)
+            var binary = state_.GetI64("long");
+            if (Int64.MinValue == binary)
             {
                 dateTime = null;
                 return;
             }
-            dateTime = DateTime.FromBinary(tmp);
+            dateTime = DateTime.FromBinary(binary);
         }
 
         protected DeSerializerState state_;

@@ -37,15 +37,15 @@ namespace Garrato.CsUtils.Drapi
             if (serverImplContext_ == null || serverImplContext_.dispatcherAddress == null)
                 return;
 
-            var fpm = new ToClientMessage(MessageType.Reply);
-            fpm.messageType = MessageType.Callback;
-            fpm.endPoint.interfaceNo = interfaceNo_;
-            fpm.endPoint.version = this.version_;
-            fpm.endPoint.method = cbMethod;
-            fpm.endPoint.interfaceInstance = serverImplContext_.interfaceInstance;
-            fpm.Parameters = serializerState?.GetDisposableArraySegment( true );
+            var callbackMessage = new ToClientMessage(MessageType.Reply);
+            callbackMessage.messageType = MessageType.Callback;
+            callbackMessage.endPoint.interfaceNo = interfaceNo_;
+            callbackMessage.endPoint.version = this.version_;
+            callbackMessage.endPoint.method = cbMethod;
+            callbackMessage.endPoint.interfaceInstance = serverImplContext_.interfaceInstance;
+            callbackMessage.Parameters = serializerState?.GetDisposableArraySegment( true );
 
-            if (!serverImplContext_.dispatcherAddress.Send( fpm )) 
+            if (!serverImplContext_.dispatcherAddress.Send( callbackMessage )) 
             {
                 var alog = new ALog("CallbackBase");
                 alog.LogError("Failed to send Callback."); // prob only reason...

@@ -50,7 +50,7 @@ namespace Garrato.CsUtils.Drapi
 
         // when we get (remote) callbacks - these callbacks will come in via this function...
         protected Action<ToClientMessage> dispatchCallback_ = null;
-        protected Action<string> networErrorCallback_ = null;
+        protected Action<string> networkErrorCallback_ = null;
 
         // the remote connection dispatched messages to...
         protected long serversConnectionId_;
@@ -259,26 +259,25 @@ namespace Garrato.CsUtils.Drapi
             return lastError_;
         }
 
-        void Call(short method, SerializerState ss, bool ralnerenAsync = false)
+        void Call(short method, SerializerState state, bool ralnerenAsync = false)
         {
             if (connectionAddress_ == null)
                 return;
 
-            var tsm = new ToServerMessage( MessageType.Call );
-            tsm.endPoint = GetEndPoint(method);
-            if (ss != null)
+            var message = new ToServerMessage( MessageType.Call );
+            message.endPoint = GetEndPoint(method);
+            if (state != null)
             {
-                var ds = ss.GetDisposableArraySegment( true );
-                tsm.Parameters = ds;
+                message.Parameters = state.GetDisposableArraySegment( true );
             }
 
             // A failed send of the deconstructor is ignored, so teardown never throws; a failed
             // send of any other method throws DrapiComException.
             if (method == (short) EndPoint.methodOp.DeconstructorMethod)
             {
-                connectionAddress_.Send(tsm);
+                connectionAddress_.Send(message);
             }
-            else if (!connectionAddress_.Send(tsm))
+            else if (!connectionAddress_.Send(message))
             {
                 throw new DrapiComException("Drapi Call Failed!");
             }
@@ -289,15 +288,15 @@ namespace Garrato.CsUtils.Drapi
             if (connectionAddress_ == null)
                 return;
 
-            var tsm = new ToServerMessage( MessageType.Call );
-            tsm.endPoint = GetEndPoint(method);
-            tsm.Parameters = parameters;
+            var message = new ToServerMessage( MessageType.Call );
+            message.endPoint = GetEndPoint(method);
+            message.Parameters = parameters;
 
             if (method == (short) EndPoint.methodOp.DeconstructorMethod)
             {
-                connectionAddress_.Send(tsm);
+                connectionAddress_.Send(message);
             }
-            else if (!connectionAddress_.Send(tsm))
+            else if (!connectionAddress_.Send(message))
             {
                 throw new DrapiComException("Drapi Call Failed!");
             }
@@ -316,8 +315,8 @@ namespace Garrato.CsUtils.Drapi
             bool serverException = false;
             try {
                 // The wait is bounded by replyTimeout_; -1 means wait with no limit.
-                var m = await messageReceiver_.WaitAsync( replyTimeout_, cancellationToken_ );
-                reply = CheckMessage(m);
+                var message = await messageReceiver_.WaitAsync( replyTimeout_, cancellationToken_ );
+                reply = CheckMessage(message);
             }
             catch( DrapiServerException sx)
             {
@@ -412,19 +411,19 @@ namespace Garrato.CsUtils.Drapi
 
             // to obtain memory we have to annoy a bit...
             byte [] mname = SharedArrayPool<byte>.Rent( moduleName_.Length * 4 );
-            int enclen = Encoding.UTF8.GetBytes( moduleName_.AsSpan(), mname.AsSpan() );
+            int encodedLength = Encoding.UTF8.GetBytes( moduleName_.AsSpan(), mname.AsSpan() );
 
             // The rented array goes back to the pool when the segment is disposed.
-            DisposableArraySegment< byte > dispMname = new DisposableArraySegment<byte>( mname, 0, enclen, () => {
+            DisposableArraySegment< byte > dispMname = new DisposableArraySegment<byte>( mname, 0, encodedLength, () => {
                 SharedArrayPool<byte>.Return( mname );
             });
 
             Call( (short) EndPoint.methodOp.ConstructorMethod, dispMname);
-            ToClientMessage m = await GetReplyAsync();
+            ToClientMessage reply = await GetReplyAsync();
 
             SetReplyTimeout( storeReplyTimeout );
             
-            return m != null;
+            return reply != null;
         }
 
         protected bool SendRegisterRequest()
@@ -432,12 +431,12 @@ namespace Garrato.CsUtils.Drapi
             if (connectionAddress_ == null)
                 return false;
 
-            var fnm = new InstanceRequest();
-            fnm.chFromNet = this.messageReceiver_;
-            fnm.dispatchCallback = this.dispatchCallback_;
-            fnm.networErrorCallback = this.networErrorCallback_;
+            var request = new InstanceRequest();
+            request.chFromNet = this.messageReceiver_;
+            request.dispatchCallback = this.dispatchCallback_;
+            request.networkErrorCallback = this.networkErrorCallback_;
             
-            if (!connectionAddress_.Send( fnm ))
+            if (!connectionAddress_.Send( request ))
                 return false;
 
             return true;
@@ -449,11 +448,11 @@ namespace Garrato.CsUtils.Drapi
                 return false;
 
             // wait for ack... but not too long - start up is costly...
-            Message m = await messageReceiver_.WaitAsync(120000, cancellationToken_);
+            Message message = await messageReceiver_.WaitAsync(120000, cancellationToken_);
             if (cancellationToken_.IsCancellationRequested)
                 return false;
 
-            var response = m as InstanceResponse;
+            var response = message as InstanceResponse;
             if (response == null)
                 return false;
 

@@ -128,7 +128,7 @@ namespace Garrato.CsUtils.Drapi
                         return reply;
                     }
 
-                    var sic = new ServerImplContext() { 
+                    var implContext = new ServerImplContext() { 
                                 constructorParams = null, 
                                 dispatcherAddress = this.GetAddress(), 
                                 interfaceInstance = call.endPoint.interfaceInstance,
@@ -136,22 +136,22 @@ namespace Garrato.CsUtils.Drapi
                                 parentLogger = serverConfig_.parentLogger
                             };
 
-                    var skelbase = await serverConfig_.GetSkeleton( 
-                                    call.endPoint.interfaceNo, call.endPoint.version, sic,
+                    var newSkeleton = await serverConfig_.GetSkeleton( 
+                                    call.endPoint.interfaceNo, call.endPoint.version, implContext,
                                     call.connectionId, targetPath_);
-                    if (skelbase == null)
+                    if (newSkeleton == null)
                     {
                         alog_.LogError(
                             $"Failed to lookup Skeleton! TargetPath: {targetPath_}. "+
                             $"InterfaceNo: {call.endPoint.interfaceNo}. IF-Version: {call.endPoint.version}.");
-                        string ifname = "";
-                        InterfaceConfig ic = serverConfig_.GetInterfaceConfig(targetPath_, call.endPoint.interfaceNo);
-                        if (ic != null)
-                            ifname = ic.GetInterfaceName();
+                        string interfaceName = "";
+                        InterfaceConfig interfaceConfig = serverConfig_.GetInterfaceConfig(targetPath_, call.endPoint.interfaceNo);
+                        if (interfaceConfig != null)
+                            interfaceName = interfaceConfig.GetInterfaceName();
 
                         BuildComExceptionReply(out reply, call, 
                                     $"Unable to find implementation for module: {serverConfig_.GetModuleName( targetPath_ )}. "+
-                                    $"Interface: {ifname} (interface num: {call.endPoint.interfaceNo}). "+
+                                    $"Interface: {interfaceName} (interface num: {call.endPoint.interfaceNo}). "+
                                     $"Version: {call.endPoint.version}");
                         // No implementation exists for this interface, so the loop stops after
                         // this reply is sent.
@@ -163,7 +163,7 @@ namespace Garrato.CsUtils.Drapi
 
                     // A thrown DrapiServerException is caught below and returned to the client as
                     // a ServerException reply.
-                    if (!skelbase.HaveImplementation())
+                    if (!newSkeleton.HaveImplementation())
                     {
                         alog_.LogError("Failed to instantiate Implementation.");
                         throw new DrapiServerException("Failed to instantiate Implementation.");
@@ -171,12 +171,12 @@ namespace Garrato.CsUtils.Drapi
 
                     alog_.LogTrace("Adding Skeleton to cache.");
                     // if we got this far the call was the constructor
-                    // so we know the skelbase_ is the right one.
-                    skeletons_.Add(key, skelbase);
+                    // so we know the newSkeleton is the right one.
+                    skeletons_.Add(key, newSkeleton);
                 }
 
-                SkeletonBase skel;
-                if (!skeletons_.TryGetValue(key, out skel))
+                SkeletonBase skeleton;
+                if (!skeletons_.TryGetValue(key, out skeleton))
                 {
                     alog_.LogError("Failed to re-lookup Skeleton!");
                     keepOn_ = false;
@@ -187,11 +187,11 @@ namespace Garrato.CsUtils.Drapi
                 // must match this server's module name exactly.
                 if ( (call.endPoint.method == (short) EndPoint.methodOp.ConstructorMethod) && call.HaveParam() )
                 {
-                    var svname = serverConfig_.GetModuleName(targetPath_);
-                    var clientreqname = Encoding.UTF8.GetString( call.Parameters.AsSpan() );
-                    if (clientreqname != svname)
+                    var serverModuleName = serverConfig_.GetModuleName(targetPath_);
+                    var requestedModuleName = Encoding.UTF8.GetString( call.Parameters.AsSpan() );
+                    if (requestedModuleName != serverModuleName)
                     {
-                        BuildServerExceptionReply(out reply, call, $"Exception: Module name {clientreqname} not recognized on Server. Wrong EndPoint?");
+                        BuildServerExceptionReply(out reply, call, $"Exception: Module name {requestedModuleName} not recognized on Server. Wrong EndPoint?");
                         return reply;
                     }
                 }
@@ -199,7 +199,7 @@ namespace Garrato.CsUtils.Drapi
 
                 alog_.LogTrace($"Ready to Dispath... Method: {call.endPoint.method}");
                 // guaranteed to be ok if we got to here
-                reply = await skel.DispatchAsync(call);
+                reply = await skeleton.DispatchAsync(call);
                 // The call is disposed once the skeleton has replied, so the logging below uses
                 // only its endPoint.
                 call?.Dispose();
@@ -297,8 +297,8 @@ namespace Garrato.CsUtils.Drapi
                     foreach( var kvp in skeletons_)
                     {
                         try {
-                            var sk = kvp.Value;
-                            await sk.IdleNotification();
+                            var skeleton = kvp.Value;
+                            await skeleton.IdleNotification();
                         }
                         catch (Exception e)
                         {
