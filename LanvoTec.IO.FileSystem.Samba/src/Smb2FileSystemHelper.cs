@@ -147,7 +147,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 		// The tree connection is released before the client it runs over.
 		if (_fileShare != null)
 		{
-			await _fileShare?.DisconnectAsync()!;
+			await _fileShare.DisconnectAsync();
 			_fileShare = null;
 		}
 
@@ -155,7 +155,7 @@ public sealed class Smb2FileSystemHelper : IFileSystemHelper, IAsyncDisposable
 		{
 			try
 			{
-				_client?.Disconnect();
+				_client.Disconnect();
 				_client = null;
 			}
 			finally

@@ -1,4 +1,4 @@
-// Stand-in for the async call forms of SMBLibrary that the helper in 001 uses: SMBLibrary 1.5.8.1,
+// Stand-in for the async call forms of SMBLibrary that the SMB file helper (LanvoTec.IO.FileSystem.Samba) uses: SMBLibrary 1.5.8.1,
 // the only version served, has the synchronous forms only. Each runs the synchronous call on the
 // thread pool.
 using System.Net;
