@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Quartz;
 using Serilog.Context;
-using JobServices = BranoLin.Client.Worker.Service;
+using BranoLin.Client.Worker.Service.Db.Entities;
 
 namespace BranoLin.Client.Worker.Service.Jobs
 {
@@ -38,7 +38,7 @@ namespace BranoLin.Client.Worker.Service.Jobs
             }
         }
 
-        private async Task ProcessDeprovisioningForConfigurationAsync(JobServices.Db.Entities.AdProvisioningConfigurationEntity config,
+        private async Task ProcessDeprovisioningForConfigurationAsync(AdProvisioningConfigurationEntity config,
         IEnumerable<Access.Client.Shared.AccountDto> allAccounts)
         {
             _logger.LogInformation("Starting AD Deprovisioning for ConfigId: {ConfigId}.", config.Id);
@@ -67,7 +67,7 @@ namespace BranoLin.Client.Worker.Service.Jobs
             await HandleMoveAccountsToInactiveOuEntryAsync(config, adService, configAccounts, activeAdUsers);
         }
 
-        private async Task HandleInactiveOuEntryUserRetentionAsync(JobServices.Db.Entities.AdProvisioningConfigurationEntity config,
+        private async Task HandleInactiveOuEntryUserRetentionAsync(AdProvisioningConfigurationEntity config,
             ActiveDirectoryService adService, List<string> inactiveAdUsers)
         {
             // Example: 30 retention days on the 31st gives a cutoff on the 1st; only entries moved
@@ -85,7 +85,7 @@ namespace BranoLin.Client.Worker.Service.Jobs
             await DeleteAccountsAsync(config, adService, entries, deleteFromInactiveEntry: true);
         }
 
-        private async Task DeleteAccountsAsync(JobServices.Db.Entities.AdProvisioningConfigurationEntity config, ActiveDirectoryService adService,
+        private async Task DeleteAccountsAsync(AdProvisioningConfigurationEntity config, ActiveDirectoryService adService,
            List<string> toDelete, bool deleteFromInactiveEntry = false)
         {
             List<string> successfullyDeletedUsers = [];

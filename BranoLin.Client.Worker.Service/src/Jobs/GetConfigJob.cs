@@ -57,11 +57,9 @@ public class GetConfigJob : IJob
                 {
                     // Looks up by Id, so the service Id is the only key; a renamed configuration
                     // is updated in place rather than duplicated.
-                    var dbProvisioningConfig = await provisioningContext.AdProvisioningConfigurations.FirstOrDefaultAsync(
+                    var cfgToUpdate = await provisioningContext.AdProvisioningConfigurations.FirstOrDefaultAsync(
                         c => c.Id == cfg.Id,
                         context.CancellationToken);
-
-                    var cfgToUpdate = dbProvisioningConfig;
 
                     var cfgFromConfigService = cfg.AdProvisioningConfiguration!;
 

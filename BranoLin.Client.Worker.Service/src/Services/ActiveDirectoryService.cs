@@ -130,8 +130,8 @@ namespace BranoLin.Client.Worker.Service.Services
             user.Properties["samaccountname"].Value = account.Email.Split('@')[0];
             user.Properties["userPrincipalName"].Value = account.Email;
             user.Properties["displayName"].Value = account.Name;
-            user.Properties["givenName"].Value = account.GetUserFieldValue("firstname")??"Guid";
-            user.Properties["sn"].Value = account.GetUserFieldValue("lastname")??"Guid";
+            user.Properties["givenName"].Value = account.GetUserFieldValue(AccountFieldTypes.Firstname)??"Guid";
+            user.Properties["sn"].Value = account.GetUserFieldValue(AccountFieldTypes.Lastname)??"Guid";
             user.Properties["mail"].Value = account.Email;
             user.Properties["userAccountControl"].Value = 512;
             // The entry is committed before SetPassword, because a new object must exist in the
