@@ -19,8 +19,7 @@ namespace BlobTransfer.Impl
             // The factory can yield null when Fetcher startup fails.
             transmitterFactory_ = async delegate (SyncServerConfig config, int tNo, Address addr)
             {
-                Fetcher? fetcher = await Fetcher.Create(config, tNo, addr);
-                return fetcher;
+                return await Fetcher.Create(config, tNo, addr);
             };
         }
         

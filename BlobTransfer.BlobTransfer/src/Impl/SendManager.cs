@@ -29,8 +29,7 @@ internal class SendManager : CommunicationManagerBase
         // Mutable config not needed for this:
         transmitterFactory_ = async (config, tNo, addr) =>
         {
-            var s = await Sender.Create(config, tNo, addr);
-            return s;
+            return await Sender.Create(config, tNo, addr);
         };
     }
 

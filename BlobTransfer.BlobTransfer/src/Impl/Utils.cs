@@ -17,17 +17,15 @@ public static class Utils
     /// Only ws and wss schemes connect; any other scheme returns null. A malformed string makes the
     /// Uri constructor throw.
     /// </summary>
-    public static async Task<RemoteProxy_V0?> ConnectToRemote(string connectStr, BearerTokenDelegate btd, CancellationToken ct = default)
+    public static async Task<RemoteProxy_V0?> ConnectToRemote(string connectStr, BearerTokenDelegate tokenFunc, CancellationToken ct = default)
     {
         Uri uri = new Uri(connectStr);
         if ((uri.Scheme == "ws") || (uri.Scheme == "wss"))
         {
             // Connect over WebSocket
-            var sock = new DrapiWsClient(btd, default);
+            var client = new DrapiWsClient(tokenFunc, default);
 
-            var blobTransfer = await RemoteProxy_V0.CreateAsync(sock, connectStr, ct);
-
-            return blobTransfer;
+            return await RemoteProxy_V0.CreateAsync(client, connectStr, ct);
         }
 
         // Won't connect
