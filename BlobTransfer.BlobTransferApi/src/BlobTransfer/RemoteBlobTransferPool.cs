@@ -34,7 +34,7 @@ namespace BlobTransfer
         }
 
 
-        async Task<bool> Init(string connectString, BearerTokenDelegate? ddTokenFunc, CancellationToken remConnCt, int ttlInSeconds = 180, int maxNumClientsInPool = 10)
+        async Task<bool> Init(string connectString, BearerTokenDelegate? tokenFunc, CancellationToken remConnCt, int ttlInSeconds = 180, int maxNumClientsInPool = 10)
         {
             connectString_ = connectString;
             // Pools are shared per connect string through the unique actor store, so two pools
@@ -50,7 +50,7 @@ namespace BlobTransfer
             var paramSet = new RemoteParamSet
             {
                 connectString = connectString,
-                tokenFunc = ddTokenFunc,
+                tokenFunc = tokenFunc,
             };
             // The pool calls ConnectRemote to make new proxies, CheckConnection to vet them and
             // FreeConnection to drop them; by default idle entries live 180 seconds and at most 10
@@ -71,8 +71,8 @@ namespace BlobTransfer
             };
 
 
-            var addressPool = uniquePool.GetAddress();
-            var successConfig = await addressPool.SendAsync(cfg);
+            var poolAddress = uniquePool.GetAddress();
+            var successConfig = await poolAddress.SendAsync(cfg);
             // A pool that never got its config is stopped so the shared actor is not left running
             // unconfigured.
             if (!successConfig)
@@ -105,9 +105,9 @@ namespace BlobTransfer
             // resource. The comparison is case sensitive, unlike in SyncClient.
             if (uri.Scheme == "ws" || uri.Scheme == "wss")
             {
-                var ddClient = new DrapiWsClient(paramSet.tokenFunc);
+                var wsClient = new DrapiWsClient(paramSet.tokenFunc);
                 // No caller's token: a pooled proxy outlives the user that made it.
-                return await Ralneren.BlobTransfer.RemoteProxy_V0.CreateAsync(ddClient, paramSet.connectString, default);
+                return await Ralneren.BlobTransfer.RemoteProxy_V0.CreateAsync(wsClient, paramSet.connectString, default);
             }
             else
                 return null;
@@ -121,12 +121,12 @@ namespace BlobTransfer
         /// <summary>
         /// Null entries are skipped; otherwise the proxy is disconnected before it is disposed.
         /// </summary>
-        async Task FreeConnection(Ralneren.BlobTransfer.RemoteProxy_V0? dd, string debug, int leftInQueue)
+        async Task FreeConnection(Ralneren.BlobTransfer.RemoteProxy_V0? remote, string debug, int leftInQueue)
         {
-            if (dd == null)
+            if (remote == null)
                 return;
-            await dd.DisConnectAsync(true);
-            await dd.DisposeAsync();
+            await remote.DisConnectAsync(true);
+            await remote.DisposeAsync();
         }
 
 
