@@ -84,19 +84,19 @@ namespace BlobTransfer.DeDupStore {
 			return await impl_.BeginStore(firstBlobPart);            
 		}
 		
-		public override async Task<bool>		AppendStore(byte[] firstBlobPart) {
-			return await impl_.AppendStore(firstBlobPart);            
+		public override async Task<bool>		AppendStore(byte[] nextBlobPart) {
+			return await impl_.AppendStore(nextBlobPart);            
 		}
 		
-		public override async Task<StoreReport>	StoreFinal(byte[] firstBlobPart) {
+		public override async Task<StoreReport>	StoreFinal(byte[] finalBlobPart) {
 			// The overload without a user property passes an empty string.
-			return await impl_.StoreFinal(firstBlobPart, "");            
+			return await impl_.StoreFinal(finalBlobPart, "");            
 		}
-		public override async Task<StoreReport>	StoreFinal(byte[] firstBlobPart, string userProperty) {
-			return await impl_.StoreFinal(firstBlobPart, userProperty);            
+		public override async Task<StoreReport>	StoreFinal(byte[] finalBlobPart, string userProperty) {
+			return await impl_.StoreFinal(finalBlobPart, userProperty);            
 		}
-		public override async Task<StoreReport>	StoreFinalNoBinding(byte[] firstBlobPart) {
-			return await impl_.StoreFinalNoBinding(firstBlobPart);            
+		public override async Task<StoreReport>	StoreFinalNoBinding(byte[] finalBlobPart) {
+			return await impl_.StoreFinalNoBinding(finalBlobPart);            
 		}
 		
 		public override async Task<bool>		DeleteBlob(Guid externalKey, double delayDeleteInDays) {
