@@ -64,7 +64,7 @@ namespace BranoLin.Client
 
             services.AddDbContext<ApplicationDbContext>(options =>
             { 
-                options.UseSqlite($"Filename=BranoLin.sqlite3");
+                options.UseSqlite("Filename=BranoLin.sqlite3");
                 options.UseOpenIddict<AccessApplication, AccessAuthorization, AccessScope, AccessToken, Guid>();
             });
 
