@@ -79,7 +79,7 @@ namespace LiteBlobStore.Impl
             // connection is not reused.
             CloseDb();
 
-			Stopwatch sinceLatRefCount0Delete = Stopwatch.StartNew();
+			Stopwatch sinceLastRefCount0Delete = Stopwatch.StartNew();
 
             int idle = 30_000;
             while (config_ == null || !config_.cancelSingleton.IsCancellationRequested)
@@ -101,7 +101,7 @@ namespace LiteBlobStore.Impl
                         // When idle for 30 s, checks the storage directory, collects zero-refcount
                         // chunks and releases the cached container buffer.
                         await DeleteRefCountZeroChunks();
-                        sinceLatRefCount0Delete.Restart();
+                        sinceLastRefCount0Delete.Restart();
 						lastContainerPartialPath_ = "";
 						if (lastEntireFileBlob_ != null) {
 							byteArrayPool_.Return(lastEntireFileBlob_);
@@ -178,7 +178,7 @@ namespace LiteBlobStore.Impl
                     else if (lastRequest_ is Messages.BindExternalKeyRequest) {
                         response = await HandleBindExternalKeyRequest((Messages.BindExternalKeyRequest) lastRequest_);
                         await DeleteRefCountZeroChunks();
-                        sinceLatRefCount0Delete.Restart();
+                        sinceLastRefCount0Delete.Restart();
                     }
                     else if (lastRequest_ is Messages.UpdateLastAccessTimeRequest) {
                         response = await HandleUpdateLastAccessTime((Messages.UpdateLastAccessTimeRequest) lastRequest_);
@@ -186,17 +186,17 @@ namespace LiteBlobStore.Impl
                     else if (lastRequest_ is Messages.MarkExternalKeyDeletedRequest) {
                         response = await MarkExternalKeyDeleted((Messages.MarkExternalKeyDeletedRequest) lastRequest_);
                         await DeleteRefCountZeroChunks();
-                        sinceLatRefCount0Delete.Restart();
+                        sinceLastRefCount0Delete.Restart();
                     }
                     else if (lastRequest_ is Messages.GetTopKeyInfoRequest) {
                         response = await HandleTopKeyInfoRequest((Messages.GetTopKeyInfoRequest) lastRequest_);
                         await DeleteRefCountZeroChunks();
-                        sinceLatRefCount0Delete.Restart();
+                        sinceLastRefCount0Delete.Restart();
                     }
                     else if (lastRequest_ is Messages.ChunkRefCountRequest) {
                         response = await HandleChunkRefCount((Messages.ChunkRefCountRequest) lastRequest_);
                         await DeleteRefCountZeroChunks();
-                        sinceLatRefCount0Delete.Restart();
+                        sinceLastRefCount0Delete.Restart();
                     }
                     else {
                         /////////// Internal Error
@@ -214,9 +214,9 @@ namespace LiteBlobStore.Impl
 
 					// Zero-refcount collection runs at most every 5 s on busy queues, on top of
 					// the idle and per-request runs.
-					if (sinceLatRefCount0Delete.ElapsedMilliseconds > 5000) {
+					if (sinceLastRefCount0Delete.ElapsedMilliseconds > 5000) {
 						await DeleteRefCountZeroChunks();
-						sinceLatRefCount0Delete.Restart();
+						sinceLastRefCount0Delete.Restart();
 					}
 
 
@@ -421,9 +421,9 @@ namespace LiteBlobStore.Impl
                             externalKeysToDelete.Add(topKey.ExternalKey);
                         }
                     } // end foreach (TopKey in topkeys)
-                    foreach (byte [] ek2delete in externalKeysToDelete) {
-                        alog_.LogInformation("Delete External Key " + Convert.ToBase64String(ek2delete) + " from DB.");
-                        db_!.Execute("DELETE FROM TopKey WHERE ExternalKey = ?", ek2delete);
+                    foreach (byte [] externalKeyToDelete in externalKeysToDelete) {
+                        alog_.LogInformation("Delete External Key " + Convert.ToBase64String(externalKeyToDelete) + " from DB.");
+                        db_!.Execute("DELETE FROM TopKey WHERE ExternalKey = ?", externalKeyToDelete);
                     }
                     return retVal;
 
@@ -1279,11 +1279,10 @@ namespace LiteBlobStore.Impl
         async Task<Messages.SizeMapResponse?> HandleSizeMapRequest(Messages.SizeMapRequest sizeMapRequest) {
             if (sizeMapRequest == null)
                 return (null);
-            DateTime start = DateTime.UtcNow;
-            Dictionary<string, long> bs1 = await FetchBlobSizes(sizeMapRequest.blobHashes);
+            await FetchBlobSizes(sizeMapRequest.blobHashes);
 
             Messages.SizeMapResponse retVal = new();
-            // Sizes are fetched a second time here, and the first result bs1 is unused.
+            // Sizes are fetched a second time here, and the first result is unused.
             retVal.blobSizes = await FetchBlobSizes(sizeMapRequest.blobHashes);
             retVal.ok = true;
             return retVal;
@@ -1292,17 +1291,16 @@ namespace LiteBlobStore.Impl
 			if (blobSizeRequest == null)
 				return (null);
 
-			DateTime start = DateTime.UtcNow;
-            Dictionary<string, long> bs1 = await FetchBlobSizes(blobSizeRequest.blobHashes);
+            Dictionary<string, long> sizes = await FetchBlobSizes(blobSizeRequest.blobHashes);
 
             Messages.BlobSizeResponse retVal = new() { ok = false, size = 0 };
             long sum = 0;
             foreach (string blobHash in blobSizeRequest.blobHashes) {
                 // A missing key, or a key whose size is -1, fails the sum.
-                if (! bs1.TryGetValue (blobHash, out long l) || l < 0) {
+                if (! sizes.TryGetValue (blobHash, out long size) || size < 0) {
                     return retVal;
                 }
-                sum += l;
+                sum += size;
             }
             retVal.ok = true;
             retVal.size = sum;
