@@ -445,7 +445,7 @@ namespace BlobTransfer
         /// </summary>
         public async Task OnInterfaceDetach()
         {
-            alog_.LogDebug((string)$"OnInterfaceDetach. asyncInfoMap_: {asyncInfoMap_.Count}.");
+            alog_.LogDebug($"OnInterfaceDetach. asyncInfoMap_: {asyncInfoMap_.Count}.");
 
             foreach (var sync in asyncInfoMap_)
             {

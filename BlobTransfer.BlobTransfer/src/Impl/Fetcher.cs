@@ -198,8 +198,8 @@ namespace BlobTransfer.Impl
             // An empty or null hash list is answered Ready at once, without touching the remote.
             if (transmitOrder_!.hashesToTransmit == null || transmitOrder_.hashesToTransmit.Count == 0)
             {
-                TransmitReply reply2 = new TransmitReply(transmitterNo_, transmitOrder_.context, Status.Ready);
-                manager_.Send(reply2);
+                TransmitReply readyReply = new TransmitReply(transmitterNo_, transmitOrder_.context, Status.Ready);
+                manager_.Send(readyReply);
 
                 return true;
             }

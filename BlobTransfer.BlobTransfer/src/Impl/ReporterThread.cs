@@ -330,10 +330,10 @@ namespace BlobTransfer.Impl
 
                             if (ci.reportTo != null)
                             {
-                                Report m1 = new Report { sr = reportSr };
+                                Report report = new Report { sr = reportSr };
                                 // The send is awaited, so a slow client delays every context
                                 // served by this actor.
-                                bool ok = await ci.reportTo.SendAsync(m1);
+                                bool ok = await ci.reportTo.SendAsync(report);
                                 if (!ok) // many reasons all associated with failure to decode and invoke underlying delegate
                                 {
                                     // Should not be possible.. We have already saved the blobsize.
