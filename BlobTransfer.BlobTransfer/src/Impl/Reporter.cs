@@ -27,15 +27,15 @@ namespace BlobTransfer.Impl
         {
              Address handle = await UniqueActorStore<ReporterThread>.Instance.GetAddressAsync();
 
-            ReporterThread.Register qw = new ReporterThread.Register();
+            ReporterThread.Register register = new ReporterThread.Register();
 
-            qw.forwardReportTo = reporterAddress; // this is the client that should recieve the report from thsi particular transaction
-            qw.context = Guid.NewGuid().ToString();
-            qw.externalKey = externalKey;
+            register.forwardReportTo = reporterAddress; // this is the client that should recieve the report from thsi particular transaction
+            register.context = Guid.NewGuid().ToString();
+            register.externalKey = externalKey;
             // Registration is asynchronous; reports sent before ReporterThread handles it are
             // dropped as unregistered.
-            handle.Send(qw); // both inbound and outbound transactions need this!
-            return qw.context;
+            handle.Send(register); // both inbound and outbound transactions need this!
+            return register.context;
 
         }
 
