@@ -445,10 +445,10 @@ namespace Garrato.CsUtils.Actor.NetActors
         {
             try
             {
-                Stream th = (Stream)ar.AsyncState;
-                if (th.CanRead)
+                Stream stream = (Stream)ar.AsyncState;
+                if (stream.CanRead)
                 {
-                    int bytesRead = th.EndRead(ar);
+                    int bytesRead = stream.EndRead(ar);
 
                     // A zero-byte read from a connection that is still established is sent on as a
                     // Data message with an empty array.
