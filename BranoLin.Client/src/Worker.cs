@@ -68,7 +68,7 @@ public class Worker : BackgroundService
 		}
 		var roundcubeApplication = new OpenIddictApplicationDescriptor
 		{
-			ClientId = "roundcube",
+			ClientId = ClientIds.Roundcube,
 			ClientSecret = roundcubeClientSecret,
 			ClientType = OpenIddictConstants.ClientTypes.Confidential,
 			ConsentType = OpenIddictConstants.ConsentTypes.Implicit,
@@ -102,8 +102,8 @@ public class Worker : BackgroundService
 		}
 		else
 		{
-			var createdDescription = await openIddictApplicationManager.CreateAsync(roundcubeApplication);
-			var accessApplication = createdDescription as AccessApplication;
+			var createdApplication = await openIddictApplicationManager.CreateAsync(roundcubeApplication);
+			var accessApplication = createdApplication as AccessApplication;
 
 			// The audit flag is only set on first creation; existing entries keep whatever value
 			// they have.
@@ -116,7 +116,7 @@ public class Worker : BackgroundService
 		// the secrets request.
 		var shipGuiApplication = new OpenIddictApplicationDescriptor
 		{
-			ClientId = "shipgui",
+			ClientId = ClientIds.ShipGui,
 			ConsentType = OpenIddictConstants.ConsentTypes.Implicit,
 			ClientType = OpenIddictConstants.ClientTypes.Public,
 			Permissions =
@@ -147,8 +147,8 @@ public class Worker : BackgroundService
 		}
 		else
 		{
-			var createdDescription = await openIddictApplicationManager.CreateAsync(shipGuiApplication);
-			var accessApplication = createdDescription as AccessApplication;
+			var createdApplication = await openIddictApplicationManager.CreateAsync(shipGuiApplication);
+			var accessApplication = createdApplication as AccessApplication;
 			
 			await SetUserActivityEnabled(openIddictApplicationManager, accessApplication);
 		}
@@ -163,10 +163,10 @@ public class Worker : BackgroundService
 				throw new InvalidOperationException($"Client secret for {ClientIds.Imap} not found");
 			}
 
-			var createdDescription =
+			var createdApplication =
 				await openIddictApplicationManager.CreateAsync(new OpenIddictApplicationDescriptor
 				{
-					ClientId = "imap",
+					ClientId = ClientIds.Imap,
 					ClientSecret = imapClientSecret,
 					Permissions =
 					{
@@ -174,7 +174,7 @@ public class Worker : BackgroundService
 					},
 					DisplayName = "IMAP"
 				});
-			var accessApplication = createdDescription as AccessApplication;
+			var accessApplication = createdApplication as AccessApplication;
 			
 			await SetUserActivityEnabled(openIddictApplicationManager, accessApplication);
 		}
@@ -192,10 +192,10 @@ public class Worker : BackgroundService
 				throw new InvalidOperationException($"Client secret for {ClientIds.Ldap} not found");
 			}
 
-			var createdDescription =
+			var createdApplication =
 				await openIddictApplicationManager.CreateAsync(new OpenIddictApplicationDescriptor
 				{
-					ClientId = "ldap",
+					ClientId = ClientIds.Ldap,
 					ClientSecret = ldapClientSecret,
 					Permissions =
 					{
@@ -203,7 +203,7 @@ public class Worker : BackgroundService
 					},
 					DisplayName = "LDAP"
 				});
-			var accessApplication = createdDescription as AccessApplication;
+			var accessApplication = createdApplication as AccessApplication;
 			
 			await SetUserActivityEnabled(openIddictApplicationManager, accessApplication);
 		}
@@ -221,10 +221,10 @@ public class Worker : BackgroundService
 				throw new InvalidOperationException($"Client secret for {ClientIds.ShipApi} not found");
 			}
 
-			var createdDescription =
+			var createdApplication =
 				await openIddictApplicationManager.CreateAsync(new OpenIddictApplicationDescriptor
 				{
-					ClientId = "shipapi",
+					ClientId = ClientIds.ShipApi,
 					ClientSecret = shipApiClientSecret,
 					Permissions =
 					{
@@ -232,7 +232,7 @@ public class Worker : BackgroundService
 					},
 					DisplayName = "Ship API"
 				});
-			var accessApplication = createdDescription as AccessApplication;
+			var accessApplication = createdApplication as AccessApplication;
 			
 			await SetUserActivityEnabled(openIddictApplicationManager, accessApplication);
 		}
@@ -250,10 +250,10 @@ public class Worker : BackgroundService
 				throw new InvalidOperationException($"Client secret for {ClientIds.Smtp} not found");
 			}
 
-			var createdDescription =
+			var createdApplication =
 				await openIddictApplicationManager.CreateAsync(new OpenIddictApplicationDescriptor
 				{
-					ClientId = "smtp",
+					ClientId = ClientIds.Smtp,
 					ClientSecret = smtpClientSecret,
 					Permissions =
 					{
@@ -261,7 +261,7 @@ public class Worker : BackgroundService
 					},
 					DisplayName = "Smtp"
 				});
-			var accessApplication = createdDescription as AccessApplication;
+			var accessApplication = createdApplication as AccessApplication;
 			
 			await SetUserActivityEnabled(openIddictApplicationManager, accessApplication);
 		}
@@ -279,10 +279,10 @@ public class Worker : BackgroundService
 				throw new InvalidOperationException($"Client secret for {ClientIds.Pop3} not found");
 			}
 
-			var createdDescription =
+			var createdApplication =
 				await openIddictApplicationManager.CreateAsync(new OpenIddictApplicationDescriptor
 				{
-					ClientId = "pop3",
+					ClientId = ClientIds.Pop3,
 					ClientSecret = pop3ClientSecret,
 					Permissions =
 					{
@@ -290,7 +290,7 @@ public class Worker : BackgroundService
 					},
 					DisplayName = "Pop3"
 				});
-			var accessApplication = createdDescription as AccessApplication;
+			var accessApplication = createdApplication as AccessApplication;
 			
 			await SetUserActivityEnabled(openIddictApplicationManager, accessApplication);
 		}
@@ -309,10 +309,10 @@ public class Worker : BackgroundService
 				Name = CustomScopes.Mail,
 				Resources =
 				{
-					"imap",
-					"pop3",
-					"smtp",
-					"ldap"
+					ClientIds.Imap,
+					ClientIds.Pop3,
+					ClientIds.Smtp,
+					ClientIds.Ldap
 				}
 			});
 		}
@@ -324,7 +324,7 @@ public class Worker : BackgroundService
 				Name = CustomScopes.Api,
 				Resources =
 				{
-					"shipapi"
+					ClientIds.ShipApi
 				}
 			});
 		}

@@ -1,7 +1,7 @@
 namespace BranoLin.Client.Utils;
 
 /// <summary>
-/// Client ids; these must match the ClientId values hardcoded in Worker descriptors.
+/// Client ids of the fixed clients that the Worker registers.
 /// </summary>
 public static class ClientIds
 {
