@@ -91,17 +91,17 @@ namespace Garrato.CsUtils.Drapi
         public BaseSerializer()
         {
             state_ = new SerializerState(BaseMessage.BuildInVersion);
-            dbitConverter_ = state_.UseBigEndian() ? GarratoBitConverter.Big : GarratoBitConverter.Little;
+            bitConverter_ = state_.UseBigEndian() ? GarratoBitConverter.Big : GarratoBitConverter.Little;
         }
         public BaseSerializer(byte protocolVersion)
         {
             state_ = new SerializerState(protocolVersion);
-            dbitConverter_ = state_.UseBigEndian() ? GarratoBitConverter.Big : GarratoBitConverter.Little;
+            bitConverter_ = state_.UseBigEndian() ? GarratoBitConverter.Big : GarratoBitConverter.Little;
         }
         public BaseSerializer(SerializerState state)
         {
             state_ = state;
-            dbitConverter_ = state_.UseBigEndian() ? GarratoBitConverter.Big : GarratoBitConverter.Little;
+            bitConverter_ = state_.UseBigEndian() ? GarratoBitConverter.Big : GarratoBitConverter.Little;
         }
 
         public void Dispose()
@@ -148,25 +148,25 @@ namespace Garrato.CsUtils.Drapi
         {
             // The shared eight-byte scratch buffer is reused by every numeric write, so one
             // serializer must not be used from several threads at once.
-            dbitConverter_.Write(buf8_, i16);
+            bitConverter_.Write(buf8_, i16);
             state_.outStream.Write(buf8_, 0, 2);
         }
 
         public void Serialize(int i32)
         {
-            dbitConverter_.Write(buf8_, i32);
+            bitConverter_.Write(buf8_, i32);
             state_.outStream.Write(buf8_, 0, 4);
         }
 
         public void Serialize(long i64)
         {
-            dbitConverter_.Write(buf8_, i64);
+            bitConverter_.Write(buf8_, i64);
             state_.outStream.Write(buf8_, 0, 8);
         }
 
         public void Serialize(Double d)
         {
-            dbitConverter_.Write(buf8_, d);
+            bitConverter_.Write(buf8_, d);
             state_.outStream.Write(buf8_, 0, 8);
         }
 
@@ -252,7 +252,7 @@ namespace Garrato.CsUtils.Drapi
             Serialize(dateTime.Value.ToBinary());
         }
 
-        private GarratoBitConverter dbitConverter_;
+        private GarratoBitConverter bitConverter_;
         private byte[] buf8_ = new byte[8]; // For intermediate storage of serialized types
         protected SerializerState state_;  // State should normally not be manipulated by the subclasses
     }

@@ -11,7 +11,7 @@ namespace Garrato.CsUtils.Drapi
 
         protected Func<ServerImplContext, ImplConfigBase, Task<Interface>> implFactory_;
         protected ServerImplContext serverImplContext_;
-        protected Interface baseimplementation_;
+        protected Interface baseImplementation_;
         public ALog? parentLogger_;
 
         public SkeletonBase(string interfaceName, short interfaceNo, short version, ServerImplContext serverImplContext, Func<ServerImplContext, ImplConfigBase, Task<Interface>> implFactory)
@@ -43,15 +43,15 @@ namespace Garrato.CsUtils.Drapi
         public async Task IdleNotification()
         {
             // Before an implementation exists, idle notifications are ignored.
-            if(baseimplementation_ != null)
+            if(baseImplementation_ != null)
             {
-                await baseimplementation_.OnIdle();
+                await baseImplementation_.OnIdle();
             }
         }
 
         public bool HaveImplementation()
         {
-            return baseimplementation_ != null;
+            return baseImplementation_ != null;
         }
 
         internal short interfaceNo_ = -1;

@@ -53,9 +53,9 @@ namespace Ralneren.BlobTransfer
         /// </summary>
         private async Task<bool> _Init(ImplConfigBase implConfig)
         {
-            baseimplementation_ = await implFactory_(serverImplContext_, implConfig);
+            baseImplementation_ = await implFactory_(serverImplContext_, implConfig);
            
-            implementation_ = baseimplementation_ as Remote_V0;
+            implementation_ = baseImplementation_ as Remote_V0;
             
             if (implementation_ == null)
             {

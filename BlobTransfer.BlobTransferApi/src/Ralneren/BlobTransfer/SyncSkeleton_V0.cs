@@ -40,8 +40,8 @@ public class SyncSkeleton_V0 : SyncSkeleton
         {
             // The factory may return an implementation of another interface version; the cast
             // below yields null in that case and initialisation reports failure.
-            baseimplementation_ = await implFactory_(serverImplContext_, implConfig);
-            implementation_ = baseimplementation_ as Sync_V0;
+            baseImplementation_ = await implFactory_(serverImplContext_, implConfig);
+            implementation_ = baseImplementation_ as Sync_V0;
 
             if (implementation_ == null)
             {

@@ -44,8 +44,8 @@ public class StoreSkeleton_V0: StoreSkeleton {
   /// reach a null implementation.
   /// </summary>
   private async Task<bool> _Init(ImplConfigBase? implConfig) {
-    baseimplementation_ = await implFactory_(serverImplContext_, implConfig);
-    implementation_ = baseimplementation_ as Store_V0;
+    baseImplementation_ = await implFactory_(serverImplContext_, implConfig);
+    implementation_ = baseImplementation_ as Store_V0;
     if(implementation_ == null) { return false; }
     BuildDelegateMap();
     return true;

@@ -29,7 +29,7 @@ namespace Garrato.CsUtils.Drapi.Ws
         private Address? addressToDispatcher_;
         private long connectionId_;
         private static int currentNumConnections_ = 0;
-        private static readonly object nciMutex_ = new object();
+        private static readonly object nextConnectionIdMutex_ = new object();
         private readonly DrapiWsUtils utils_;
         private EndPoint? lastEndPointIn_;
         private bool keepOn_;
@@ -139,7 +139,7 @@ namespace Garrato.CsUtils.Drapi.Ws
         private async Task InnerRun()
         {
             keepOn_ = true;
-            lock (nciMutex_)
+            lock (nextConnectionIdMutex_)
             {
                 // The lock keeps ids unique across concurrent connections. They start at 100 and
                 // grow by 1.
