@@ -305,16 +305,15 @@ namespace BlobTransfer.ChunkStore
             {
                 // An atomic increment, so concurrent stores of the same chunk lose none. A negative
                 // (unknown) count stays as it is, as in the Lite store.
-                var modSetTask = Builders<BlobEntry> . Update . Inc (x => x . RefCount, 1);
+                var increment = Builders<BlobEntry> . Update . Inc (x => x . RefCount, 1);
                 var filter = Builders<BlobEntry> . Filter . And (Builders<BlobEntry> . Filter . Eq (x => x . Key, blobHashKey),
                                                                  Builders<BlobEntry> . Filter . Gte (x => x . RefCount, 0));
-                UpdateResult up;
-                
+
                 try
                 {
                     // The update carries no session, even when a session was passed in; only the
                     // insert below uses it.
-                    up = await blobCollection_! . UpdateOneAsync (filter, modSetTask);
+                    await blobCollection_! . UpdateOneAsync (filter, increment);
 
                 } catch ( Exception es)
                 {
@@ -343,8 +342,8 @@ namespace BlobTransfer.ChunkStore
                                                                    new InsertOneOptions () { BypassDocumentValidation = true });
                 // The insert is given 30000 ms; on timeout the task is left running and this call
                 // reports failure, so the document may still appear later.
-                var t = await Task . WhenAny (insertTask, Task . Delay (30000));
-                if ( t != insertTask )
+                var finished = await Task . WhenAny (insertTask, Task . Delay (30000));
+                if ( finished != insertTask )
                 {
                     //  Nothing we can do here.
                     lastErrorMsg_ = "MongoDb: InsertOneAsync failed or took more than 30 seconds to finish.";
@@ -452,8 +451,8 @@ namespace BlobTransfer.ChunkStore
             var hashOfHash    = ChunkStore . MakeHashOfHash (blobHash); 
             // Returns null for an empty hash, a missing entry or a blob that DecodeBlob rejects,
             // so callers cannot tell these cases apart.
-            var blobEntryTask = await blobCollection_ ! . FindAsync (Builders<BlobEntry> . Filter . Eq (x => x . Key, hashOfHash));
-            var blobEntry     = await blobEntryTask . FirstOrDefaultAsync ();
+            var blobEntryCursor = await blobCollection_ ! . FindAsync (Builders<BlobEntry> . Filter . Eq (x => x . Key, hashOfHash));
+            var blobEntry     = await blobEntryCursor . FirstOrDefaultAsync ();
             if ( blobEntry == null )
                 return null;
 
@@ -526,10 +525,10 @@ namespace BlobTransfer.ChunkStore
                 return false;
             
             var hashOfHash    = ChunkStore . MakeHashOfHash (blobHash); 
-            var blobEntryTask = await blobCollection_ ! . FindAsync (Builders<BlobEntry> . Filter . Eq (x => x . Key, hashOfHash));
+            var blobEntryCursor = await blobCollection_ ! . FindAsync (Builders<BlobEntry> . Filter . Eq (x => x . Key, hashOfHash));
             // SingleOrDefaultAsync throws if more than one document matches; Key is the document
             // id, so at most one can.
-            var blobEntry     = await blobEntryTask . SingleOrDefaultAsync ();
+            var blobEntry     = await blobEntryCursor . SingleOrDefaultAsync ();
             if ( blobEntry == null )
                 return false;
 
@@ -882,13 +881,13 @@ namespace BlobTransfer.ChunkStore
 
             // With the default delay of 0 the delete time is now, so the key already qualifies for
             // MARKED_FOR_DELETE listing.
-            DateTime dt = DateTime . UtcNow . AddDays (delayDays);
-            var modSetTask = Builders<TopKey> . Update . Set (x => x . DeleteTime, (DateTimeOffset)dt);
+            DateTime deleteTime = DateTime . UtcNow . AddDays (delayDays);
+            var setDeleteTime = Builders<TopKey> . Update . Set (x => x . DeleteTime, (DateTimeOffset)deleteTime);
 
             // The second filter drops the DeleteTime check, so the update still applies if the key
             // was marked between the lookup and this write.
             filter = Builders<TopKey> . Filter . Eq (x => x . ExternalKey, externalKey);
-            var result = await topKeyCollection_ ! . UpdateOneAsync (filter, modSetTask);
+            await topKeyCollection_ ! . UpdateOneAsync (filter, setDeleteTime);
 
             // Returns true once the key was found, whatever the update reports.
             return true;
@@ -1036,10 +1035,10 @@ namespace BlobTransfer.ChunkStore
                 // Example: skip 0, maxNum 10 and 2 bad keys give a follow-up read of 2 entries
                 // starting at entry 10, just after this page.
                 var extraSkip  = skip2 + maxNum;
-                var extraCount = await GetTopKeys (categoryToList, cntInvalidExKeys, extraSkip);
-                foreach ( var inf in extraCount )
+                var extraEntries = await GetTopKeys (categoryToList, cntInvalidExKeys, extraSkip);
+                foreach ( var entry in extraEntries )
                 {
-                    retVal [inf . Key] = inf . Value;
+                    retVal [entry . Key] = entry . Value;
                 }
             }
             return retVal;
@@ -1170,10 +1169,10 @@ namespace BlobTransfer.ChunkStore
         // ******************************************************
         public override async Task<Dictionary<string, byte []>?> ListChunks (int maxNumChunks, int skip)
         {
-            var bd         = new BsonDocument();
+            var allChunks  = new BsonDocument();
 
             // Note: This will not scale very well for higher number of chunks.
-            var cursorTask = blobCollection_ ! . Find (bd);
+            var cursorTask = blobCollection_ ! . Find (allChunks);
             if ( maxNumChunks >= 0 )
                 cursorTask . Limit (maxNumChunks);
             if ( skip > 0 )
