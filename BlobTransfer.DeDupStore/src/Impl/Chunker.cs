@@ -380,8 +380,8 @@ namespace BlobTransfer.DeDupStore.Impl
             }
             hashConcatSize_ = 0;
 
-            var hashBA = incrementalHash_.GetHashAndReset();
-            storeReport_.blobHash = Convert.ToBase64String(hashBA);
+            var blobHash = incrementalHash_.GetHashAndReset();
+            storeReport_.blobHash = Convert.ToBase64String(blobHash);
             incrementalHash_.Dispose();
             incrementalHash_ = null;
 
@@ -538,15 +538,15 @@ namespace BlobTransfer.DeDupStore.Impl
                     }
                 }
 
-                const long StatGranuality /*Every 100 MB*/ = 100L * 1024L * 1024L;
-                long statGranualityL1 = StatGranuality;
+                const long StatGranularity /*Every 100 MB*/ = 100 * BytesPerMegaByte;
+                long statGranularity = StatGranularity;
                 if (level > 0)
-                    statGranualityL1 = (1024L * 1024L * 5);
+                    statGranularity = 5 * BytesPerMegaByte;
 
                 long totStoredBytes = storeReport_.storeStatistic.noofBytesStored + storeReport_.storeStatistic.noofBytesReused;
                 // Progress is logged each time the total crosses a new multiple of the step: 100
                 // MB at level zero, 5 MB above. For example, going from 99 MB to 101 MB logs once.
-                if (totStoredBytes / statGranualityL1 > this.numBytesLogged_ / statGranualityL1)
+                if (totStoredBytes / statGranularity > this.numBytesLogged_ / statGranularity)
                 {
                     this.alog_.LogInformation($"Stored so far: {totStoredBytes / BytesPerMegaByte} MB: (fresh: {storeReport_.storeStatistic.noofBytesStored / BytesPerMegaByte}. reused: {storeReport_.storeStatistic.noofBytesReused / BytesPerMegaByte}. @level: {level})");
                     this.numBytesLogged_ = totStoredBytes;
