@@ -29,7 +29,7 @@ namespace BlobTransfer
         /// Copy constructor used by Clone so each sync actor gets its own config; topLevelLogger is
         /// not copied and keeps the new default instance.
         /// </summary>
-        public SyncServerConfig(SyncServerConfig rhs) : base((ImplConfigBase)rhs)
+        public SyncServerConfig(SyncServerConfig rhs) : base(rhs)
         {
             remoteConnection = rhs.remoteConnection;
             ddConnection = rhs.ddConnection;
@@ -207,7 +207,7 @@ namespace BlobTransfer
             alog_.LogInformation($"Sync({Convert.ToBase64String(externalKey.ToByteArray())})");
 
             // The linked token goes only into this sync's copy of the config, as in SyncAsync.
-            var info = CancellationTokenSource.CreateLinkedTokenSource(syncConfig_.cancellationToken);
+            var cancellationSource = CancellationTokenSource.CreateLinkedTokenSource(syncConfig_.cancellationToken);
             ReportCollector reportCollector = null;
             string asyncContext = null;
             SyncActor syncActor = null;
@@ -232,7 +232,7 @@ namespace BlobTransfer
                 asyncContext = await Reporter.Register(reportCollector.GetAddress(), externalKey);
 
                 var syncActorConfig = await MakeSyncActorConfig(asyncContext, externalKey);
-                syncActorConfig.syncServerConfig.cancellationToken = info.Token;
+                syncActorConfig.syncServerConfig.cancellationToken = cancellationSource.Token;
 
                 syncActor = await SyncActor.Create(syncActorConfig);
                 // A negative timeBeforeGiveUp is passed on as the default -1; whether that means
@@ -260,7 +260,7 @@ namespace BlobTransfer
                 // the same order CancelSync uses.
                 await syncActor.StopAsync(); // So it can dispose nicely.
 
-                info.Cancel();
+                cancellationSource.Cancel();
 
                 reportCollector.SoftStop();
                 return lastSr;
@@ -273,7 +273,7 @@ namespace BlobTransfer
                 reportCollector?.SoftStop();
                 if (asyncContext != null)
                     await Reporter.UnRegister(asyncContext);
-                info.Dispose();
+                cancellationSource.Dispose();
             }
         }
         #endregion
