@@ -583,9 +583,9 @@ namespace BlobTransfer.Impl
             // A single hash is fetched directly from the remote API, bypassing the FetchManager.
             if (listToFetch.Count == 1)
             {
-                var en = listToFetch.GetEnumerator();
-                en.MoveNext();
-                return await FetchSingleChunk(en.Current);
+                var enumerator = listToFetch.GetEnumerator();
+                enumerator.MoveNext();
+                return await FetchSingleChunk(enumerator.Current);
             }
 
             FetchManager fetchManager = await UniqueActorStore<FetchManager>.Instance.GetActorAsync(blobStoreId_);
