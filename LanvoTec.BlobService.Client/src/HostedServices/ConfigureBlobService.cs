@@ -29,19 +29,17 @@ namespace LanvoTec.BlobService.Client.HostedServices
     {
         private readonly IServiceProvider _serviceProvider;
         private readonly IConfiguration _configuration;
-        private readonly ILoggerFactory _loggerFactory;
         private readonly ILogger<ConfigureBlobService> _logger;
 
         private readonly ApplicationOptions _applicationOptions;
         private readonly AsyncRetryPolicy _retryPolicy;
 
         public ConfigureBlobService(IServiceProvider serviceProvider, IConfiguration configuration,
-            IOptions<ApplicationOptions> applicationOptions, ILoggerFactory loggerFactory,
+            IOptions<ApplicationOptions> applicationOptions,
             ILogger<ConfigureBlobService> logger)
         {
             _serviceProvider = serviceProvider;
             _configuration = configuration;
-            _loggerFactory = loggerFactory;
             _logger = logger;
             _applicationOptions = applicationOptions.Value;
 
@@ -69,7 +67,6 @@ namespace LanvoTec.BlobService.Client.HostedServices
             {
                 _logger.LogInformation("Configuring blob transfer client");
                 // Stuff going to normal console or file logging (as configured)
-
                 await ALogBroker.RegisterAsync(Log.Logger);
                 var serverConfig = _serviceProvider.GetRequiredService<ServerConfig>();
 
