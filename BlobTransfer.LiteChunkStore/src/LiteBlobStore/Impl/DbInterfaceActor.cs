@@ -491,9 +491,9 @@ namespace LiteBlobStore.Impl
                 string chunkHashOfHash = config_!.MakeHashOfHash(chunkHash, "");
                 hashOfHashList.Add(chunkHashOfHash);
                 ++numProcessed;
-                // Runs one UPDATE per 1000 hashes, plus the final partial batch. numProcessed counts
-                // processed hashes so the last batch is flushed. For example, 2500 hashes give
-                // batches of 1000, 1000 and 500.
+                // Runs one UPDATE per 1000 hashes, plus the final partial batch. numProcessed
+                // counts processed hashes so the last batch is flushed. For example, 2500 hashes
+                // give batches of 1000, 1000 and 500.
                 if (hashOfHashList.Count >= maxNumInSet || numProcessed >= chunkHashes.Count) {
                     // do SQL changes
                     System.Text.StringBuilder sb = new("", (hashOfHashList.Count - 1) * 2 + 1);

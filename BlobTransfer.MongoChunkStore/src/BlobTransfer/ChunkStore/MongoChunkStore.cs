@@ -1077,8 +1077,8 @@ namespace BlobTransfer.ChunkStore
                 var hashOfHash = ChunkStore . MakeHashOfHash (chunk);
                 hashOfHashList . Add (hashOfHash);
 
-                // numSeen counts the elements seen, so the last partial batch is flushed when numSeen reaches
-                // the set's size.
+                // numSeen counts the elements seen, so the last partial batch is flushed when
+                // numSeen reaches the set's size.
                 if ( hashOfHashList . Count >= batchLimit || numSeen == chunkToChangeSet . Count )
                 {
                     // Increment count per chunk.
